@@ -1,0 +1,94 @@
+using System.Threading;
+
+namespace EvvoDex.Services;
+
+public sealed class CloudProbeResult
+{
+    public bool Reachable { get; set; }
+    public CloudUnreachableReason Reason { get; set; }
+    public string Detail { get; set; } = "";
+    public TimeSpan Elapsed { get; set; }
+    public override string ToString() => Reachable
+        ? $"OK ({Elapsed.TotalMilliseconds:0} мс)"
+        : $"{Reason}: {Detail} ({Elapsed.TotalMilliseconds:0} мс)";
+}
+
+public static class CloudConnectivityCheck
+{
+    private const string ProbeHost = "sheets.googleapis.com";
+    private const int ProbePort = 443;
+
+    public static async Task<CloudProbeResult> ProbeAsync(int timeoutMs = 2000)
+    {
+        TcpProbeResult raw;
+        try
+        {
+            raw = await TcpProbe.ProbeAsync(ProbeHost, ProbePort, timeoutMs, CancellationToken.None).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            // A thrown probe still yields a result, marked Unknown with zero Elapsed.
+            return new CloudProbeResult
+            {
+                Reachable = false,
+                Reason = CloudUnreachableReason.Unknown,
+                Detail = ex.GetType().Name + ": " + ex.Message
+            };
+        }
+
+        // Reachable follows raw.Ok alone. The switch below sets only Reason and Detail.
+        var res = new CloudProbeResult { Elapsed = raw.Elapsed, Reachable = raw.Ok };
+        switch (raw.Kind)
+        {
+            case TcpProbeKind.Ok:
+                res.Reason = CloudUnreachableReason.Ok;
+                res.Detail = $"TCP {ProbeHost}:{ProbePort} OK";
+                break;
+
+            case TcpProbeKind.DnsFailure:
+                res.Reason = CloudUnreachableReason.DnsFailure;
+                res.Detail = $"DNS не резолвит {ProbeHost}";
+                break;
+
+            case TcpProbeKind.Refused:
+            // Unreachable counts as blocked only for network or host unreachable errors. Any other
+            // Unreachable falls through to Unknown.
+            case TcpProbeKind.Unreachable when raw.SocketError is System.Net.Sockets.SocketError.NetworkUnreachable
+                                                   or System.Net.Sockets.SocketError.HostUnreachable:
+                res.Reason = CloudUnreachableReason.TcpBlocked;
+                res.Detail = "TCP заблокирован: " + raw.SocketError.ToString();
+                break;
+
+            case TcpProbeKind.Timeout:
+                // A Timeout that carries SocketError.TimedOut is reported as blocked. Without it,
+                // the caller's timeoutMs is named as the cause.
+                if (raw.SocketError == System.Net.Sockets.SocketError.TimedOut)
+                {
+                    res.Reason = CloudUnreachableReason.TcpBlocked;
+                    res.Detail = "TCP заблокирован: " + raw.SocketError.ToString();
+                }
+                else
+                {
+                    res.Reason = CloudUnreachableReason.Timeout;
+                    res.Detail = $"TCP timeout {timeoutMs} мс";
+                }
+                break;
+
+            default:
+                res.Reason = CloudUnreachableReason.Unknown;
+                // The SocketError prefix appears only when one was recorded.
+                res.Detail = raw.SocketError.HasValue ? $"{raw.SocketError}: {raw.Message}" : raw.Message;
+                break;
+        }
+        return res;
+    }
+
+    /// <summary>
+    /// Для обратной совместимости: возвращает только bool.
+    /// </summary>
+    public static async Task<bool> IsCloudReachableAsync(int timeoutMs = 2000)
+    {
+        var r = await ProbeAsync(timeoutMs).ConfigureAwait(false);
+        return r.Reachable;
+    }
+}

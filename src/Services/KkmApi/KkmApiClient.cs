@@ -1,0 +1,6 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace EvvoDex.Services.KkmApi
+{
+}

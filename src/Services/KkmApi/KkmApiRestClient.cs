@@ -1,0 +1,5 @@
+using EvvoDex.Ofd;
+
+namespace EvvoDex.Services.KkmApi
+{
+}

@@ -1,0 +1,5 @@
+using EvvoDex.Utils;
+
+namespace EvvoDex.Services.KkmApi
+{
+}

@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using ClosedXML.Excel;
+
+namespace EvvoDex.Services;
+
+/// <summary>
+/// Сервисные функции ККТ (X-отчёт, регистрация кассира, ФН, отладка и т.п.).
+/// Требует подключённого AtolFptr10Service и рабочего принтера.
+/// </summary>
+public static partial class KktChecks
+{
+    private static string? TryReadFnTagAsString(AtolFptr10Service svc, Action<string> log, int tag)
+    {
+        try
+        {
+            dynamic fprn = svc.Fptr;
+            int paramDataType = svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE");
+
+            // Для fnQueryData задаём тип данных и номер тега, значение читаем из PARAM_TAG_VALUE
+            // (в старых версиях библиотеки константы могут называться по-другому).
+            int tagTypeParam = svc.TryGetConstInt("LIBFPTR_PARAM_TAG_TYPE") ?? 1203;
+            int tagValueParam = svc.TryGetConstInt("LIBFPTR_PARAM_TAG_VALUE") ?? 1204;
+            int dtTagValue = svc.TryGetConstInt("LIBFPTR_DT_TAG_VALUE")
+                             ?? svc.TryGetConstInt("LIBFPTR_FNDT_TAG_VALUE")
+                             ?? svc.TryGetConstInt("LIBFPTR_FNDT_FN_INFO")
+                             ?? 0;
+
+            // No data-type constant was found, so no query is sent and the caller gets null.
+            if (dtTagValue == 0)
+                return null;
+
+            fprn.setParam(paramDataType, dtTagValue);
+            fprn.setParam(tagTypeParam, tag);
+
+            int errCode;
+            // If fnQueryData throws, for example because the library has no such method, queryData
+            // is called with the same parameters instead.
+            try
+            {
+                errCode = fprn.fnQueryData();
+            }
+            catch
+            {
+                errCode = fprn.queryData();
+            }
+
+            if (errCode != 0)
+            {
+                log($"FN tag {tag}: query error={errCode} | {fprn.errorDescription()}");
+                return null;
+            }
+
+            // 1) Пробуем String
+            try
+            {
+                string s = (string)fprn.getParamString(tagValueParam);
+                if (!string.IsNullOrWhiteSpace(s))
+                    return s.Trim();
+            }
+            catch { }
+
+            // 2) Пробуем Int
+            try
+            {
+                var v = fprn.getParamInt(tagValueParam);
+                if (v > 0)
+                    return v.ToString();
+            }
+            catch { }
+
+            // 3) Пробуем Int64 (long)
+            try
+            {
+                var v = fprn.getParamLong(tagValueParam);
+                if (v > 0)
+                    return v.ToString();
+            }
+            catch { }
+        }
+        catch
+        {
+        }
+
+        // Any exception, including from the constant lookups, also ends here as null.
+        return null;
+    }
+
+    private static string? ScanStringParamsForPattern(AtolFptr10Service svc, int minPid, int maxPid, string pattern)
+    {
+        // pattern: regex (например, "^\d{16}$")
+        var re = new Regex(pattern);
+
+        dynamic fprn = svc.Fptr;
+        // The range is inclusive. If minPid > maxPid, nothing is read and the result is null.
+        // Parameters whose read throws are skipped.
+        for (int pid = minPid; pid <= maxPid; pid++)
+        {
+            string? s;
+            try { s = (string)fprn.getParamString(pid); }
+            catch { continue; }
+
+            if (string.IsNullOrWhiteSpace(s)) continue;
+
+            var m = re.Match(s);
+            if (m.Success) return m.Value;
+
+            // Иногда в строках бывают пробелы/мусор — вытаскиваем подстроку только из цифр
+            var digitsOnly = new string(s.Where(char.IsDigit).ToArray());
+            // Fallback for separators. For example, "1234 5678 9012 3456" becomes
+            // "1234567890123456", which matches ^\d{16}$.
+            if (re.IsMatch(digitsOnly))
+                return re.Match(digitsOnly).Value;
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// This is lazy: the device is read only while the caller enumerates.
+    /// </summary>
+    private static IEnumerable<(int pid, int value)> ScanIntParams(AtolFptr10Service svc, int minPid, int maxPid, Func<int, bool> predicate)
+    {
+        dynamic fprn = svc.Fptr;
+        for (int pid = minPid; pid <= maxPid; pid++)
+        {
+            int v;
+            try { v = (int)fprn.getParamInt(pid); }
+            catch { continue; }
+
+            if (predicate(v))
+                yield return (pid, v);
+        }
+    }
+
+    private static bool LooksLikeInn(string? s)
+    {
+        if (string.IsNullOrWhiteSpace(s)) return false;
+        // Accepts 10 or 12 digits only. An 11-digit value fails, and spaces are not stripped here.
+        return System.Text.RegularExpressions.Regex.IsMatch(s, @"^\d{10}(\d{2})?$");
+    }
+
+    private static bool LooksLikeFnNumber(string? s)
+    {
+        if (string.IsNullOrWhiteSpace(s)) return false;
+        var digits = new string(s.Where(char.IsDigit).ToArray());
+        return System.Text.RegularExpressions.Regex.IsMatch(digits, @"^\d{16}$");
+    }
+
+    private static bool LooksLikeRegistrationNumber(string? s)
+    {
+        // На практике рег. номер чаще всего 16 цифр (как у фискального номера).
+        if (string.IsNullOrWhiteSpace(s)) return false;
+        var digits = new string(s.Where(char.IsDigit).ToArray());
+        return System.Text.RegularExpressions.Regex.IsMatch(digits, @"^\d{16}$");
+    }
+
+    private static string? NormalizeInn(string? s)
+    {
+        if (string.IsNullOrWhiteSpace(s)) return null;
+        var digits = new string(s.Where(char.IsDigit).ToArray());
+        // Returns an empty string when s has no digits. The length is not checked.
+        return digits;
+    }
+
+    public static bool PrintXReport(AtolFptr10Service svc, Action<string> log)
+        => svc.WithDeviceLock(() =>
+        {
+            // Polling is suspended only once the device lock is held, and it resumes before the
+            // lock is released.
+            using var _ = svc.SuspendPolling();
+            return PrintXReportCore(svc, log);
+        });
+}

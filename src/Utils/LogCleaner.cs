@@ -1,0 +1,5 @@
+using System.Text.Json.Nodes;
+
+namespace EvvoDex.Utils
+{
+}

@@ -1,0 +1,5 @@
+using Microsoft.Win32;
+
+namespace EvvoDex.Utils
+{
+}

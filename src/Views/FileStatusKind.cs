@@ -1,0 +1,12 @@
+using EvvoDex.Models;
+
+namespace EvvoDex.Views;
+
+public enum FileStatusKind
+{
+    /// <summary>
+    /// AllSent is 0, so default(FileStatusKind) is AllSent, not Empty.
+    /// </summary>
+    AllSent,
+    Empty
+}
