@@ -90,7 +90,7 @@ public sealed class AtolFptr10Service : IDisposable
         }
     }
 
-    internal object Fptr => _fptr ?? throw new InvalidOperationException("Fptr не создан. Сначала подключись.");
+    internal dynamic Fptr => _fptr ?? throw new InvalidOperationException("Fptr не создан. Сначала подключись.");
 
     public bool IsConnected { get; private set; }
     public string LastErrorOverride { get; internal set; } = "";
@@ -581,12 +581,13 @@ public sealed class AtolFptr10Service : IDisposable
         {
             // Constants are read by name through late binding, as a field or a property, from the
             // COM object.
-            return Fptr.GetType().InvokeMember(
+            object fptr = Fptr;
+            return fptr.GetType().InvokeMember(
                 name,
                 BindingFlags.GetField | BindingFlags.GetProperty
                     | BindingFlags.Instance | BindingFlags.Public,
                 null,
-                Fptr,
+                fptr,
                 Array.Empty<object>())!;
         }
         catch (Exception ex)

@@ -315,9 +315,9 @@ public sealed class CorrectionExcelTemplateService
         string message,
         string? sheetName = null)
     {
-        // Any failure maps to UnknownError, so the specific cause cannot be expressed through this
+        // Any failure maps to Unknown, so the specific cause cannot be expressed through this
         // overload.
-        var result = success ? CorrectionSendResult.Success : CorrectionSendResult.UnknownError;
+        var result = success ? CorrectionSendResult.Success : CorrectionSendResult.Unknown;
         WriteResultsToFile(filePath, new[] { new DocResult(doc, result, message) }, sheetName);
     }
 

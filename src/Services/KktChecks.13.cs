@@ -1,6 +1,5 @@
 using System;
 using EvvoDex.Models;
-using EvvoDex.Services.Fptr;
 
 namespace EvvoDex.Services;
 

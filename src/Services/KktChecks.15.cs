@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using ClosedXML.Excel;
 
 namespace EvvoDex.Services;
@@ -92,15 +91,16 @@ public static partial class KktChecks
         return null;
     }
 
-    private static string? ScanStringParamsForPattern(AtolFptr10Service svc, int minPid, int maxPid, string pattern)
+    private static string? ScanStringParamsForPattern(AtolFptr10Service svc, int maxId, int timeoutMs, string regex)
     {
-        // pattern: regex (например, "^\d{16}$")
-        var re = new Regex(pattern);
+        // regex: например, "^\d{16}$"
+        var re = new Regex(regex);
 
         dynamic fprn = svc.Fptr;
-        // The range is inclusive. If minPid > maxPid, nothing is read and the result is null.
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        // The range 0..maxId is inclusive; the scan gives up (null) once timeoutMs has passed.
         // Parameters whose read throws are skipped.
-        for (int pid = minPid; pid <= maxPid; pid++)
+        for (int pid = 0; pid <= maxId && sw.ElapsedMilliseconds < timeoutMs; pid++)
         {
             string? s;
             try { s = (string)fprn.getParamString(pid); }
@@ -125,7 +125,7 @@ public static partial class KktChecks
     /// <summary>
     /// This is lazy: the device is read only while the caller enumerates.
     /// </summary>
-    private static IEnumerable<(int pid, int value)> ScanIntParams(AtolFptr10Service svc, int minPid, int maxPid, Func<int, bool> predicate)
+    private static IEnumerable<(int paramId, int value)> ScanIntParams(AtolFptr10Service svc, int minPid, int maxPid, Func<int, bool> predicate)
     {
         dynamic fprn = svc.Fptr;
         for (int pid = minPid; pid <= maxPid; pid++)

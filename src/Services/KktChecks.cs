@@ -5,9 +5,7 @@ using System.Management;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Windows;
-using EvvoDex.Atol;
 using Microsoft.Win32;
-using static EvvoDex.Services.Logger;
 
 namespace EvvoDex.Services;
 
@@ -17,11 +15,9 @@ namespace EvvoDex.Services;
 // ReSharper disable once InconsistentNaming
 public static partial class KktChecks
 {
-    private static volatile bool s_autoMeasSaveUnsupported = false;
 
     private static ShiftState? _lastLoggedShiftState;
     private static bool _lastLoggedShiftClosedNoTime;
-    private const int SettingIdPrintZeroSums = 46;
     private const int ClicheFirstLineSettingId = 184;
     private const int ClicheLinesCount = 20;
     private const string ToiletCodeLabel = "Код от туалета";

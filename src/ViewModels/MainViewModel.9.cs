@@ -7,21 +7,15 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Threading;
-using EvvoDex.Commands;
-using EvvoDex.Dtos;
-using EvvoDex.Ofd.Monitoring;
 using EvvoDex.Services;
 using EvvoDex.Services.License;
 using EvvoDex.Services.KkmApi;
-using EvvoDex.Services.SaleExpress;
-using EvvoDex.Services.StatisticsCollector;
 using EvvoDex.Utils;
 using EvvoDex.Views;
 using EvvoDex.Models;
 using DialogMessageBox = EvvoDex.Views.MessageBox;
 using DialogMessageBoxButton = EvvoDex.Views.MessageBoxButton;
 using DialogMessageBoxImage = EvvoDex.Views.MessageBoxImage;
-using TaskStatus = EvvoDex.Services.KkmApi.TaskStatus;
 
 namespace EvvoDex.ViewModels
 {

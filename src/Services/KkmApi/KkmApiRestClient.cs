@@ -1,4 +1,3 @@
-using EvvoDex.Ofd;
 
 namespace EvvoDex.Services.KkmApi
 {
