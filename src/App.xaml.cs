@@ -359,7 +359,7 @@ namespace EvvoDex
                         null,
                         () => KktConnectionGate.CanRestartApp).ConfigureAwait(false);
 
-                    if (result == UpdateApplyResult.Success)
+                    if (result == UpdateApplyResult.Applied)
                     {
                         // Установщик уже запущен — гасим процесс, под живым экземпляром файлы не заменить —
                         // через UI-поток: чистый выход, затем установщик ставит новую версию.
@@ -376,7 +376,7 @@ namespace EvvoDex
                         return true;
                     }
 
-                    // Any result other than Success or Postponed ends this attempt. The outer loop
+                    // Any result other than Applied or Postponed ends this attempt. The outer loop
                     // retries after the interval or on a wake.
                     if (result != UpdateApplyResult.Postponed)
                     {

@@ -537,7 +537,7 @@ namespace EvvoDex.ViewModels
                         DownloadStatusText = "v" + info.NewVersion.ToString(3) + ": " +
                             phase + mbDetail;
                     },
-                    () => IsConnected, // ✅ Не даём обновиться пока подключена касса
+                    () => !IsConnected && KktConnectionGate.CanRestartApp, // ✅ Не даём обновиться пока подключена касса
                     cts.Token);
 
                 // DownloadAndApplyAsync завершился. Если Applied — приложение закрывается для перезапуска.

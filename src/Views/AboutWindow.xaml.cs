@@ -100,8 +100,8 @@ namespace EvvoDex.Views
                 // Only these two statuses, with no update info, show the error panel. Any other
                 // status without info shows "no update". A rejection message is shown without the
                 // failure prefix.
-                if (_foundUpdate == null && (check.Status == UpdateCheckStatus.Error
-                    || check.Status == UpdateCheckStatus.VersionConstraintRejected))
+                if (_foundUpdate == null && (check.Status == UpdateCheckStatus.Failed
+                    || check.Status == UpdateCheckStatus.Rejected))
                 {
                     ErrorText.Text = check.IsRejected
                         ? check.Message
