@@ -501,7 +501,13 @@ namespace EvvoDex.Services
                 "Для основания",
                 "Сумма должна быть больше 0",
                 "Укажите номер основания",
-                "Дата основания не может быть в будущем"
+                "Дата основания не может быть в будущем",
+                // Messages thrown by CorrectionReceiptRequest.Validate(). The import-time
+                // "Тип_Основания = «по предписанию», но …" has a comma there and stays.
+                "У позиции должно быть заполнено наименование",
+                "Количество по позиции",
+                "Цена по позиции",
+                "Тип_Основания = «по предписанию»:"
             };
             // Walks backwards so RemoveAt does not shift items not yet visited.
             for (var i = doc.Issues.Count - 1; i >= 0; i--)

@@ -12,6 +12,9 @@ using EvvoDex.Models;
 using EvvoDex.Services;
 using EvvoDex.Utils;
 using EvvoDex.Views;
+using MessageBox = EvvoDex.Views.MessageBox;
+using MessageBoxButton = EvvoDex.Views.MessageBoxButton;
+using MessageBoxImage = EvvoDex.Views.MessageBoxImage;
 
 namespace EvvoDex.ViewModels
 {
@@ -801,10 +804,10 @@ namespace EvvoDex.ViewModels
                     $"«{typeName}» в чеке коррекции требует ФФД ≥ 1.2, а ККМ зарегистрирована на ФФД {ffdText}. " +
                     "Необходимо выполнить перерегистрацию ККМ на ФФД ≥ 1.2 и затем повторить отправку.");
 
-                // Only Valid and Pending become Invalid. A SendFailed document keeps its status,
+                // Only Valid and Imported become Invalid. A SendFailed document keeps its status,
                 // but the added issue still blocks sending through Issues.Count.
                 if (d.Status == CorrectionImportStatus.Valid
-                    || d.Status == CorrectionImportStatus.Pending)
+                    || d.Status == CorrectionImportStatus.Imported)
                     d.Status = CorrectionImportStatus.Invalid;
             }
         }

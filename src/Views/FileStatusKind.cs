@@ -8,5 +8,7 @@ public enum FileStatusKind
     /// AllSent is 0, so default(FileStatusKind) is AllSent, not Empty.
     /// </summary>
     AllSent,
-    Empty
+    Empty,
+    /// <summary>Все чеки коррекции в файле уже были оформлены раньше.</summary>
+    AlreadySent
 }

@@ -3,27 +3,23 @@ using System.Windows.Media;
 
 namespace EvvoDex.Views
 {
-    /// <summary>Результат проверки файла коррекции</summary>
-    public enum FileStatusKind
-    {
-        /// <summary>Данные обработаны — в файле были записи</summary>
-        Success,
-        /// <summary>Файл пустой или нет записей</summary>
-        Empty
-    }
-    
     public partial class FileStatusWindow : Window
     {
         public FileStatusWindow(FileStatusKind kind)
         {
             InitializeComponent();
             
-            // Any kind other than Success shows the empty-file view.
-            if (kind == FileStatusKind.Success)
+            // Each kind has its own icon, text and colour, all set here, not in XAML.
+            if (kind == FileStatusKind.AllSent)
             {
                 IconText.Text = "✅";
                 MessageText.Text = "Чеки коррекции из Excel успешно оформлены";
-                // Each kind has its own icon, text and colour, all set here, not in XAML.
+                MessageText.Foreground = new SolidColorBrush(Color.FromRgb(0x1B, 0x5E, 0x20));
+            }
+            else if (kind == FileStatusKind.AlreadySent)
+            {
+                IconText.Text = "☑️";
+                MessageText.Text = "Все чеки коррекции в файле уже были успешно оформлены";
                 MessageText.Foreground = new SolidColorBrush(Color.FromRgb(0x1B, 0x5E, 0x20));
             }
             else
