@@ -40,11 +40,6 @@ namespace EvvoDex.Views
             Close();
         }
 
-        private void Back_Click(object sender, RoutedEventArgs e)
-        {
-            Close();
-        }
-
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
