@@ -26,7 +26,7 @@ namespace EvvoDex.ViewModels
         private readonly MainViewModel _main;
         private readonly CorrectionExcelImportService _importService = new CorrectionExcelImportService();
         private readonly CorrectionExcelTemplateService _templateService = new CorrectionExcelTemplateService();
-        private readonly CorrectionSendArchiveService _archiveService = new CorrectionSendArchiveService("CyvaZo");
+        private readonly CorrectionSendArchiveService _archiveService = new CorrectionSendArchiveService(AppIdentity.DataFolder);
 
         private bool _isBusy;
         private string _busyText = "";

@@ -263,7 +263,7 @@ namespace EvvoDex.ViewModels
             {
                 // Settings are loaded, changed and saved on every press, so the count is kept even
                 // if the app closes right after.
-                var store = new AppSettingsStore("CyvaZo");
+                var store = new AppSettingsStore(AppIdentity.DataFolder);
                 var s = store.Load();
                 // The selector must return a dictionary that lives inside the loaded settings,
                 // otherwise Save writes nothing new.

@@ -15,13 +15,13 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using EvvoDex.Services.KkmApi;
-using EvvoDex.Services.KktChecks;
+using static EvvoDex.Services.KktChecks;
 
 namespace EvvoDex.ViewModels
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
-        private readonly GoogleSheetsKktLogService _cloudLog = new GoogleSheetsKktLogService("CyvaZo");
+        private readonly GoogleSheetsKktLogService _cloudLog = new GoogleSheetsKktLogService(AppIdentity.DataFolder);
         private readonly AppUpdateService _updateService = new AppUpdateService();
         private string _busyText = "";
         private KktSnapshot _snap = new KktSnapshot();
@@ -35,7 +35,7 @@ namespace EvvoDex.ViewModels
         public ObservableCollection<string> LogEntries { get; } = new ObservableCollection<string>();
 
         // ---------------- Кэш 2108 (KKT_LOG) ----------------
-        private readonly CorrectionSendArchiveService _correctionArchive = new CorrectionSendArchiveService("CyvaZo");
+        private readonly CorrectionSendArchiveService _correctionArchive = new CorrectionSendArchiveService(AppIdentity.DataFolder);
         private readonly NetworkInfoService _networkInfo = new NetworkInfoService();
         private string _operatorInn = "";
         // ---------------- Сервис ККМ (KKT_API) ----------------
@@ -54,7 +54,7 @@ namespace EvvoDex.ViewModels
         private readonly HashSet<string> _kkmApiRejectedTasks = new(StringComparer.Ordinal);
         private string _kkmRememberedKey = "";
         private readonly HashSet<string> _kkmTokenCleaned = new(StringComparer.Ordinal);
-        private readonly Dictionary<string, (DateTime FirstSeenUtc, int Exported)> _kkmApiLogSeen = new();
+        private readonly Dictionary<string, (DateTime First, int Suppressed)> _kkmApiLogSeen = new();
 
         // ---------------- Ночной цикл ----------------
         private readonly AsyncLocal<bool> _nightRunFlow = new AsyncLocal<bool>();
@@ -91,7 +91,7 @@ namespace EvvoDex.ViewModels
         {
             // Falls back to the current thread's dispatcher when there is no WPF Application.
             _uiDispatcher = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
-            _logger = logger ?? new FileLogger("CyvaZo");
+            _logger = logger ?? new FileLogger(AppIdentity.DataFolder);
             _kkt = new KktFacade();
             _healthService = new KktHealthService();
             _noticeBuilder = new NoticeBuilder("https://shop.example/order/fn-replacement");
@@ -167,7 +167,7 @@ namespace EvvoDex.ViewModels
             RebuildNotices();
             RaiseAll();
 
-            UiLog(LogLevel.Info, $"Программа запущена, версия {AppVersionInfo.VersionText}.");
+            UiLog(LogLevel.Info, $"Программа запущена, версия {AppVersion.Current}.");
         }
 
         public void Dispose()
@@ -417,7 +417,7 @@ namespace EvvoDex.ViewModels
                 if (allStats.Count == 0) { Log($"KKT_LOG: нет данных для выгрузки."); return; }
                 // Settings are reloaded on each sync, so the close-shift and reprint counters are
                 // current.
-                var acct = new AppSettingsStore("CyvaZo").Load();
+                var acct = new AppSettingsStore(AppIdentity.DataFolder).Load();
                 Log($"KKT_LOG: найдено {allStats.Count} месяцев с данными.");
                 await _cloudLog.SyncCorrectionStatsToLogAsync(_snap, allStats, Log, acct.CloseShiftCounts, acct.PrintLastDocCopyCounts);
             }
@@ -431,7 +431,7 @@ namespace EvvoDex.ViewModels
         {
             try
             {
-                var store = new AppSettingsStore("CyvaZo");
+                var store = new AppSettingsStore(AppIdentity.DataFolder);
                 var s = store.Load();
                 if (!string.IsNullOrWhiteSpace(s.LastIpAddress)) _kkmIpAddress = s.LastIpAddress;
                 // A stored port of 0 or less keeps the default 5555.
@@ -561,55 +561,20 @@ namespace EvvoDex.ViewModels
                 MessageBox.Show("Подключите ККМ: нужны её РНМ и ИНН.", "Выгрузка в Документы", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            await RunBusy(async () =>
-            {
-                BusyText = "Выгрузка чеков в Документы…";
-                await SyncStatusLogoAsync();
-                ChecksUploadResult result = null;
-                try
-                {
-                    result = await Task.Run(() =>
-                    {
-                        // The busy text is passed as the string it holds at this moment.
-                        return Services.KkmApi.ChecksUploadTask.ExportToDocuments(kkt, Log, BusyText);
-                    });
-                }
-                finally
-                {
-                    // Runs even if the export throws. It clears the status line and re-imports the
-                    // register number from the log.
-                    BusyText = null;
-                    DispatcherExec(() => ImportKktNumberFromLog());
-                }
-                // Stopped takes precedence over TimedOut when both are set.
-                string outcome = result.Stopped     ? "остановлено пользователем"
-                                 : result.TimedOut  ? "остановлено по лимиту времени"
-                                                    : "закончено";
-                bool any = result.Saved > 0;
-                string text =  "Выгрузка в «Документы»: " + outcome + ".\r\n\r\n"
-                              + "Выгружено документов: " + result.Saved + ".\r\n"
-                              + (result.SkippedPrinted > 0  ? "Пропущено напечатанных чеков: " + result.SkippedPrinted + ".\r\n" : "")
-                              + (result.SkippedUnprinted > 0 ? "Пропущено чеков без печати: " + result.SkippedUnprinted + ".\r\n" : "")
-                              + (result.SkippedIf17Count > 0 ? "Пропущено чеков с реквизитом(33): " + result.SkippedIf17Count + ".\r\n" : "")
-                              + (result.SkippedCollectedCount > 0 ? "Пропущено лично ранее выгруженных чеков: " + result.SkippedCollectedCount + ".\r\n" : "")
-                              + (result.NotFound             ? "За период документов не найдено.\r\n" : "")
-                              + "\r\n";
-
-                if (any)
-                {
-                    text += "Папка: " + result.Folder + "\r\n\r\n";
-                }
-                else
-                {
-                    text += "Новых выгрузок нет, проверьте параметры запроса и повторите попытку позже.\r\n";
-                }
-
-                text += "Начинается интервал: " + result.Since + "\r\n  до\r\nКонца периода: " + result.IntervalEnd.ToString("dd.MM.yyyy");
-
-                MessageBox.Show(text, "Выгрузка в «Документы»", MessageBoxButton.OK,
-                    result.TimedOut || result.Stopped || result.NotFound ? MessageBoxImage.Warning : MessageBoxImage.Information);
-            });
+            await RunBusy(() => ExportChecksToDocumentsAsync(kkt));
         }
+
+        /// <summary>РНМ, ИНН, ФН, адрес и ОФД из снимка ККМ; null без РНМ или ИНН.</summary>
+        private KktIdentity? TryBuildKktIdentity()
+        {
+            var snap = _snap;
+            string? rnm = Clean(snap.KktRegNumber), inn = Clean(snap.Inn);
+            if (rnm == null || inn == null) return null;
+            return new KktIdentity(rnm, inn, Clean(snap.FnNumber) ?? "", Clean(snap.RetailAddress) ?? "", Clean(snap.OfdName) ?? "");
+        }
+
+        /// <summary>РНМ подключённой ККМ или null.</summary>
+        private string? CurrentRnm() => _snap.IsConnected ? Clean(_snap.KktRegNumber) : null;
 
         private void OpenChecksDocumentsFolder()
         {

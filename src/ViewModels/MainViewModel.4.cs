@@ -107,7 +107,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             // Every call loads, changes and saves the whole file. A failure is only logged, and
             // the in-memory value stays changed.
-            var store = new AppSettingsStore("CyvaZo");
+            var store = new AppSettingsStore(AppIdentity.DataFolder);
             var s = store.Load();
             change(s);
             store.Save(s);
@@ -133,7 +133,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
     // ==================== Отложенные задачи (ККМ не подключена) ====================
     // Пока ККМ не подключена, задачу сохраняют на диск и выполняют при ближайшем подключении
-    // или в ночном прогоне. Файлы по РНМ, живут в %APPDATA%\CyvaZo\kkm-pending.
+    // или в ночном прогоне. Файлы по РНМ, живут в %APPDATA%\EvvoDexLite\kkm-pending.
 
     private static string PendingResultsDir(string rnm)
     {
@@ -142,7 +142,31 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         var digits = new string((rnm ?? "").Where(char.IsLetterOrDigit).ToArray());
         return Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "CyvaZo", "kkm-pending", digits.Length == 0 ? "unknown" : digits);
+            AppIdentity.DataFolder, "kkm-pending", digits.Length == 0 ? "unknown" : digits);
+    }
+
+    // Метка «архив ФН неполный» в папке РНМ: пока она есть, выгрузку чеков сервису воркер не отвечает.
+    private const string ArchiveIncompleteMarker = "archive-incomplete.txt";
+
+    private void SetArchiveIncomplete(string rnm, bool incomplete, string reason)
+    {
+        try
+        {
+            var path = Path.Combine(PendingResultsDir(rnm), ArchiveIncompleteMarker);
+            if (incomplete)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.WriteAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " " + reason, new UTF8Encoding(false));
+            }
+            else if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
+        }
+        catch (Exception ex)
+        {
+            this.Log("Архив ФН: метка неполного архива EX: " + ex.Message);
+        }
     }
 
     // Имя файла из id задачи: только безопасные символы.
@@ -273,7 +297,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
         try
         {
-            var s = new AppSettingsStore("CyvaZo").Load();
+            var s = new AppSettingsStore(AppIdentity.DataFolder).Load();
             this._nightRunEnabled = s.NightRunEnabled;
             this._nightShutdownEnabled = s.NightShutdownEnabled;
             this._nightRunStatusText = string.IsNullOrEmpty(s.NightRunLastDate)
@@ -338,7 +362,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         var nightOf = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         // Дата читается свежо с диска: прогон мог отметиться из копии, загруженной до старта.
-        var stored = new AppSettingsStore("CyvaZo").Load();
+        var stored = new AppSettingsStore(AppIdentity.DataFolder).Load();
         // A failed read skips this tick instead of risking a second run on the same night. The
         // file is re-read on every tick between 00:00 and 06:00.
         if (stored.IsReadFailure || stored.NightRunLastDate == nightOf)
@@ -402,10 +426,15 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             ct = this._kkmApiCts.Token;
             if (!manual)
             {
-                this.SaveKkmApiSettings(s => s.NightRunFlag = NightRunFlag.IdleClosed);
+                // Время старта — для ночного выключения; «ККМ подключена» станет true, только когда прогон к ней подключится.
+                this.SaveKkmApiSettings(s =>
+                {
+                    s.NightRunStartedAt = started.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    s.NightRunKkmConnected = false;
+                });
             }
 
-            await this.UiInvokeAsync(() =>
+            await UiInvokeAsync(() =>
             {
                 this.BusyText = manual ? "Ночной прогон…" : "Ночной прогон: касса работает не выделенно, сотрудники могут продолжать работу в кассе…";
             }).ConfigureAwait(false);
@@ -470,14 +499,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             }
 
             this._nightRunOwnsBusy = true;
-            if (!manual)
-            {
-                this.SaveKkmApiSettings(s =>
-                {
-                    RegistrationLink.SetOldSession(s, true);
-                    s.NightRunFlag = NightRunFlag.TaskInProgress;
-                });
-            }
 
             try
             {
@@ -488,14 +509,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 this.BusyText = "Ночной прогон: закрываю смену…";
                 // The token only keeps Task.Run from starting; a register call already running is
                 // not interrupted.
-                var state = await Task.Run(() => this._kkt.Service.GetShiftState(), ct).ConfigureAwait(false);
-                if (state is ShiftState.Open or ShiftState.ExpiredOver24H)
+                var state = await Task.Run(() => KktChecks.CheckShift(this._kkt.Service, this.Log), ct).ConfigureAwait(false);
+                if (state is ShiftState.Opened or ShiftState.Expired)
                 {
                     // must be closed even Manually — do not gate by !manual
-                    this._snap = await this._kkt.CloseShiftAndRefreshAsync(this.Log, isManual: false).ConfigureAwait(false);
+                    this._snap = await this._kkt.CloseShiftAndRefreshAsync(this.Log).ConfigureAwait(false);
                     // The state is read back instead of trusting the close call; anything but
                     // Closed counts as a failure.
-                    state = await Task.Run(() => this._kkt.Service.GetShiftState(), ct).ConfigureAwait(false);
+                    state = await Task.Run(() => KktChecks.CheckShift(this._kkt.Service, this.Log), ct).ConfigureAwait(false);
                     if (state == ShiftState.Closed)
                     {
                         steps.Add("смена закрыта (Z-отчёт)");
@@ -507,12 +528,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                     }
 
                     // Смена не закрылась: дни с её открытия в архиве останутся неполными.
-                    if (state is ShiftState.Open or ShiftState.ExpiredOver24H)
+                    if (state is ShiftState.Opened or ShiftState.Expired)
                     {
                         DateTime? opened = null;
                         try
                         {
-                            opened = await Task.Run(() => this._kkt.Service.GetShiftOpenedAt(), ct).ConfigureAwait(false);
+                            opened = await Task.Run(() => KktChecks.TryReadShiftOpenedAt(this._kkt.Service, this.Log), ct).ConfigureAwait(false);
                         }
                         catch (OperationCanceledException) when (ct.IsCancellationRequested)
                         {
@@ -550,13 +571,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                             () => ChecksUploadTask.RunSync(
                                 this._kkt.Service,
                                 kkt.Rnm,
-                                kkt.FiscalDriveNumber,
+                                kkt.Fn,
                                 TimeSpan.Zero,
                                 this.Log,
                                 default,
                                 kkt.Inn,
-                                kkt.AddressClean,
-                                kkt.PlaceEquipment,
+                                kkt.Address,
+                                MainViewModel.Clean(this._snap.PlaceOfSettlement),
                                 stopAt: started + this.NightArchiveBudgetFor(manual, started),
                                 noConnect: true),
                             ct)
@@ -616,18 +637,18 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 steps.Add(serverTasks < 0 ? "сервис ККМ недоступен — задачи не получены" : $"задач сервиса выполнено: {serverTasks}");
 
                 // Задачи кабинета могли открыть смену.
-                state = await Task.Run(() => this._kkt.Service.GetShiftState(), ct).ConfigureAwait(false);
-                if (state is ShiftState.Open or ShiftState.ExpiredOver24H)
+                state = await Task.Run(() => KktChecks.CheckShift(this._kkt.Service, this.Log), ct).ConfigureAwait(false);
+                if (state is ShiftState.Opened or ShiftState.Expired)
                 {
-                    this._snap = await this._kkt.CloseShiftAndRefreshAsync(this.Log, isManual: true).ConfigureAwait(false);
+                    this._snap = await this._kkt.CloseShiftAndRefreshAsync(this.Log).ConfigureAwait(false);
                     steps.Add("смена после задач закрыта");
                 }
 
                 this._snap = await this._kkt.RefreshShiftAsync(this.Log).ConfigureAwait(false);
-                await this.UiInvokeAsync(() => this.NotifyKkmFromSnapshot()).ConfigureAwait(false);
+                await UiInvokeAsync(() => { this.RaiseAll(); this.RebuildNotices(); }).ConfigureAwait(false);
                 if (this.IsKkmBlocked)
                 {
-                    steps.Add("ККМ ЗАБЛОКИРОВАНА: " + MainViewModel.KkmBlockReasonsText.Replace(Environment.NewLine, "; "));
+                    steps.Add("ККМ ЗАБЛОКИРОВАНА: " + this.KkmBlockReasonsText.Replace(Environment.NewLine, "; "));
                 }
 
                 await this.SmartUpdateToCloudAsync().ConfigureAwait(false);
@@ -638,6 +659,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 // run still claims it.
                 this._nightRunOwnsBusy = false;
                 await this.LeaveKkmTaskBusyAsync().ConfigureAwait(false);
+            }
+
+            if (!manual)
+            {
+                // Ночь отмечается только дошедшим до конца автоматическим прогоном: прерванный повторится этой ночью.
+                this.SaveKkmApiSettings(s => s.NightRunLastDate = started.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -702,7 +729,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             this.SetNightRunStatus((failed ? "С ошибками. " : "Готово. ") + summary);
             this.Log("Ночной прогон завершён: " + summary);
             App.RequestUpdateCheck();
-            await this.UiInvokeAsync(() => this.RaiseDashboardIfOpen(MainViewModel.DashboardTab.Archive)).ConfigureAwait(false);
         }
     }
 
@@ -800,6 +826,61 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
 
         return true;
+    }
+
+    // Долгая операция (ночной прогон, задача сервиса) занимает кассу так же, как RunBusy: на UI-потоке,
+    // ожидая освобождения не дольше BusyWaitLimit.
+    private async Task<bool> TryEnterKkmTaskBusyAsync(string busyText, CancellationToken ct)
+    {
+        var until = DateTime.UtcNow + MainViewModel.BusyWaitLimit;
+        while (true)
+        {
+            var taken = false;
+            await UiInvokeAsync(() =>
+            {
+                if (this._busy)
+                {
+                    return;
+                }
+
+                this._busy = true;
+                this._kkmTaskBusyHeld = true;
+                this.BusyText = busyText;
+                this.OnPropertyChanged(nameof(this.IsBusy));
+                this.RaiseDerivedUiState();
+                this.RaiseCommandStates();
+                taken = true;
+            }).ConfigureAwait(false);
+            if (taken)
+            {
+                return true;
+            }
+
+            if (DateTime.UtcNow > until)
+            {
+                return false;
+            }
+
+            await Task.Delay(500, ct).ConfigureAwait(false);
+        }
+    }
+
+    private async Task LeaveKkmTaskBusyAsync()
+    {
+        if (!this._kkmTaskBusyHeld)
+        {
+            return;
+        }
+
+        await UiInvokeAsync(() =>
+        {
+            this._kkmTaskBusyHeld = false;
+            this._busy = false;
+            this.BusyText = "";
+            this.OnPropertyChanged(nameof(this.IsBusy));
+            this.RaiseDerivedUiState();
+            this.RaiseCommandStates();
+        }).ConfigureAwait(false);
     }
 
     public bool NightShutdownEnabled

@@ -8,15 +8,13 @@ using System.Text;
 using System.Threading.Tasks;
 using EvvoDex.Models;
 using EvvoDex.Services;
-using EvvoDex.Services.KktChecks;
+using static EvvoDex.Services.KktChecks;
 using EvvoDex.Utils;
 
 namespace EvvoDex.ViewModels
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
-        private bool _isSubscriptionActive;
-
         /// <summary>
         /// Таймер: с 01:00 до 03:00, после ночного прогона, запущенного в 00:00,
         /// решает, выключать ли компьютер (не чаще раза в сутки).
@@ -43,7 +41,7 @@ namespace EvvoDex.ViewModels
             // Settings are reloaded on every tick, because the persisted shutdown date and the run
             // start written elsewhere are the source of truth. On a read failure nothing is
             // marked, and the next tick tries again.
-            var s = new AppSettingsStore("CyvaZo").Load();
+            var s = new AppSettingsStore(AppIdentity.DataFolder).Load();
             if (s.IsReadFailure)
             {
                 return;

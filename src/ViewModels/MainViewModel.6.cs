@@ -579,7 +579,7 @@ namespace EvvoDex.ViewModels
                 // Fields are set directly, not through the property setters, so loading never
                 // writes the settings back and never calls AutoStartService.Apply. If loading
                 // throws, the fields keep their current values.
-                var settings = new AppSettingsStore("CyvaZo").Load();
+                var settings = new AppSettingsStore(AppIdentity.DataFolder).Load();
                 _autoConnectOnStartup = settings.AutoConnectOnStartup;
                 _minimizeToTray = settings.MinimizeToTray;
                 _startWithWindows = settings.StartWithWindows;
@@ -600,7 +600,7 @@ namespace EvvoDex.ViewModels
         {
             try
             {
-                var store = new AppSettingsStore("CyvaZo");
+                var store = new AppSettingsStore(AppIdentity.DataFolder);
                 var settings = store.Load();
                 // If saving fails, the property keeps its new value for this session and only a
                 // log line records the failure.

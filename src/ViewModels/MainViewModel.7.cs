@@ -46,7 +46,7 @@ namespace EvvoDex.ViewModels
                     // An open or expired shift means the days from its opening date onward are not
                     // complete yet. An opening time before year 2000 is treated as unset and
                     // replaced by yesterday.
-                    if (state is ShiftState.Open or ShiftState.Expired)
+                    if (state is ShiftState.Opened or ShiftState.Expired)
                         openShiftSince = openedAt is DateTime opened && opened.Year >= 2000
                             ? opened.Date
                             : DateTime.Today.AddDays(-1);
@@ -157,5 +157,30 @@ namespace EvvoDex.ViewModels
                     "Выгрузка в Документы", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 OpenFolder(summary.Folder);
         }
+
+        /// <summary>Состояние смены и, для открытой или истёкшей, время её открытия.</summary>
+        private (ShiftState State, DateTime? OpenedAt) ReadShiftStateForExport(AtolFptr10Service svc)
+        {
+            var state = KktChecks.CheckShift(svc, Log);
+            return (state, state is ShiftState.Opened or ShiftState.Expired ? KktChecks.TryReadShiftOpenedAt(svc, Log) : null);
+        }
+
+        /// <summary>Недостающие завершённые дни из ФН — в архив; остановка и закрытие программы прерывают чтение.</summary>
+        private ChecksUploadTask.SyncResult SyncMissingDaysToDocuments(AtolFptr10Service svc, KktIdentity kkt, DateTime? openShiftSince,
+            Action<string> progress, CancellationToken closingCt, CancellationToken stopCt)
+        {
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(closingCt, stopCt);
+            return svc.WithDeviceLock(() => ChecksUploadTask.RunSync(svc, kkt.Rnm, kkt.Fn, TimeSpan.Zero, Log, linked.Token,
+                kkt.Inn, kkt.Address, Clean(_snap.PlaceOfSettlement), progress: progress, openShiftSince: openShiftSince, noConnect: true));
+        }
+
+        /// <summary>Чеки за сегодня — в файл дня в «Документах».</summary>
+        private ChecksUploadTask.TodayResult ExportTodayToDocuments(AtolFptr10Service svc, KktIdentity kkt, Action<string> progress, CancellationToken ct) =>
+            svc.WithDeviceLock(() => ChecksUploadTask.ExportTodayToDocuments(svc, kkt, Log, progress, ct));
+
+        /// <summary>Вчерашний день в архиве целиком: всё прочитано, выгрузка не прервана, и смена не открыта раньше сегодняшнего дня.</summary>
+        private static bool IsArchiveSyncComplete(ChecksUploadTask.SyncResult sync, DateTime? openShiftSince) =>
+            sync.YesterdayReady && sync.DocumentsUnreadable == 0 && !sync.StoppedByBudget && !sync.StoppedByUser
+            && (openShiftSince == null || openShiftSince.Value.Date >= DateTime.Today);
     }
 }

@@ -29,7 +29,8 @@ namespace EvvoDex.ViewModels
         {
             Checking,
             Online,
-            Offline
+            Offline,
+            Unknown
         }
 
         /// <summary>
@@ -61,7 +62,8 @@ namespace EvvoDex.ViewModels
             Online,
             NotBound,
             Running,
-            Error
+            Error,
+            TokenUnavailable
         }
     }
 }

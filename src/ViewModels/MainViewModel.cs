@@ -138,7 +138,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
             if (!string.IsNullOrWhiteSpace(envKeyPath) && File.Exists(envKeyPath))
             {
-                _cloudLog.ImportServiceAccountFromFile(envKeyPath, prompt: false, Log);
+                _cloudLog.ImportServiceAccountFromFile(envKeyPath, deleteSource: false, Log);
             }
             else if (!_cloudLog.HasServiceAccountKey())
             {
@@ -152,7 +152,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
                     if (File.Exists(localKeyPath))
                     {
-                        _cloudLog.ImportServiceAccountFromFile(localKeyPath, prompt: false, Log);
+                        _cloudLog.ImportServiceAccountFromFile(localKeyPath, deleteSource: false, Log);
                         Log("Google Sheets: local service_account.json импортирован.");
                     }
                 }
@@ -221,7 +221,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 // The import reads from a path, so the resource has to be copied to disk first. If
                 // the import throws, the outer catch returns false after the finally block has
                 // already deleted the file.
-                _cloudLog.ImportServiceAccountFromFile(tmpPath, prompt: false, Log);
+                _cloudLog.ImportServiceAccountFromFile(tmpPath, deleteSource: false, Log);
                 return true;
             }
             finally
@@ -701,6 +701,19 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 Notify("Код от туалета", "Не удалось записать код в клише чека. Проверьте доступ к ККТ и повторите.", StatusLevel.Critical);
             }
         });
+    }
+
+    // Пустой код убирает строку из клише. Драйвер берётся из сервиса ККМ, параметр driver не нужен.
+    private (bool Ok, string FieldsSummary) SaveToiletCode(object driver, string code, string terminator)
+    {
+        if (code.Length == 0)
+        {
+            var (removed, details) = KktChecks.TryRemoveToiletCodeFromCliche(_kkt.Service, Log);
+            return (removed is KktChecks.ToiletCodeWriteResult.Removed or KktChecks.ToiletCodeWriteResult.NotFound, details);
+        }
+
+        var (written, summary) = KktChecks.TryWriteToiletCodeToCliche(_kkt.Service, code, terminator, Log);
+        return (written is KktChecks.ToiletCodeWriteResult.Written or KktChecks.ToiletCodeWriteResult.Updated, summary);
     }
 
     private void SaveToiletCodeSetting(string value)

@@ -201,7 +201,7 @@ public sealed class KkmApiClient : IDisposable
         {
             // One file per task id, so a repeated completion of the same task overwrites the
             // earlier file.
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CyvaZo", "kkm-last");
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppIdentity.DataFolder, "kkm-last");
             Directory.CreateDirectory(dir);
             var txt = $"POST {BaseUri}api/tasks/complete/{taskId}\r\n"
                 + $"Content-Type: multipart/form-data; boundary={boundary}\r\n"
