@@ -378,6 +378,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             _previousSnap = CloneSnap(_snap);
         });
 
+    /// <summary>Главное окно отмечает, что окно чеков коррекции открыто (его читают ночной прогон и задачи сервиса ККМ).</summary>
+    public void SetCorrectionWindowOpen(bool open) => _correctionWindowOpen = open;
+
     /// <summary>
     /// Returns true when there is nothing to release or when a disconnect was started. The
     /// disconnect is not awaited, so the port may still be held when this returns. Returns false,
