@@ -17,13 +17,16 @@ public static class CloudConnectivityCheck
 {
     private const string ProbeHost = "sheets.googleapis.com";
     private const int ProbePort = 443;
+    // Переменная окружения "хост:порт" перекрывает адрес проверки (стенд без сети, тесты).
+    private const string ProbeEnvVar = "KKT_CLOUD_PROBE_ENDPOINT";
 
     public static async Task<CloudProbeResult> ProbeAsync(int timeoutMs = 2000)
     {
+        var (host, port) = ResolveEndpoint();
         TcpProbeResult raw;
         try
         {
-            raw = await TcpProbe.ProbeAsync(ProbeHost, ProbePort, timeoutMs, CancellationToken.None).ConfigureAwait(false);
+            raw = await TcpProbe.ProbeAsync(host, port, timeoutMs, CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -42,12 +45,12 @@ public static class CloudConnectivityCheck
         {
             case TcpProbeKind.Ok:
                 res.Reason = CloudUnreachableReason.Ok;
-                res.Detail = $"TCP {ProbeHost}:{ProbePort} OK";
+                res.Detail = $"TCP {host}:{port} OK";
                 break;
 
             case TcpProbeKind.DnsFailure:
                 res.Reason = CloudUnreachableReason.DnsFailure;
-                res.Detail = $"DNS не резолвит {ProbeHost}";
+                res.Detail = $"DNS не резолвит {host}";
                 break;
 
             case TcpProbeKind.Refused:
@@ -81,6 +84,15 @@ public static class CloudConnectivityCheck
                 break;
         }
         return res;
+    }
+
+    private static (string Host, int Port) ResolveEndpoint()
+    {
+        var env = Environment.GetEnvironmentVariable(ProbeEnvVar)?.Trim();
+        var colon = env?.LastIndexOf(':') ?? -1;
+        if (colon > 0 && int.TryParse(env![(colon + 1)..], out var port))
+            return (env[..colon], port);
+        return (ProbeHost, ProbePort);
     }
 
     /// <summary>
