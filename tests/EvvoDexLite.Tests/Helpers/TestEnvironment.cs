@@ -18,6 +18,9 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
+        // No test reaches the internet: HTTP to any non-local host (the program's clock check against
+        // Google, for one) goes to a closed loopback port and fails at once; 127.0.0.1 stays direct.
+        System.Net.Http.HttpClient.DefaultProxy = new System.Net.WebProxy("http://127.0.0.1:9", BypassOnLocal: true);
     }
 
     /// <summary>The folder Environment.SpecialFolder.ApplicationData now resolves to.</summary>
