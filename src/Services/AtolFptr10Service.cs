@@ -92,6 +92,9 @@ public sealed class AtolFptr10Service : IDisposable
 
     internal dynamic Fptr => _fptr ?? throw new InvalidOperationException("Fptr не создан. Сначала подключись.");
 
+    /// <summary>Объект драйвера для кода, которому он нужен целиком (клише, резервная копия настроек).</summary>
+    public object GetDriver() => Fptr;
+
     public bool IsConnected { get; private set; }
     public string LastErrorOverride { get; internal set; } = "";
     public string? ConnectedComPort { get; private set; }
