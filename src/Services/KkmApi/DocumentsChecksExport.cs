@@ -11,7 +11,8 @@ public static class DocumentsChecksExport
     public sealed record Summary(string Folder, int DaysWithChecks, int FilesWritten);
 
     public static string BaseDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), AppIdentity.DataFolder + " - чеки ФН");
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify),
+        AppIdentity.DataFolder + " - чеки ФН");
 
     public static string DirFor(string rnm) => Path.Combine(BaseDir, ChecksUploadTask.SafeRnm(rnm));
 
