@@ -351,6 +351,7 @@ public static partial class FnCheckJsonExportService
                 tags[tag] = group = new List<byte[]>();
             group.Add(value);
         }
+        MarkDocType(state.svc, state.docTypes.TryGetValue(doc, out var type) ? type : null, tags);
         return tags;
     }
 

@@ -147,8 +147,6 @@ public static partial class FnCheckJsonExportService
     // Ядро выгрузки (под блокировкой устройства, опрос приостановлен)
     private static ExportResult ExportChecksJsonCore(AtolFptr10Service svc, Action<string> log, Action<int, int>? progress, string? fallbackFn, string? fallbackRnm, string? fallbackInn, string? fallbackAddress, DateTime? dateFrom, DateTime? dateTo, int? lastChecks, string? ofdName, CancellationToken ct, Action<JsonArray, int>? onChecksBatch, int batchSize, Action<int, DateTime?, JsonObject>? onUnreadable, int? docFrom, int? docTo)
     {
-        DateTime? lastGoodDocDate = null;
-        int unreadableLogged = 0;
         var sw = Stopwatch.StartNew();
         // «последние N чеков» — фильтр по датам не применяется
         if (lastChecks.HasValue) { dateFrom = dateTo = null; }
@@ -168,12 +166,32 @@ public static partial class FnCheckJsonExportService
         // day falls inside the period.
         var toEnd = dateTo?.Date.AddDays(1).AddSeconds(-1);   // конец дня, чтобы не отрезать чеки последнего дня
 
+        // Состояние выгрузки: счётчики, общие для ядра и помощников (.7.cs), живут только в нём.
+        var state = new hl
+        {
+            svc = svc, log = log, ct = ct, f = f, lastDoc = lastDoc, from = from, toEnd = toEnd,
+            // Without a date filter the core spans everything; the later extension logic only moves
+            // coreHi when it is not int.MaxValue.
+            coreLo = 1, coreHi = int.MaxValue, reportLo = 1, reportHi = int.MaxValue,  // диапазон прогресса
+            onChecksBatch = onChecksBatch, onUnreadable = onUnreadable, batchSize = batchSize,
+            docTypes = new(), checks = new(), shortJson = new(), scannedDocs = new(), exportedDocs = new(),
+            pendingDead = new(), swJsonDoc = new Stopwatch(), jsonOptions = BuildJsonOptions(),
+            // Реквизиты ККТ; начальные — переданные извне.
+            lastFn = Clean(fallbackFn), lastRnm = Clean(fallbackRnm), lastInn = Clean(fallbackInn),
+            lastAddress = Clean(fallbackAddress),
+        };
+        bool CheckBeforeShiftBoundary(int n) => IsBeforeRange(n, ref state);
+        bool CheckAfterShiftBoundary(int n) => IsAfterRange(n, ref state);
+        bool CheckShiftBoundaryDate(int n) => IsInRange(n, ref state);
+        void WithOneFd(int doc) => MarkScanned(doc, ref state);
+        Dictionary<int, List<byte[]>>? ReadFnDocTlvs(int doc) => ReadDocTags(doc, ref state);
+        void ExportDoc(int doc, Dictionary<int, List<byte[]>> tlvs, bool fromBoundsSearch) => QueueDoc(doc, tlvs, export: fromBoundsSearch, ref state);
+        void FlushDeadUndecided() => FlushPendingDead(ref state);
+        void FlushPending() { FlushPendingDead(ref state); FlushChecks(ref state); }
+
         int chunkStart = 1, chunkEnd = lastDoc;
         DateTime? firstDate = null;
         bool probablyEmpty = false, maybeUndated = false;
-        // Without a date filter the core spans everything; the later extension logic only moves
-        // coreHi when it is not int.MaxValue.
-        int coreLo = 1, coreHi = int.MaxValue;
         if (from.HasValue || toEnd.HasValue)
         {
             // документы в ФН монотонны по дате ⇒ документ №1 и документ №N сразу
@@ -207,7 +225,7 @@ public static partial class FnCheckJsonExportService
                               && CheckAfterShiftBoundary(chunkEnd + 1)
                               && (chunkEnd < chunkStart || (CheckShiftBoundaryDate(chunkStart) && CheckShiftBoundaryDate(chunkEnd)));
             }
-            coreLo = chunkStart; coreHi = chunkEnd;
+            state.coreLo = chunkStart; state.coreHi = chunkEnd;
             if (chunkStart <= chunkEnd)
             {
                 // For example, a core of 100..120 becomes 70..150 when unconfirmed and 95..125
@@ -231,7 +249,7 @@ public static partial class FnCheckJsonExportService
                 }
                 log("FN EXPORT: границы периода не определились достоверно — полный перебор ФН с фильтром по дате.");
                 chunkStart = 1; chunkEnd = lastDoc;
-                coreLo = 1; coreHi = lastDoc;
+                state.coreLo = 1; state.coreHi = lastDoc;
             }
         }
         // Выгрузка по номерам ФД (без дат): границы фиксированы.
@@ -248,39 +266,14 @@ public static partial class FnCheckJsonExportService
             log($"FN EXPORT: последний ФД № {lastDoc}. Читаю документы {chunkStart}..{chunkEnd}...");
 
         // Константы libfptr читаются динамически по имени; для TAG_VALUE есть значение по умолчанию.
-        int pRecordsType = svc.GetConstInt("LIBFPTR_PARAM_RECORDS_TYPE");
-        int rtFnDocTlvs = svc.GetConstInt("LIBFPTR_RT_FN_DOCUMENT_TLVS");
-        int pDocNumber = svc.GetConstInt("LIBFPTR_PARAM_DOCUMENT_NUMBER");
-        int pRecordsId = svc.GetConstInt("LIBFPTR_PARAM_RECORDS_ID");
+        state.pRecordsType = svc.GetConstInt("LIBFPTR_PARAM_RECORDS_TYPE");
+        state.rtFnDocTlvs = svc.GetConstInt("LIBFPTR_RT_FN_DOCUMENT_TLVS");
+        state.pDocNumber = svc.GetConstInt("LIBFPTR_PARAM_DOCUMENT_NUMBER");
+        state.pRecordsId = svc.GetConstInt("LIBFPTR_PARAM_RECORDS_ID");
         // This numeric value is the fallback when the driver does not expose the constant by name.
-        int pTagValue = svc.TryGetConstInt("LIBFPTR_PARAM_TAG_VALUE") ?? 65624;
-        int? pTagNumber = svc.TryGetConstInt("LIBFPTR_PARAM_TAG_NUMBER");
-        int? pFnDocType = svc.TryGetConstInt("LIBFPTR_PARAM_FN_DOCUMENT_TYPE");
-        var docTypes = new Dictionary<int, int>();
-        var checks = new List<FnCheck>();
-        int scanned = 0, unreadable = 0, totalChecks = 0, shortChecks = 0, retriedOk = 0, failLogged = 0;
-        var shortJson = new Dictionary<int, JsonElement>();
-        int jsonDocCalls = 0;
-
-        var swJsonDoc = new Stopwatch();
-        var jsonOptions = BuildJsonOptions();
-
-        // Реквизиты ККТ и состояние текущей смены; начальные реквизиты — переданные извне.
-        string? lastFn = Clean(fallbackFn), lastRnm = Clean(fallbackRnm), lastInn = Clean(fallbackInn);
-        string? lastAddress = Clean(fallbackAddress);
-        uint? lastShiftNumber = null;
-        int checksInShift = 0;
-        bool shiftBoundarySeen = false;
-        bool shiftCountBroken = false;
-        bool jsonDocUnsupported = false;
-        var scannedDocs = new HashSet<int>();
-        var exportedDocs = new HashSet<int>();
-        int reportLo = 1, reportHi = int.MaxValue;  // диапазон прогресса
-        bool reportNeedsDate = false;
-        int deadInRow = 0, deadFirst = 0;
-        var pendingDead = new List<(int Doc, Dictionary<int, List<byte[]>> Tlvs, bool ExportRetry)>();
-        bool curFnNoData = false;
-        bool sumsUnknownLogged = false;
+        state.pTagValue = svc.TryGetConstInt("LIBFPTR_PARAM_TAG_VALUE") ?? 65624;
+        state.pTagNumber = svc.TryGetConstInt("LIBFPTR_PARAM_TAG_NUMBER");
+        state.pFnDocType = svc.TryGetConstInt("LIBFPTR_PARAM_FN_DOCUMENT_TYPE");
 
         // «последние N чеков»: идём с конца ФН до N-го чека (документа с тегом 1054).
         if (lastChecks is > 0)
@@ -289,7 +282,7 @@ public static partial class FnCheckJsonExportService
             int found = 0, firstFoundDoc = int.MaxValue;
             var candidates = new List<(int Doc, Dictionary<int, List<byte[]>> Tlvs)>();
             int cand = lastDoc;
-            deadInRow = 0;
+            state.deadInRow = 0;
             // The loop leaves cand on the document just below the N-th receipt, and the
             // shift-boundary search continues from there.
             for (; cand >= 1 && found < last; cand--)
@@ -314,7 +307,7 @@ public static partial class FnCheckJsonExportService
             if (!hasMissingShiftInfo)
                 log("FN EXPORT: в чеках есть номер смены и чека (1038/1042) — поиск границы смены пропущен.");
             bool foundBoundary = !hasMissingShiftInfo;
-            deadInRow = 0;
+            state.deadInRow = 0;
             // Non-receipt documents are kept as candidates as well, so the shift boundary document
             // is also passed to ExportDoc.
             for (int i = 0; hasMissingShiftInfo && cand >= 1 && i < 400; cand--, i++)
@@ -345,7 +338,7 @@ public static partial class FnCheckJsonExportService
 
             if (det)
             {
-                deadInRow = 0;
+                state.deadInRow = 0;
                 // Prefetched documents are reused by the main pass, so each one in the first 200
                 // is read from the FN only once.
                 for (int doc = chunkStart; doc <= chunkEnd && doc < chunkStart + 200; doc++)
@@ -373,7 +366,7 @@ public static partial class FnCheckJsonExportService
 
                 // Не дальше 400 ФД; после 30 коротких ФД подряд прогрев прекращается.
                 int deadSkipRun = 0;
-                deadInRow = 0;
+                state.deadInRow = 0;
                 for (int i = 0; doc >= 1 && i < 400; doc--, i++)
                 {
                     WithOneFd(doc);
@@ -405,9 +398,9 @@ public static partial class FnCheckJsonExportService
 
             // Основной проход; если следующий ФД ещё в периоде — диапазон продлевается.
             int total = chunkEnd - chunkStart + 1, done = 0;
-            reportLo = chunkStart; reportHi = chunkEnd;
+            state.reportLo = chunkStart; state.reportHi = chunkEnd;
             bool extendedToNext = false;
-            deadInRow = 0;
+            state.deadInRow = 0;
             // The loop variable holds a document number. chunkEnd can grow inside the loop, and
             // the condition is re-evaluated on each pass.
             for (int day = chunkStart; day <= chunkEnd; day++)
@@ -435,8 +428,8 @@ public static partial class FnCheckJsonExportService
                             log($"FN EXPORT: ФД №{day + 1} ({nextDate.Value:yyyy-MM-dd HH:mm}) ещё в периоде — читаю дальше границы.");
                         extendedToNext = true;
                         chunkEnd++;
-                        reportHi = chunkEnd;
-                        if (coreHi != int.MaxValue) coreHi = Math.Max(coreHi, chunkEnd);
+                        state.reportHi = chunkEnd;
+                        if (state.coreHi != int.MaxValue) state.coreHi = Math.Max(state.coreHi, chunkEnd);
                         total++;
                     }
                 }
@@ -447,21 +440,21 @@ public static partial class FnCheckJsonExportService
             // Контрольный перебор вне прочитанного диапазона, если чеков не нашлось или поиск
             // натыкался на ФД без дат: ±500 ФД вокруг диапазона, если чеки есть, иначе весь ФН.
             bool narrowed = chunkStart > 1 || chunkEnd < lastDoc;
-            var emptyAfterScan = totalChecks == 0 || maybeUndated;
+            var emptyAfterScan = state.totalChecks == 0 || maybeUndated;
             if ((from.HasValue || toEnd.HasValue) && emptyAfterScan && narrowed && !probablyEmpty)
             {
-                log(totalChecks == 0
+                log(state.totalChecks == 0
                     ? "FN EXPORT: в границах бинарного поиска чеков не нашлось — контрольный перебор остального ФН с фильтром по дате."
                     : "FN EXPORT: бинарный поиск натыкался на ФД без дат — контрольный перебор остального ФН с фильтром по дате.");
-                reportLo = 1; reportHi = lastDoc; reportNeedsDate = true;
-                bool aroundCore = totalChecks > 0;
+                state.reportLo = 1; state.reportHi = lastDoc; state.reportNeedsDate = true;
+                bool aroundCore = state.totalChecks > 0;
                 // For example, with a range of 1000..1100 and receipts found, the control scan
                 // covers 500..999 and 1101..1600, capped at lastDoc.
                 int checkLo = aroundCore ? Math.Max(1, chunkStart - 500) : 1;
                 int checkHi = aroundCore ? Math.Min(lastDoc, chunkEnd + 500) : lastDoc;
                 // The total counts only the documents outside the range that was already read.
                 int checkDone = 0, checkTotal = (chunkStart - checkLo) + (checkHi - chunkEnd);
-                deadInRow = 0;
+                state.deadInRow = 0;
                 // The part after the range is scanned first, continuing the shift state left by
                 // the main pass.
                 for (int day = chunkEnd + 1; day <= checkHi; day++)
@@ -474,9 +467,9 @@ public static partial class FnCheckJsonExportService
                 FlushDeadUndecided();
 
                 // Перед проходом по документам до диапазона состояние смены сбрасывается.
-                lastShiftNumber = null; checksInShift = 0; shiftBoundarySeen = false;
-                shiftCountBroken = false; lastGoodDocDate = null;
-                deadInRow = 0;
+                state.lastShiftNumber = null; state.checksInShift = 0; state.shiftBoundarySeen = false;
+                state.shiftCountBroken = false; state.lastGoodDocDate = null;
+                state.deadInRow = 0;
                 for (int day = checkLo; day < chunkStart; day++)
                 {
                     WithOneFd(day);
@@ -493,12 +486,12 @@ public static partial class FnCheckJsonExportService
         var elapsed = sw.Elapsed;
         // The 1 ms floor keeps the rate division from dividing by zero.
         double secs = Math.Max(elapsed.TotalSeconds, 0.001);
-        log($"FN EXPORT: просмотрено документов: {scanned}, найдено чеков: {totalChecks}, не прочиталось: {unreadable} (из них чеки без товаров, только короткий вид в ФН: {shortChecks}); прочиталось со второй попытки: {retriedOk}.");
-        log($"FN EXPORT: скорость — {scanned / secs:0.0} ФД/с ({scanned} ФД за {secs:0} с); дозапросов getFnDocument: {jsonDocCalls}, на них ушло {swJsonDoc.Elapsed.TotalSeconds:0} с.");
+        log($"FN EXPORT: просмотрено документов: {state.scanned}, найдено чеков: {state.totalChecks}, не прочиталось: {state.unreadable} (из них чеки без товаров, только короткий вид в ФН: {state.shortChecks}); прочиталось со второй попытки: {state.retriedOk}.");
+        log($"FN EXPORT: скорость — {state.scanned / secs:0.0} ФД/с ({state.scanned} ФД за {secs:0} с); дозапросов getFnDocument: {state.jsonDocCalls}, на них ушло {state.swJsonDoc.Elapsed.TotalSeconds:0} с.");
 
-        var root = new ChecksRoot { Ofd = ofdName, Checks = checks };
-        var json = JsonSerializer.Serialize(root, jsonOptions);
-        return new ExportResult { Json = json, ChecksCount = totalChecks, DocumentsScanned = scanned, DocumentsUnreadable = unreadable, DocumentsShort = shortChecks, FnFirstDocumentDate = firstDate };
+        var root = new ChecksRoot { Ofd = ofdName, Checks = state.checks };
+        var json = JsonSerializer.Serialize(root, state.jsonOptions);
+        return new ExportResult { Json = json, ChecksCount = state.totalChecks, DocumentsScanned = state.scanned, DocumentsUnreadable = state.unreadable, DocumentsShort = state.shortChecks, FnFirstDocumentDate = firstDate };
     }
 
     /// <summary>

@@ -830,14 +830,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                     _kkt.Service,
                     Log,
                     (cur, total) => { BusyText = $"Чтение ФН: {progressLabel} {cur} из {total}..."; },
-                    fnNumberOverride: _snap.FnNumber,
-                    kktRegNumberOverride: _snap.KktRegNumber,
-                    innOverride: _snap.Inn,
-                    retailAddressOverride: _snap.RetailAddress,
+                    fallbackFn: _snap.FnNumber,
+                    fallbackRnm: _snap.KktRegNumber,
+                    fallbackInn: _snap.Inn,
+                    fallbackAddress: _snap.RetailAddress,
                     dateFrom: dateFrom,
                     dateTo: dateTo,
                     lastChecks: lastChecks,
-                    ofdNameOverride: _snap.OfdName));
+                    ofdName: _snap.OfdName));
 
             // The file is written only after the whole read has finished, so an exception while
             // reading creates no file.
