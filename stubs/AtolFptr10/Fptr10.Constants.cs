@@ -56,12 +56,18 @@ public sealed partial class Fptr10
     public int LIBFPTR_PARAM_FN_DATA_TYPE = 65622;
     public int LIBFPTR_PARAM_TAG_NUMBER = 65623;
     public int LIBFPTR_PARAM_TAG_VALUE = 65624;
+    public int LIBFPTR_PARAM_UNIT_TYPE = 65625;
+    public int LIBFPTR_PARAM_UNIT_VERSION = 65626;
 
     // queryData data types.
     public int LIBFPTR_DT_STATUS = 0;
     public int LIBFPTR_DT_SHIFT_STATE = 1;
     public int LIBFPTR_DT_DATE_TIME = 2;
     public int LIBFPTR_DT_REGISTRATION = 3;
+    public int LIBFPTR_DT_UNIT_VERSION = 4;
+
+    // Unit types (DT_UNIT_VERSION).
+    public int LIBFPTR_UT_FIRMWARE = 0;
 
     // fnQueryData data types (TAG_VALUE = 0 as KktRegistrationReader sends it).
     public int LIBFPTR_FNDT_TAG_VALUE = 0;

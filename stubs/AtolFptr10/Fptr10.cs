@@ -195,6 +195,8 @@ public sealed partial class Fptr10 : DynamicObject
             _out[LIBFPTR_PARAM_DATE_TIME] = DateTime.Now;
         else if (dt == LIBFPTR_DT_REGISTRATION)
             foreach (var (tag, v) in Registration) _out[tag] = v;
+        else if (dt == LIBFPTR_DT_UNIT_VERSION && InInt(LIBFPTR_PARAM_UNIT_TYPE) == LIBFPTR_UT_FIRMWARE)
+            _out[LIBFPTR_PARAM_UNIT_VERSION] = Firmware;
         else
             return dt is null ? Missing() : Fail(11, "Не поддерживается в данной версии");
         return Ok();
