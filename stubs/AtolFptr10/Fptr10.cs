@@ -231,7 +231,7 @@ public sealed partial class Fptr10 : DynamicObject
             _out[LIBFPTR_PARAM_DOCUMENTS_COUNT] = 0;
         }
         else
-            return dt is null ? Missing() : Fail(11, "Не поддерживается в данной версии");
+            return QueryFnDocument(dt);
         return Ok();
     });
 
