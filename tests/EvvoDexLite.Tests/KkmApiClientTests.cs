@@ -1,6 +1,8 @@
 using System.Text;
 using System.Text.Json.Nodes;
+using AddIn;
 using EvvoDex.Services.KkmApi;
+using EvvoDex.Tests.Helpers;
 using KkmServer;
 using Xunit;
 
@@ -48,6 +50,36 @@ public sealed class KkmApiClientTests : IDisposable
         _server.AddKkt("0000000002", Inn, "tok-2", bound: false);
         var r = await _client.GetNextTaskAsync(new KkmApiCredentials("0000000002", Inn, "tok-2"), default);
         Assert.Equal(KkmNextTaskStatus.NotBound, r.Status);
+    }
+
+    [Fact]
+    public async Task CorrectionTask_PrintedOnTheKktAndCompleted()
+    {
+        _server.Enqueue(Rnm, "t1", """
+            {"type":"correction-checks","args":{"checks":[{"operationType":"Приход","basisType":"Самостоятельно",
+             "correctionId":"E-7","basisDate":"2026-01-26","basisNumber":"-","descritpion":"Не пробит чек",
+             "cashier":"Иванова","paymentType":"Наличный","productName":"Кофе","count":2,"price":100,"nds":"НДС 20%"}]}}
+            """);
+        var next = await _client.GetNextTaskAsync(_creds, default);
+        Assert.Equal((KkmNextTaskStatus.HasTask, "t1"), (next.Status, next.TaskId));
+        var task = await _client.TakeTaskAsync(_creds, next.TaskId!, default);
+        Assert.True(CorrectionChecksTask.IsCorrectionTask(task.Type));
+
+        var (kkt, drv, snap) = await FakeKkt.ConnectAsync();
+        var printed = 0;
+        foreach (var req in CorrectionChecksTask.Parse(task.Args))
+        {
+            req.IsFfd12OrHigher = snap.IsFfd12OrHigher;
+            if (await kkt.PrintCorrectionReceiptAsync(req, FakeKkt.Log)) printed++;
+        }
+        await _client.CompleteTaskAsync(_creds, task.Id,
+            new JsonObject { ["state"] = "success", ["checksCount"] = printed, ["type"] = task.Type }.ToJsonString(), null, null, default);
+
+        var doc = drv.Documents.Last();
+        Assert.Equal(FnDocType.Correction, doc.Type);
+        Assert.Equal(200m, doc.Tag(1031));
+        Assert.Equal("{\"state\":\"success\",\"checksCount\":1,\"type\":\"correction-checks\"}", _server.Completed["t1"].Output);
+        Assert.Equal(KkmNextTaskStatus.NoTask, (await _client.GetNextTaskAsync(_creds, default)).Status);
     }
 
     [Fact]
