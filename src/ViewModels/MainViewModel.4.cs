@@ -579,7 +579,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                                 kkt.Address,
                                 MainViewModel.Clean(this._snap.PlaceOfSettlement),
                                 stopAt: started + this.NightArchiveBudgetFor(manual, started),
-                                noConnect: true),
+                                noConnect: true,
+                                openShiftSince: openShiftSince),
                             ct)
                             .ConfigureAwait(false);
                         await this.SyncUnreadDaysToCloudAsync(kkt.Rnm).ConfigureAwait(false);
