@@ -485,23 +485,28 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         if (_correctionWindowOpen)
             return Defer(KkmApiState.Busy, "открыто окно коррекций");
 
-        var refusal = !IsActivated ? "нет активации ККМ"
-            : _clockTampered ? "часы ПК переведены назад — коррекции заблокированы"
-            : !IsSubscriptionActive || !HasCorrectionsSubscription ? "нет подписки на чеки коррекции"
-            : CheckFfdBeforeCorrections(checks.Select(c => c.ReceiptType).ToList(), out var ffdError) != FfdCorrectionsCheck.Ok ? ffdError
-            : null;
-        if (refusal != null)
-        {
-            Log($"Сервис ККМ: задача #{task.Id} (чеки коррекции) не выполнена: {refusal}.");
-            return TaskOutput(false, refusal, 0, task.Type);
-        }
-
         // Внутри ночного прогона касса уже занята им.
         var ownBusy = !_nightRunFlow.Value;
         if (ownBusy && !await TryEnterKkmTaskBusyAsync($"Сервис ККМ: чеки коррекции, задача #{task.Id}…", ct).ConfigureAwait(false))
             return Defer(KkmApiState.Busy, "касса занята другой операцией");
         try
         {
+            // Условия — уже при занятой кассе: пока задача ждала, могли подключить другую ККМ,
+            // открыть окно коррекций или сменить активацию/подписку.
+            if (CurrentRnm() != creds.Rnm)
+                return Defer(KkmApiState.WaitingKkt, "ККМ не подключена");
+            if (_correctionWindowOpen)
+                return Defer(KkmApiState.Busy, "открыто окно коррекций");
+            var refusal = !IsActivated ? "нет активации ККМ"
+                : _clockTampered ? "часы ПК переведены назад — коррекции заблокированы"
+                : !IsSubscriptionActive || !HasCorrectionsSubscription ? "нет подписки на чеки коррекции"
+                : CheckFfdBeforeCorrections(checks.Select(c => c.ReceiptType).ToList(), out var ffdError) != FfdCorrectionsCheck.Ok ? ffdError
+                : null;
+            if (refusal != null)
+            {
+                Log($"Сервис ККМ: задача #{task.Id} (чеки коррекции) не выполнена: {refusal}.");
+                return TaskOutput(false, refusal, 0, task.Type);
+            }
             return await PrintCorrectionChecksAsync(task, checks, ct).ConfigureAwait(false);
         }
         finally
