@@ -69,6 +69,7 @@ public sealed class AppUpdateServiceTests : IDisposable
         Assert.NotEmpty(r.Message);
     }
 
+    // Every handler here answers false, so no test can reach the exe swap even if a check regresses.
     private async Task<UpdateApplyResult> DownloadAsync(Func<bool> canApply, Action<int>? progress = null, CancellationToken ct = default)
     {
         var info = await new AppUpdateService().CheckForUpdateAsync(null);
@@ -80,7 +81,7 @@ public sealed class AppUpdateServiceTests : IDisposable
     {
         Publish("1.4.0", sha256: new string('0', 64));
         bool asked = false;
-        Assert.Equal(UpdateApplyResult.Failed, await DownloadAsync(() => asked = true));
+        Assert.Equal(UpdateApplyResult.Failed, await DownloadAsync(() => !(asked = true)));
         Assert.False(asked);
     }
 
@@ -97,7 +98,7 @@ public sealed class AppUpdateServiceTests : IDisposable
         Publish("1.4.0");
         using var cts = new CancellationTokenSource();
         bool asked = false;
-        Assert.Equal(UpdateApplyResult.Canceled, await DownloadAsync(() => asked = true, _ => cts.Cancel(), cts.Token));
+        Assert.Equal(UpdateApplyResult.Canceled, await DownloadAsync(() => !(asked = true), _ => cts.Cancel(), cts.Token));
         Assert.False(asked);
     }
 }
