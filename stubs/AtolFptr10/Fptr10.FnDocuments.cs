@@ -124,6 +124,7 @@ public sealed partial class Fptr10
             {
                 List<FnTag> nested => TagsJson(nested),
                 DateTime d => d.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
+                byte[] fp when t.Number == 1077 => FiscalSign(fp),
                 byte[] b => Convert.ToHexString(b),
                 int i => i,
                 decimal m => m,
