@@ -219,7 +219,8 @@ public sealed class CorrectionExcelTemplateService
     public static WriteResultsReport WriteResultsToFile(
         string filePath,
         IEnumerable<DocResult> docs,
-        string? defaultSheetName = null)
+        string? defaultSheetName = null,
+        bool savePending = true)
     {
         var report = new WriteResultsReport();
         if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
@@ -291,13 +292,13 @@ public sealed class CorrectionExcelTemplateService
             report.Errors.Add("Файл занят (открыт в Excel): " + ex.Message);
             // A lock or access error means nothing was saved. The whole input, including groups
             // skipped for a missing sheet, goes to a pending file instead.
-            TrySavePending(filePath, list);
+            if (savePending) TrySavePending(filePath, list);
         }
         catch (UnauthorizedAccessException ex)
         {
             report.FileLocked = true;
             report.Errors.Add("Нет прав на запись в файл: " + ex.Message);
-            TrySavePending(filePath, list);
+            if (savePending) TrySavePending(filePath, list);
         }
         catch (Exception ex)
         {
@@ -374,6 +375,39 @@ public sealed class CorrectionExcelTemplateService
                             .OrderBy(x => x).ToArray();
         }
         catch { return Array.Empty<string>(); }
+    }
+
+    /// <summary>
+    /// «Дозаписать»: writes one pending file's results into its workbook and deletes the pending
+    /// file. The rows of each document are found by importing the workbook again, so rows already
+    /// marked "Успешно" are left out. False: the workbook is still locked and the pending file stays.
+    /// </summary>
+    public static bool WritePendingResults(string pendingFile)
+    {
+        var lines = File.ReadAllLines(pendingFile, System.Text.Encoding.UTF8).Select(l => l.Split('\t')).ToList();
+        var filePath = lines.First(f => f[0] == "FILE")[1];
+        var pending = lines.Where(f => f[0] == "DOC" && f.Length >= 5).ToList();
+        try
+        {
+            // Import reads the sheets of one register number, so each number of the pending sheets is read.
+            var import = new CorrectionExcelImportService();
+            var docs = import.Import(filePath).AvailableRegNumbers
+                .Where(s => pending.Any(p => p[2] == s.SheetName))
+                .Select(s => s.RegNumber).Distinct()
+                .SelectMany(reg => import.Import(filePath, reg).Docs).ToList();
+            var results = pending
+                .Select(p => (p, doc: docs.FirstOrDefault(d => d.Id == p[1] && d.SheetName == p[2])))
+                .Where(x => x.doc != null)
+                .Select(x => new DocResult(x.doc!, CorrectionSendResultExtensions.Parse(x.p[3]), x.p[4]));
+            if (WriteResultsToFile(filePath, results, savePending: false).FileLocked)
+                return false;
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+        File.Delete(pendingFile);
+        return true;
     }
 
     private static string Sanitize(string s)

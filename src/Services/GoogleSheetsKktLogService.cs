@@ -67,6 +67,8 @@ namespace EvvoDex.Services
         /// unchanged.
         /// </summary>
         private string _lastWrittenRudeskId;
+        /// <summary>The 2108 state last written to M, so a switch after connecting is written too.</summary>
+        private bool? _lastWrittenTag2108;
         private DateTime _lastBlockWriteAt = DateTime.MinValue;
 
         // Заголовок основного листа, колонки A-O.
@@ -480,6 +482,7 @@ namespace EvvoDex.Services
             var rudeskClean = string.IsNullOrWhiteSpace(rudeskId) ? null : rudeskId.Replace(" ", "").Trim();
             var rudeskChanged = rudeskClean != null &&
                                 !string.Equals(rudeskClean, _lastWrittenRudeskId, StringComparison.Ordinal);
+            var tag2108Changed = tag2108Enabled.HasValue && tag2108Enabled != _lastWrittenTag2108;
             // Statuses that differ only in their timestamp count as unchanged, but any status is
             // rewritten once the last write is over an hour old. Since _lastBlockWriteAt starts at
             // MinValue, the first non-null status is always written.
@@ -496,7 +499,7 @@ namespace EvvoDex.Services
             bool needsEncryption = hasLicenseKey && !_encryptedOnce;
 
             // Returns before loading settings or taking the lock when there is nothing to write.
-            if (!dataChanged && !needsEncryption && !rudeskChanged && !blockChanged)
+            if (!dataChanged && !needsEncryption && !rudeskChanged && !blockChanged && !tag2108Changed)
                 return false;
 
             if (needsEncryption)
@@ -570,6 +573,7 @@ namespace EvvoDex.Services
                         Range = $"{Esc(ws)}!M{sheetRow}",
                         Values = new List<IList<object>> { new List<object> { encTag2108 } }
                     });
+                    _lastWrittenTag2108 = tag2108Enabled;
                 }
 
                 // RustDesk ID — N{sheetRow}

@@ -62,6 +62,11 @@ namespace EvvoDex.Services
                 log($"operatorLogin EX: {loginEx.Message} — продолжаю без логина.");
             }
 
+            // Настройку нулей прочитать нельзя — скрываем нули флагом этого отчёта. Чтение идёт
+            // до параметров отчёта: readDeviceSetting сбрасывает уже выставленные параметры.
+            if (TryReadZeroSumsSetting(svc, log) == null)
+                TrySetPerReportSuppressZeros(svc, log);
+
             // ──────────────────────────────────────────────────────────
             // 4) ELECTRONIC_REPORT — отчёт без печати на бумаге.
             // ──────────────────────────────────────────────────────────

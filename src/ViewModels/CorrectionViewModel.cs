@@ -98,6 +98,7 @@ namespace EvvoDex.ViewModels
         public RelayCommand ValidateAllCommand { get; }
         public RelayCommand SendValidCommand { get; }
         public RelayCommand RemoveAllCommand { get; }
+        public RelayCommand WritePendingCommand { get; }
         public RelayCommand BackCommand { get; }
 
         public CorrectionImportDoc SelectedDoc
@@ -203,6 +204,7 @@ namespace EvvoDex.ViewModels
             ValidateAllCommand = new RelayCommand(() => ValidateAll(), () => !_isBusy && Docs.Count > 0);
             SendValidCommand = new RelayCommand(() => SendValidAsync(), () => !_isBusy && CanSendNow);
             RemoveAllCommand = new RelayCommand(() => ClearAll(), () => !_isBusy && Docs.Count > 0);
+            WritePendingCommand = new RelayCommand(() => WritePendingResults(), () => !_isBusy);
             BackCommand = new RelayCommand(() => CloseRequested?.Invoke(), () => !_isBusy);
             // This command is not refreshed by RaiseCommandStates and ignores IsBusy. Its state
             // changes only where RaiseCanExecuteChanged is called on it directly.
@@ -725,6 +727,26 @@ namespace EvvoDex.ViewModels
         }
 
         /// <summary>Очистить список документов. Архив отправки НЕ трогается.</summary>
+        /// <summary>«Дозаписать»: результаты из очереди pending-results — в их Excel-файлы.</summary>
+        private void WritePendingResults()
+        {
+            int written = 0, waiting = 0;
+            foreach (var pending in CorrectionExcelTemplateService.ListPendingResults())
+            {
+                try
+                {
+                    if (CorrectionExcelTemplateService.WritePendingResults(pending)) written++;
+                    else waiting++;
+                }
+                catch (Exception ex)
+                {
+                    waiting++;
+                    _main.Log("WritePendingResults: " + ex.Message);
+                }
+            }
+            StatusText = $"Дозаписано файлов: {written}, ожидают (файл занят): {waiting}.";
+        }
+
         private void ClearAll()
         {
             Docs.Clear();
@@ -735,6 +757,8 @@ namespace EvvoDex.ViewModels
             // Сбрасываем, чтобы обнаружение смены РНМ не перечитывало файл автоматически.
             _lastMatchedSheetName = "";
             _lastImportedForRnm = "";
+            _lastImportedFilePath = "";
+            OpenInExcelCommand.RaiseCanExecuteChanged();
 
             StatusText = "Список документов очищен. Журнал отправки сохранён в архиве.";
             RefreshCountersAndCommands();
@@ -857,6 +881,7 @@ namespace EvvoDex.ViewModels
             ValidateAllCommand.RaiseCanExecuteChanged();
             SendValidCommand.RaiseCanExecuteChanged();
             RemoveAllCommand.RaiseCanExecuteChanged();
+            WritePendingCommand.RaiseCanExecuteChanged();
             BackCommand.RaiseCanExecuteChanged();
         }
 

@@ -467,7 +467,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Чеки коррекции из задачи — так же, как их пробивает окно коррекций: при тех же условиях
     /// (активация, часы, подписка, ФФД), смена закрывается и открывается заново, чеки по очереди,
-    /// затем Z-отчёт. null — задача отложена: ККМ не подключена, занята или открыто окно коррекций.
+    /// затем Z-отчёт. null — задача отложена: ККМ не подключена, её активация ещё проверяется,
+    /// касса занята или открыто окно коррекций.
     /// </summary>
     private async Task<string?> RunCorrectionTaskAsync(KkmApiCredentials creds, KkmTask task, CancellationToken ct)
     {
@@ -495,6 +496,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // открыть окно коррекций или сменить активацию/подписку.
             if (CurrentRnm() != creds.Rnm)
                 return Defer(KkmApiState.WaitingKkt, "ККМ не подключена");
+            if (Volatile.Read(ref _activationLookupsPending) > 0)
+                return Defer(KkmApiState.WaitingKkt, "идёт проверка активации");
             if (_correctionWindowOpen)
                 return Defer(KkmApiState.Busy, "открыто окно коррекций");
             var refusal = !IsActivated ? "нет активации ККМ"

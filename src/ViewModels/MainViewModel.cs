@@ -44,6 +44,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private bool _isSubscriptionActive;
     private DateTime? _subscriptionEndDateTime;
     private bool _clockTampered;
+    // Activation lookups started at connect that have not ended; correction tasks wait for them.
+    private int _activationLookupsPending;
 
     // ─── Tag 2108 after activation ─────────────────────────
     private bool _tag2108Enabled;
@@ -293,6 +295,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 UiLog(LogLevel.Error, "ККМ не найдена. Проверьте кабель/питание или задайте IP вручную.");
 
             // Move all potentially slow operations (network, device) to background.
+            Interlocked.Increment(ref _activationLookupsPending);
             _ = Task.Run(async () =>
             {
                 try
@@ -305,6 +308,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 catch (Exception ex)
                 {
                     Log("Bg FindAndApplyActivation EX: " + ex.Message);
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _activationLookupsPending);
                 }
 
                 try

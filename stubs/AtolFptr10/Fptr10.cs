@@ -1,6 +1,6 @@
 // Stand-in for the cash-register driver (COM ProgID AddIn.Fptr10), which cannot be had off Windows:
 // the driver methods the program calls late-bound, answering from a small in-memory device that a
-// test sets up through the public members below (status, registration tags, FN, shift, paper,
+// test sets up through the public members below (status, registration tags, FN, OFD exchange, shift, paper,
 // settings table, driver settings, fiscal documents). Each driver command sets the last error code
 // and text; a query this stand-in does not model fails with code 11.
 // ReSharper disable InconsistentNaming
@@ -55,6 +55,11 @@ public sealed partial class Fptr10 : DynamicObject
     public int ShiftNumber { get; set; }
     public DateTime ShiftOpenedAt { get; set; }
     public int ReceiptsInShift { get; set; }
+
+    /// <summary>OFD exchange: status bits (bit 0 — connected), unsent documents, the first unsent one's time.</summary>
+    public int OfdExchangeStatus { get; set; } = 1;
+    public int OfdUnsentCount { get; set; }
+    public DateTime? OfdFirstUnsentAt { get; set; }
 
     /// <summary>Device settings table, SETTING_ID → SETTING_VALUE (46 zero sums, 184–203 receipt header lines).
     /// writeDeviceSetting values take effect on commitSettings.</summary>
@@ -189,7 +194,8 @@ public sealed partial class Fptr10 : DynamicObject
         {
             _out[LIBFPTR_PARAM_SHIFT_STATE] = ShiftStateNow;
             _out[LIBFPTR_PARAM_SHIFT_NUMBER] = ShiftNumber;
-            if (ShiftOpen) _out[LIBFPTR_PARAM_DATE_TIME] = ShiftOpenedAt;
+            // The driver gives the time the open shift expires.
+            if (ShiftOpen) _out[LIBFPTR_PARAM_DATE_TIME] = ShiftOpenedAt.AddHours(24);
         }
         else if (dt == LIBFPTR_DT_DATE_TIME)
             _out[LIBFPTR_PARAM_DATE_TIME] = DateTime.Now;
@@ -226,9 +232,9 @@ public sealed partial class Fptr10 : DynamicObject
             _out[LIBFPTR_PARAM_FN_STATE] = FnState;
         else if (dt == LIBFPTR_FNDT_OFD_EXCHANGE_STATUS)
         {
-            // Connected to the OFD (bit 0), nothing waiting to be sent.
-            _out[LIBFPTR_PARAM_OFD_EXCHANGE_STATUS] = 1;
-            _out[LIBFPTR_PARAM_DOCUMENTS_COUNT] = 0;
+            _out[LIBFPTR_PARAM_OFD_EXCHANGE_STATUS] = OfdExchangeStatus;
+            _out[LIBFPTR_PARAM_DOCUMENTS_COUNT] = OfdUnsentCount;
+            if (OfdFirstUnsentAt is { } first) _out[LIBFPTR_PARAM_DATE_TIME] = first;
         }
         else
             return QueryFnDocument(dt);

@@ -46,6 +46,30 @@ public class CorrectionExcelTests
     }
 
     [Fact]
+    public void Results_pending_while_the_file_is_locked_are_written_once_it_is_free()
+    {
+        var path = NewTemplate();
+        var docs = new CorrectionExcelImportService().Import(path, Rnm).Docs;
+        var results = new[] { CorrectionSendResult.Success, CorrectionSendResult.Success, CorrectionSendResult.PaperOut }
+            .Select((r, i) => new CorrectionExcelTemplateService.DocResult(docs[i], r, ""));
+        string pending;
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.True(CorrectionExcelTemplateService.WriteResultsToFile(path, results).FileLocked);
+            pending = CorrectionExcelTemplateService.ListPendingResults().Single(f => File.ReadAllText(f).Contains(path));
+            Assert.False(CorrectionExcelTemplateService.WritePendingResults(pending));
+            Assert.True(File.Exists(pending));
+        }
+
+        Assert.True(CorrectionExcelTemplateService.WritePendingResults(pending));
+        Assert.False(File.Exists(pending));
+        var again = new CorrectionExcelImportService().Import(path, Rnm);
+        Assert.Equal(new[] { "1003", "1004" }, again.Docs.Select(d => d.Id));
+        using var wb = new XLWorkbook(path);
+        Assert.Equal("❌ Нет бумаги", wb.Worksheet(1).Cell(again.Docs[0].Items[0].ExcelRow, 13).GetString());
+    }
+
+    [Fact]
     public void Row_without_name_makes_its_document_invalid()
     {
         var path = NewTemplate(ws => ws.Cell(5, 8).Value = "");

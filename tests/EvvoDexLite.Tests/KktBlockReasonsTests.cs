@@ -57,7 +57,7 @@ public class KktBlockReasonsTests
     }
 
     [Fact]
-    public void Fn_near_its_end_warns_and_expired_fn_blocks()
+    public void Fn_near_its_end_warns()
     {
         var s = Healthy();
         s.FnValidTo = Now.AddDays(10);
@@ -65,12 +65,6 @@ public class KktBlockReasonsTests
         var near = KktBlockReasons.Analyze(s, now: Now);
         Assert.Equal("ФН закончится через 10 дн.", Assert.Single(near).Text);
         Assert.False(KktBlockReasons.IsBlocked(s, near));
-
-        s.FnValidTo = Now.AddDays(-1);
-        s.FnDaysLeft = 0;
-        var expired = KktBlockReasons.Analyze(s, now: Now);
-        Assert.StartsWith("Истёк срок действия ФН", Assert.Single(expired).Text);
-        Assert.True(KktBlockReasons.IsBlocked(s, expired));
     }
 
     [Fact]

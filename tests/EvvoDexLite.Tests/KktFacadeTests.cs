@@ -79,6 +79,7 @@ public class KktFacadeTests
 
         var opened = await kkt.OpenShiftIfClosedAsync(Log);
         Assert.Equal(("Смена открыта", "ОТКРЫТА", 1), (opened.StatusText, opened.ShiftText, opened.ShiftNumber));
+        Assert.InRange(opened.ShiftOpenedAt!.Value, DateTime.Now.AddMinutes(-1), DateTime.Now);
         Assert.Equal(FnDocType.OpenShift, drv.Documents.Single().Type);
 
         var closed = await kkt.CloseShiftAndRefreshAsync(Log);

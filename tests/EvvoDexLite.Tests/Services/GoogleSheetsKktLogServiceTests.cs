@@ -121,6 +121,17 @@ public class GoogleSheetsKktLogServiceTests
     }
 
     [Fact]
+    public async Task UpdateDeviceData_Tag2108SwitchedOnAfterConnect_IsWritten()
+    {
+        var row = (await _svc.FindOrCreateByRnmAsync("0006", Snap("0006"), _log.Add)).SheetRow;
+        Assert.True(await _svc.UpdateDeviceDataIfChangedAsync(row, Snap("0006"), null, false, _log.Add, tag2108Enabled: false));
+
+        Assert.True(await _svc.UpdateDeviceDataIfChangedAsync(row, Snap("0006"), Snap("0006"), false, _log.Add, tag2108Enabled: true));
+        Assert.Equal("Да", Row($"KKT_INFO!M{row}")[0]);
+        Assert.False(await _svc.UpdateDeviceDataIfChangedAsync(row, Snap("0006"), Snap("0006"), false, _log.Add, tag2108Enabled: true));
+    }
+
+    [Fact]
     public async Task CorrectionStatsAndUnreadDays_CreateTheirSheetsAndRows()
     {
         var stats = new[] { new CorrectionSendArchiveService.MonthlyStats { MonthKey = "2025-03", TotalCount = 3, SuccessCount = 2, FailCount = 1, TotalAmount = 150m } };
