@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Navigation;
 using System.Windows.Threading;
+using EvvoDex.Models;
 using EvvoDex.Services;
 using EvvoDex.Utils;
 using EvvoDex.ViewModels;
@@ -36,6 +37,7 @@ namespace EvvoDex
             DataContext = _vm;
             _vm.OpenCorrectionRequested = OpenCorrectionWindow;
             _vm.NotifyRequested += OnNotifyRequested;
+            _vm.LiveLogAppended += OnLiveLogAppended;
 
             var menu = new Forms.ContextMenuStrip();
             menu.Items.Add("Открыть", null, (_, _) => ShowFromExternalRequest());
@@ -109,6 +111,7 @@ namespace EvvoDex
             _autoRefreshTimer.Stop();
             _hiddenDisconnectTimer.Stop();
             _vm.NotifyRequested -= OnNotifyRequested;
+            _vm.LiveLogAppended -= OnLiveLogAppended;
             _tray.Visible = false;
             _tray.Dispose();
             _vm.Dispose();
@@ -137,6 +140,12 @@ namespace EvvoDex
                 _tray.ShowBalloonTip(5000, message.Title, message.Text, icon);
             });
         }
+
+        // Событие приходит из UI-потока (AddLiveLog сам переносит запись туда).
+        private void OnLiveLogAppended(LogEvent entry) => LiveLogList.ScrollIntoView(entry);
+
+        // Прокрутка журнала к новой записи не должна прокручивать всё окно.
+        private void LiveLogList_RequestBringIntoView(object sender, RequestBringIntoViewEventArgs e) => e.Handled = true;
 
         private void OpenCorrectionWindow()
         {

@@ -127,6 +127,7 @@ namespace EvvoDex.ViewModels
             OnPropertyChanged(nameof(ActivationHint));
             OnPropertyChanged(nameof(ClockTampered));
             OnPropertyChanged(nameof(RudeskId));
+            OnPropertyChanged(nameof(LastKktErrorFriendly));
             // Raised last so values derived from the properties above are read after those have
             // been notified.
             RaiseUpdateState();
