@@ -726,7 +726,6 @@ namespace EvvoDex.ViewModels
             RebuildAllIssues();
         }
 
-        /// <summary>Очистить список документов. Архив отправки НЕ трогается.</summary>
         /// <summary>«Дозаписать»: результаты из очереди pending-results — в их Excel-файлы.</summary>
         private void WritePendingResults()
         {
@@ -747,6 +746,7 @@ namespace EvvoDex.ViewModels
             StatusText = $"Дозаписано файлов: {written}, ожидают (файл занят): {waiting}.";
         }
 
+        /// <summary>Очистить список документов. Архив отправки НЕ трогается.</summary>
         private void ClearAll()
         {
             Docs.Clear();
