@@ -397,7 +397,19 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             output = TaskOutput(false, "ошибка программы: " + ex.Message, 0, task.Type);
         }
 
-        var outcome = await CompleteKkmTaskAsync(client, creds, task.Id, output, file, fileName, ct).ConfigureAwait(false);
+        // Итог есть — отложенная задача больше не выполняется; неотправленный итог ждёт в pending.
+        if (preParsed != null)
+            DeleteDeferredTask(creds.Rnm, task.Id);
+        CompleteOutcome outcome;
+        try
+        {
+            outcome = await CompleteKkmTaskAsync(client, creds, task.Id, output, file, fileName, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            SavePendingResult(creds.Rnm, task.Id, output, file, fileName);
+            throw;
+        }
         if (outcome.Kind == CompleteKind.Rejected)
         {
             _kkmApiRejectedTasks.Add(task.Id);
@@ -407,8 +419,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             SavePendingResult(creds.Rnm, task.Id, output, file, fileName);
         }
-        if (preParsed != null)
-            DeleteDeferredTask(creds.Rnm, task.Id);
 
         var sent = JsonNode.Parse(output);
         SetKkmApiLastTask($"#{task.Id} {task.Type}: " + (sent?["state"]?.ToString() == "success"
@@ -539,7 +549,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             }
             for (var i = 0; error == null && i < checks.Count; i++)
             {
-                ct.ThrowIfCancellationRequested();
+                // Программа закрывается: уже напечатанные чеки войдут в итог, а не напечатаются снова.
+                if (ct.IsCancellationRequested)
+                {
+                    error = "прервано: программа закрывается";
+                    break;
+                }
                 var req = checks[i];
                 req.IsFfd12OrHigher = _snap.IsFfd12OrHigher;
                 var result = CorrectionSendResult.Success;
