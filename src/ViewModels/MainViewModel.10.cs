@@ -297,9 +297,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         switch (res.Status)
         {
             case KkmNextTaskStatus.HasTask:
-                _kkmApiErrorStreak = 0;
+                // Задачу, которую не удаётся взять, спрашиваем всё реже.
                 if (!await RunKkmTaskAsync(client, creds, res.TaskId!, ct).ConfigureAwait(false))
                     return Backoff(interval, ++_kkmApiErrorStreak, MaxErrorBackoff);
+                _kkmApiErrorStreak = 0;
                 // Следующая задача может ждать — спрашиваем сразу.
                 return TimeSpan.Zero;
             case KkmNextTaskStatus.NoTask:
