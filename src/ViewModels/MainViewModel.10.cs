@@ -604,8 +604,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
         var files = ChecksUploadTask.DayFiles(ChecksUploadTask.ArchiveDir(rnm));
         var missing = new List<string>();
+        // Пока ждать ещё можно, первый же недостающий день решает: ответ ждёт.
         if (File.Exists(Path.Combine(PendingResultsDir(rnm), ArchiveIncompleteMarker)))
+        {
+            if (!giveUp)
+                return null;
             missing.Add("архив ФН не дописан");
+        }
         var checks = new JsonArray();
         JsonNode? ofd = null;
         for (var day = r.From.Date; day <= r.To.Date; day = day.AddDays(1))
@@ -620,6 +625,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 state = "rereading";
             if (IncompleteDayStates.Contains(state))
             {
+                if (!giveUp)
+                    return null;
                 missing.Add($"{day:dd.MM.yyyy} {state}");
                 continue;
             }
@@ -634,11 +641,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
 
         if (missing.Count > 0)
-        {
-            if (!giveUp)
-                return null;
             return (TaskOutput(false, "архив ФН за период неполный: " + string.Join(", ", missing), 0, r.Type), null, null);
-        }
         var body = new JsonObject { ["Ofd"] = ofd, ["Checks"] = checks };
         return (TaskOutput(true, null, checks.Count, r.Type), Encoding.UTF8.GetBytes(body.ToJsonString(OutputJsonOptions)), r.FileName);
     }
