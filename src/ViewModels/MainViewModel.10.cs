@@ -101,20 +101,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     private KkmApiCredentials? TryBuildKkmApiCredentials()
     {
-        var kkt = TryBuildKktIdentity();
+        var connected = TryBuildKktIdentity();
+        var kkt = connected;
         AppSettings? settings = null;
-        if (kkt != null)
-        {
-            var key = kkt.Rnm + " " + kkt.Inn;
-            if (key != _kkmRememberedKey)
-            {
-                // Другая ККМ — токен прежней ей не подходит.
-                _kkmRememberedKey = key;
-                _kkmApiToken = "";
-                SaveKkmApiSettings(s => s.KkmApiLastKkt = new KkmApiLastKkt { Rnm = kkt.Rnm, Inn = kkt.Inn, Fn = kkt.Fn, Address = kkt.Address, Ofd = kkt.Ofd });
-            }
-        }
-        else
+        if (kkt == null)
         {
             settings = new AppSettingsStore(AppIdentity.DataFolder).Load();
             var last = settings.KkmApiLastKkt;
@@ -124,11 +114,15 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 return null;
             }
             kkt = new KktIdentity(last!.Rnm.Trim(), last.Inn.Trim(), last.Fn, last.Address, last.Ofd);
-            if (kkt.Rnm + " " + kkt.Inn != _kkmRememberedKey)
-            {
-                _kkmRememberedKey = kkt.Rnm + " " + kkt.Inn;
-                _kkmApiToken = "";
-            }
+        }
+        var key = kkt.Rnm + " " + kkt.Inn;
+        if (key != _kkmRememberedKey)
+        {
+            // Другая ККМ — токен прежней ей не подходит.
+            _kkmRememberedKey = key;
+            _kkmApiToken = "";
+            if (connected != null)
+                SaveKkmApiSettings(s => s.KkmApiLastKkt = new KkmApiLastKkt { Rnm = connected.Rnm, Inn = connected.Inn, Fn = connected.Fn, Address = connected.Address, Ofd = connected.Ofd });
         }
 
         if (_kkmApiToken.Length == 0)
