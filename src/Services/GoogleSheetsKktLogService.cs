@@ -573,7 +573,6 @@ namespace EvvoDex.Services
                         Range = $"{Esc(ws)}!M{sheetRow}",
                         Values = new List<IList<object>> { new List<object> { encTag2108 } }
                     });
-                    _lastWrittenTag2108 = tag2108Enabled;
                 }
 
                 // RustDesk ID — N{sheetRow}
@@ -606,6 +605,8 @@ namespace EvvoDex.Services
                     _lastWrittenBlockStatus = blockStatus;
                     _lastBlockWriteAt = DateTime.Now;
                 }
+                if (tag2108Enabled.HasValue)
+                    _lastWrittenTag2108 = tag2108Enabled;
                 log("Google Sheets: данные обновлены" +
                     (clockTampered ? " (время ПК НЕ записано — часы переведены)" : "") +
                     (rudeskChanged ? " RustDesk ID=" + rudeskClean : "") +
