@@ -180,31 +180,37 @@ public static partial class FnCheckJsonExportService
         state.scanned++;
     }
 
-    private static void ReportUnreadable(int doc, DateTime? ownDt, bool export, string? type, string? fp,
-        decimal? sum, int? op, string reason, int? docNumberShown, bool fnNoData, ref hl state)
+    /// <summary>Whether the document goes into the export: in range, in the period, and not reported yet.</summary>
+    private static bool TakeForReport(int doc, DateTime? ownDt, bool export, ref hl state)
     {
         if (!export)
-            return;
+            return false;
         if (doc < state.reportLo || doc > state.reportHi)
-            return;
+            return false;
         // With its own date, the document is filtered by date. Without one, it passes only when no
         // date is required and it lies in the core range.
         if (ownDt != null)
         {
             if (state.from != null && ownDt.Value < state.from.Value)
-                return;
+                return false;
             if (state.toEnd != null && ownDt.Value > state.toEnd.Value)
-                return;
+                return false;
         }
         else
         {
             if (state.reportNeedsDate)
-                return;
+                return false;
             if (doc < state.coreLo || doc > state.coreHi)
-                return;
+                return false;
         }
         // Each document is reported at most once, even if it is reached again.
-        if (!state.exportedDocs.Add(doc))
+        return state.exportedDocs.Add(doc);
+    }
+
+    private static void ReportUnreadable(int doc, DateTime? ownDt, bool export, string? type, string? fp,
+        decimal? sum, int? op, string reason, int? docNumberShown, bool fnNoData, ref hl state)
+    {
+        if (!TakeForReport(doc, ownDt, export, ref state))
             return;
         state.unreadable++;
         state.unreadableLogged++;
