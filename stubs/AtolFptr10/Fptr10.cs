@@ -386,21 +386,7 @@ public sealed partial class Fptr10 : DynamicObject
     /// <summary>Packs the FFD tags among the parameters set into one TLV byte array (PARAM_TAG_VALUE).</summary>
     public int utilFormTlv() => Run(() =>
     {
-        var ms = new MemoryStream();
-        foreach (var (tag, value) in _in.Where(p => p.Key < 65536))
-        {
-            byte[] v = value switch
-            {
-                byte[] b => b,
-                DateTime d => BitConverter.GetBytes((uint)(d - DateTime.UnixEpoch).TotalSeconds),
-                int i => BitConverter.GetBytes(i),
-                _ => Cp866.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""),
-            };
-            ms.Write(BitConverter.GetBytes((ushort)tag));
-            ms.Write(BitConverter.GetBytes((ushort)v.Length));
-            ms.Write(v);
-        }
-        _out[LIBFPTR_PARAM_TAG_VALUE] = ms.ToArray();
+        _out[LIBFPTR_PARAM_TAG_VALUE] = TagBytes(new FnTag(0, _in.Where(p => p.Key < 65536).Select(p => new FnTag(p.Key, p.Value)).ToList()));
         return Ok();
     }, needsLink: false);
 
