@@ -44,7 +44,7 @@ namespace EvvoDex
             menu.Items.Add("Выход", null, (_, _) => ExitApplication());
             _tray = new Forms.NotifyIcon
             {
-                Text = AppIdentity.DisplayName.Length > 63 ? AppIdentity.DisplayName[..63] : AppIdentity.DisplayName,
+                Text = AppIdentity.DisplayName,
                 Icon = System.Drawing.SystemIcons.Application,
                 ContextMenuStrip = menu,
                 Visible = true,
