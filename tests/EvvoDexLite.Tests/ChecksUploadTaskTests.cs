@@ -15,18 +15,16 @@ public class ChecksUploadTaskTests
     // One shift a day: the day before yesterday — receipts ФД 3, 4; yesterday — ФД 7, 8; today — ФД 11, shift open.
     private static void Seed(Fptr10 d)
     {
-        void Add(FnDocType type, DateTime at, params FnTag[] tags) =>
-            d.Documents.Add(new FnDocument(d.Documents.Count + 1, type, at, [new(1040, d.Documents.Count + 1), new(1012, at), .. tags]));
-        Add(FnDocType.Registration, Today.AddDays(-2).AddHours(8));
+        d.AddDocument(FnDocType.Registration, Today.AddDays(-2).AddHours(8));
         for (int day = -2, shift = 1; day <= 0; day++, shift++)
         {
             var at = Today.AddDays(day).AddHours(9);
-            Add(FnDocType.OpenShift, at, new FnTag(1038, shift));
+            d.AddDocument(FnDocType.OpenShift, at, new FnTag(1038, shift));
             for (int r = 1; r <= (day < 0 ? 2 : 1); r++)
-                Add(FnDocType.Receipt, at.AddMinutes(r), new(1054, 1), new(1020, 100m), new(1031, 100m),
+                d.AddDocument(FnDocType.Receipt, at.AddMinutes(r), new(1054, 1), new(1020, 100m), new(1031, 100m),
                     new(1077, new byte[] { 0, 0, 0, 0, 0, (byte)r }),
                     new(1059, new List<FnTag> { new(1030, "Товар"), new(1079, 100m), new(1023, 1m), new(1043, 100m), new(1199, 6) }));
-            if (day < 0) Add(FnDocType.CloseShift, at.AddHours(10), new FnTag(1038, shift));
+            if (day < 0) d.AddDocument(FnDocType.CloseShift, at.AddHours(10), new FnTag(1038, shift));
         }
     }
 
@@ -35,7 +33,7 @@ public class ChecksUploadTaskTests
             "Магазин", stopAt: stopAt, noConnect: true, openShiftSince: openShiftSince);
 
     private static JsonNode DayFile(string rnm, DateTime day) => JsonNode.Parse(File.ReadAllText(Path.Combine(
-        TestEnvironment.AppData, "EvvoDexLite", "fn-checks", rnm, day.ToString("yyyy-MM-dd") + ".json")))!;
+        ChecksUploadTask.ArchiveDir(rnm), day.ToString("yyyy-MM-dd") + ".json")))!;
 
     [Fact]
     public async Task FirstRun_SavesFinishedDays_SecondRunNothingNew()
@@ -59,7 +57,7 @@ public class ChecksUploadTaskTests
         var sync = Sync(kkt, "102", openShiftSince: Yesterday.AddHours(9));
 
         Assert.Equal((1, false), (sync.DaysSaved, sync.YesterdayReady));
-        Assert.False(File.Exists(Path.Combine(TestEnvironment.AppData, "EvvoDexLite", "fn-checks", "102", Yesterday.ToString("yyyy-MM-dd") + ".json")));
+        Assert.False(File.Exists(Path.Combine(ChecksUploadTask.ArchiveDir("102"), Yesterday.ToString("yyyy-MM-dd") + ".json")));
     }
 
     [Fact]
@@ -90,7 +88,7 @@ public class ChecksUploadTaskTests
         var sync = Sync(kkt, "104", stopAt: DateTime.Now.AddMinutes(-1));
 
         Assert.Equal((true, false, 0, 2), (sync.StoppedByBudget, sync.StoppedByUser, sync.DaysSaved, sync.DaysLeft));
-        Assert.False(Directory.Exists(Path.Combine(TestEnvironment.AppData, "EvvoDexLite", "fn-checks", "104")));
+        Assert.False(Directory.Exists(ChecksUploadTask.ArchiveDir("104")));
     }
 
     [Fact]

@@ -16,23 +16,21 @@ public class FnCheckJsonExportTests
     // day 3 — a receipt and a correction (ФД 12, 13), the shift left open. Receipts carry no 1038/1042.
     private static void Seed(Fptr10 d)
     {
-        void Add(FnDocType type, DateTime at, params FnTag[] tags) =>
-            d.Documents.Add(new FnDocument(d.Documents.Count + 1, type, at, [new(1040, d.Documents.Count + 1), new(1012, at), .. tags]));
         FnTag[] Sale(decimal sum, int payTag, params FnTag[] more) =>
             [new(1054, 1), new(1020, sum), new(payTag, sum), new(1021, "Иванов И."), new(1077, new byte[] { 0x31, 0x04, 0x49, 0x96, 0x02, 0xD2 }),
              new(1059, new List<FnTag> { new(1030, "Товар"), new(1079, sum), new(1023, 1m), new(1043, sum), new(1199, 6) }), .. more];
 
-        Add(FnDocType.Registration, Day1.AddHours(8), new FnTag(1018, "7701234567"), new FnTag(1041, "7380440700000001"));
+        d.AddDocument(FnDocType.Registration, Day1.AddHours(8), new FnTag(1018, "7701234567"), new FnTag(1041, "7380440700000001"));
         for (int day = 0, shift = 1; day < 3; day++, shift++)
         {
             var at = Day1.AddDays(day).AddHours(9);
-            Add(FnDocType.OpenShift, at, new FnTag(1038, shift));
+            d.AddDocument(FnDocType.OpenShift, at, new FnTag(1038, shift));
             int receipts = day == 1 ? 3 : day == 0 ? 2 : 1;
             for (int r = 1; r <= receipts; r++)
-                Add(FnDocType.Receipt, at.AddHours(r), Sale(100m * r, r % 2 == 1 ? 1031 : 1081));
-            if (day < 2) Add(FnDocType.CloseShift, at.AddHours(10), new FnTag(1038, shift));
+                d.AddDocument(FnDocType.Receipt, at.AddHours(r), Sale(100m * r, r % 2 == 1 ? 1031 : 1081));
+            if (day < 2) d.AddDocument(FnDocType.CloseShift, at.AddHours(10), new FnTag(1038, shift));
         }
-        Add(FnDocType.Correction, Day1.AddDays(2).AddHours(15), Sale(50m, 1031, new FnTag(1173, 0),
+        d.AddDocument(FnDocType.Correction, Day1.AddDays(2).AddHours(15), Sale(50m, 1031, new FnTag(1173, 0),
             new FnTag(1174, new List<FnTag> { new(1177, "Чек не пробит"), new(1178, Day1), new(1179, "1") })));
     }
 

@@ -27,6 +27,10 @@ internal static class FakeKkt
         return driver;
     }
 
+    /// <summary>Adds a fiscal document numbered next, its number (1040) and date (1012) first.</summary>
+    public static void AddDocument(this Fptr10 d, FnDocType type, DateTime at, params FnTag[] tags) =>
+        d.Documents.Add(new FnDocument(d.Documents.Count + 1, type, at, [new(1040, d.Documents.Count + 1), new(1012, at), .. tags]));
+
     /// <summary>A facade connected by IP to a stand-in set up by <paramref name="setup"/>, and the snapshot it read.</summary>
     public static async Task<(KktFacade Kkt, Fptr10 Driver, KktSnapshot Snap)> ConnectAsync(Action<Fptr10>? setup = null)
     {
