@@ -84,7 +84,8 @@ public sealed class AppUpdateService
         long size;
         try
         {
-            var root = JsonDocument.Parse(body).RootElement;
+            using var doc = JsonDocument.Parse(body);
+            var root = doc.RootElement;
             string? Str(string name) => root.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
             if (!Version.TryParse(Str("version"), out version))
                 return Failed(log, "в манифесте нет версии");
