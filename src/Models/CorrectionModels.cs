@@ -145,6 +145,7 @@ public sealed class CorrectionImportItem
         CorrectionVatType.Vat107 => "7/107",
         CorrectionVatType.Vat110 => "10/110",
         CorrectionVatType.Vat120 => "20/120",
+        CorrectionVatType.Vat122 => "22/122",
         _ => "Без НДС",
     };
 }
@@ -369,7 +370,8 @@ public static class CorrectionSendResultExtensions
         // substring checks.
         if (Map.TryGetValue(t, out var mapped)) return mapped;
         // Эвристика по подстрокам.
-        if (t.IndexOf(TokenSuccess, StringComparison.OrdinalIgnoreCase) >= 0) return CorrectionSendResult.Success;
+        // "OK" counts only as a whole word, so a text such as "invalid token" is not a success.
+        if (System.Text.RegularExpressions.Regex.IsMatch(t, @"\bOK\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return CorrectionSendResult.Success;
         if (t.IndexOf("Успех", StringComparison.OrdinalIgnoreCase)    >= 0) return CorrectionSendResult.Success;
         if (t.IndexOf("бумаг", StringComparison.OrdinalIgnoreCase)    >= 0) return CorrectionSendResult.PaperOut;
         if (t.IndexOf("ОФД",   StringComparison.OrdinalIgnoreCase)    >= 0) return CorrectionSendResult.OfdReject;

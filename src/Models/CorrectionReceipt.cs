@@ -154,6 +154,7 @@ public enum CorrectionVatType
     Vat107 = 7,   // 7/107
     Vat110 = 8,   // 10/110
     Vat120 = 9,   // 20/120
+    Vat122 = 11,  // 22/122
 }
 
 /// <summary>

@@ -341,7 +341,7 @@ namespace EvvoDex.Services
                     BaseDate = baseDate ?? DateTime.MinValue,
                     BaseNumber = first.CauseType == CorrectionCauseType.Self
                         ? (first.BaseNumber ?? "").Trim()
-                        : string.IsNullOrWhiteSpace(first.BaseNumber) ? "" : first.BaseNumber.Trim(),
+                        : string.IsNullOrWhiteSpace(first.BaseNumber) || first.BaseNumber.Trim() == "-" ? "" : first.BaseNumber.Trim(),
                     Description = string.IsNullOrWhiteSpace(first.Description) ? "Чек коррекции" : first.Description,
                     OperatorName = cashierName,
                     OperatorInn = cashierInn,
@@ -838,7 +838,7 @@ namespace EvvoDex.Services
             }
             if (s.Contains("22/122") || s.Contains("122"))
             {
-                return CorrectionVatType.Vat22;
+                return CorrectionVatType.Vat122;
             }
             if (s.Contains("20/120") || s.Contains("120"))
             {
@@ -924,7 +924,7 @@ namespace EvvoDex.Services
 
             // Marked-goods forms must come before the plain "товар" test, which would otherwise
             // catch them.
-            if (s.Contains("товар") && (s.Contains("марк") || s.Contains("с км")))
+            if (s.Contains("товар") && ((s.Contains("марк") && !s.Contains("без марк")) || s.Contains("с км")))
             {
                 return CorrectionPaymentObject.ProductWithMark;
             }

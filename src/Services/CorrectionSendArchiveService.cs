@@ -18,6 +18,7 @@ public sealed class CorrectionSendArchiveService
     private readonly string _archiveDir;
     private readonly string _sequencePath;
     private readonly object _sync = new();
+    private long _lastSequence;
 
     public CorrectionSendArchiveService(string appFolderName = "EvvoDexLite")
     {
@@ -151,7 +152,8 @@ public sealed class CorrectionSendArchiveService
 
     /// <summary>
     /// Caller must hold _sync. A missing or unparsable counter restarts at 0, so the next number is
-    /// 1. If the write fails, the number is still returned.
+    /// 1. If the write fails, the number is still returned. The last number handed out is kept, so
+    /// a counter that cannot be read or written for a while never makes this instance repeat one.
     /// </summary>
     private long NextSequenceUnsafe()
     {
@@ -163,7 +165,8 @@ public sealed class CorrectionSendArchiveService
         }
         catch { max = 0; }
 
-        max++;
+        max = Math.Max(max, _lastSequence) + 1;
+        _lastSequence = max;
         try { File.WriteAllText(_sequencePath, max.ToString(CultureInfo.InvariantCulture), Encoding.UTF8); } catch { }
         return max;
     }

@@ -529,7 +529,8 @@ namespace EvvoDex.Services
 
                 return true;
             }
-            catch (Exception ex)
+            // Paper-out goes on to the caller, which records it as code 44, stage "paper".
+            catch (Exception ex) when (ex is not PaperOutException)
             {
                 log("registration EX: " + ex.Message);
                 return false;
@@ -670,6 +671,7 @@ namespace EvvoDex.Services
                 CorrectionVatType.Vat107 => svc.TryGetConstInt("LIBFPTR_TAX_VAT107") ?? svc.TryGetConstInt("LIBFPTR_TAX_VAT_107") ?? 10,
                 CorrectionVatType.Vat110 => svc.TryGetConstInt("LIBFPTR_TAX_VAT110") ?? 4,
                 CorrectionVatType.Vat120 => svc.TryGetConstInt("LIBFPTR_TAX_VAT120") ?? 5,
+                CorrectionVatType.Vat122 => svc.TryGetConstInt("LIBFPTR_TAX_VAT122") ?? svc.TryGetConstInt("LIBFPTR_TAX_VAT_122") ?? 12,
                 _ => svc.TryGetConstInt("LIBFPTR_TAX_NO") ?? svc.TryGetConstInt("LIBFPTR_TAX_NONE") ?? 6
             };
         }

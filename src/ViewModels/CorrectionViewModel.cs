@@ -568,9 +568,12 @@ namespace EvvoDex.ViewModels
             // Перед первым чеком коррекции готовим смену.
             // Если подготовка не удалась — отправку не начинаем.
             StatusText = "Подготовка смены к коррекциям...";
-            // This await runs outside RunBusy, so IsBusy is still false while the shift is
-            // prepared.
-            var shiftReady = await _main.PrepareShiftForCorrectionsAsync();
+            // This await runs outside RunBusy, so IsBusy is set around it by hand: the commands stay
+            // off while the shift is prepared, and RunBusy below starts with IsBusy false again.
+            bool shiftReady;
+            IsBusy = true;
+            try { shiftReady = await _main.PrepareShiftForCorrectionsAsync(); }
+            finally { IsBusy = false; }
             if (!shiftReady)
             {
                 StatusText = "Не удалось подготовить смену. Отправка коррекций отменена.";

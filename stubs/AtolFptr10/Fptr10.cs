@@ -316,6 +316,8 @@ public sealed partial class Fptr10 : DynamicObject
     public int registration() => Run(() =>
     {
         if (_receipt == null) return Fail(81, "Документ закрыт — операция невозможна");
+        // The position is printed as it is registered.
+        if (!PaperPresent) return NoPaper();
         if (In(LIBFPTR_PARAM_COMMODITY_NAME) is not string name || In(LIBFPTR_PARAM_PRICE) is not { } p
             || In(LIBFPTR_PARAM_QUANTITY) is not { } q) return Missing();
         decimal price = Convert.ToDecimal(p, CultureInfo.InvariantCulture), qty = Convert.ToDecimal(q, CultureInfo.InvariantCulture);

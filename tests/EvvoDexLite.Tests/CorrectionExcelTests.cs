@@ -80,6 +80,26 @@ public class CorrectionExcelTests
     }
 
     [Fact]
+    public void Vat_object_and_prescription_number_are_read_as_written()
+    {
+        var path = NewTemplate(ws =>
+        {
+            ws.Cell(4, 11).Value = "22/122";
+            ws.Cell(3, 14).Value = "Признак_Предмета";
+            ws.Cell(5, 14).Value = "товар без маркировки";
+            ws.Cell(10, 5).Value = "";
+        });
+        var docs = new CorrectionExcelImportService().Import(path, Rnm).Docs;
+
+        var first = docs.Single(d => d.Id == "1001");
+        Assert.Equal(CorrectionVatType.Vat122, first.Items[0].VatType);
+        Assert.Equal(CorrectionPaymentObject.ProductWithoutMark, first.Items[1].PaymentObject);
+        var prescription = docs.Single(d => d.Id == "1004");
+        Assert.Equal("", prescription.BaseNumber);
+        Assert.Equal(CorrectionImportStatus.Invalid, prescription.Status);
+    }
+
+    [Fact]
     public void Other_register_number_finds_no_sheet_when_several_exist()
     {
         var path = NewTemplate(ws => ws.CopyTo("Второй").Cell(1, 2).Value = "0009999999012345");

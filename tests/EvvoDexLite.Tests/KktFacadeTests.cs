@@ -174,6 +174,18 @@ public class KktFacadeTests
         Assert.Equal((44, "paper"), (kkt.Service.LastErrorCode, kkt.Service.LastErrorStage));
         Assert.Contains("Нет бумаги", LibFptrErrors.Format(kkt.Service.LastErrorCode, kkt.Service.LastErrorText));
         Assert.Empty(drv.Documents);
+
+        // The paper runs out while the first position is printed.
+        kkt.Service.ResetLastError();
+        drv.PaperPresent = true;
+        Assert.False(await kkt.PrintCorrectionReceiptAsync(ImportedCorrection(), line =>
+        {
+            if (line.StartsWith("Позиция 1")) drv.PaperPresent = false;
+            Log(line);
+        }));
+
+        Assert.Equal((44, "paper"), (kkt.Service.LastErrorCode, kkt.Service.LastErrorStage));
+        Assert.Empty(drv.Documents);
     }
 
     [Fact]

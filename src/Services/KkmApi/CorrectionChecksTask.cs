@@ -291,7 +291,7 @@ public static class CorrectionChecksTask
         if (v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n))
             return n == 1 ? CorrectionCauseType.Prescription : CorrectionCauseType.Self;
         // Text values are matched the same way as basisType in the flat form.
-        string s = (v.GetString() ?? "").Trim().ToLowerInvariant();
+        string s = (v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : v.GetRawText()).Trim().ToLowerInvariant();
         if (s.Contains("предпис") || s == "1" || s == "prescription")
             return CorrectionCauseType.Prescription;
         if (s.Length == 0 || s.Contains("самост") || s == "0" || s == "self")
@@ -328,7 +328,7 @@ public static class CorrectionChecksTask
         if (v.ValueKind == JsonValueKind.Number)
             return MapVat(Int(c, "nds", where), where); // числовой код
 
-        string s = v.GetString() ?? "";
+        string s = v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : v.GetRawText();
         // Spaces and "ндс" are stripped before matching. "НДС 20%" becomes "20%", "Без НДС"
         // becomes "без", and "НДС" alone becomes an empty string, which means no VAT.
         string t = s.Trim().ToLowerInvariant().Replace(" ", "").Replace("ндс", "");
