@@ -62,9 +62,9 @@ public sealed class KktSnapshot
     public string FfdFn { get; set; } = "-";
 
     /// <summary>
-    /// True for "1.2", for "1.x" where x without leading zeros is at least 2 ("1.05" gives 5, true;
-    /// "1.01" gives 1, false), and for a whole number of 4 or more. Blank, "-" and forms like "2.0"
-    /// give false.
+    /// True for "1.2", for "1.x" where x is at least 2, and for a whole number of 4 or more. A minor
+    /// with a leading zero ("1.05", "1.0") counts as 0, so it is below 1.1. Blank, "-" and forms
+    /// like "2.0" give false.
     /// </summary>
     public bool IsFfd12OrHigher
     {
@@ -78,10 +78,9 @@ public sealed class KktSnapshot
 
             if (FfdNumber.StartsWith("1.", StringComparison.Ordinal))
             {
-                // All-zero minors are kept as zero: "1.0" trims to "", which becomes "0" and
-                // parses as 0.
-                var tail = FfdNumber.Substring(2).TrimStart('0');
-                if (string.IsNullOrEmpty(tail)) tail = "0";
+                // "1.05" is FFD 1.05, not 1.5: a minor that starts with a zero counts as 0.
+                var tail = FfdNumber.Substring(2);
+                if (tail.StartsWith('0')) tail = "0";
 
                 if (int.TryParse(tail, out var mm) && mm >= 2)
                     return true;
@@ -116,11 +115,11 @@ public sealed class KktSnapshot
 
             if (FfdNumber.StartsWith("1.", StringComparison.Ordinal))
             {
-                var tail = FfdNumber.Substring(2).TrimStart('0');
-                if (string.IsNullOrEmpty(tail)) tail = "0";
+                var tail = FfdNumber.Substring(2);
+                if (tail.StartsWith('0')) tail = "0";
 
-                // Any "1.x" with a minor of 1 or more passes here, so "1.2" and "1.05" are
-                // accepted.
+                // Any "1.x" with a minor of 1 or more passes here, so "1.2" is accepted and
+                // "1.05" is not.
                 if (int.TryParse(tail, out var mm) && mm >= 1)
                     return true;
             }

@@ -145,7 +145,9 @@ namespace EvvoDex.Services
                     object arg;
                     if (pType == typeof(int) || pType == typeof(long) || pType == typeof(short))
                     {
-                        arg = lastDocNumber ?? 0;
+                        // Converted to the parameter's own type: reflection does not narrow an int
+                        // to a short.
+                        arg = Convert.ChangeType(lastDocNumber ?? 0, pType);
                     }
                     else if (pType == typeof(bool))
                     {

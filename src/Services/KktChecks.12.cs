@@ -154,12 +154,12 @@ namespace EvvoDex.Services
                     if (!string.IsNullOrWhiteSpace(statusStr))
                     {
                         string lower = statusStr.ToLowerInvariant();
-                        // The connect words are checked first, so a text that matches both lists
-                        // counts as online. A text that matches neither leaves the state null.
-                        if (lower.Contains("подключ") || lower.Contains("соедин") || lower.Contains("ok"))
-                            isOnlineAtol = true;
-                        else if (lower.Contains("нет") || lower.Contains("ошиб") || lower.Contains("disconnect"))
+                        // The negative words are checked first, so "нет соединения" counts as
+                        // offline. A text that matches neither list leaves the state null.
+                        if (lower.Contains("нет") || lower.Contains("ошиб") || lower.Contains("disconnect"))
                             isOnlineAtol = false;
+                        else if (lower.Contains("подключ") || lower.Contains("соедин") || lower.Contains("ok"))
+                            isOnlineAtol = true;
                     }
                 }
             }

@@ -20,23 +20,23 @@ public static partial class KktChecks
         try
         {
             dynamic fprn = svc.Fptr;
-            int paramDataType = svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE");
+            int paramDataType = svc.GetConstInt("LIBFPTR_PARAM_FN_DATA_TYPE");
 
-            // Для fnQueryData задаём тип данных и номер тега, значение читаем из PARAM_TAG_VALUE
+            // Для fnQueryData задаём тип данных ФН и номер тега, значение читаем из PARAM_TAG_VALUE
             // (в старых версиях библиотеки константы могут называться по-другому).
-            int tagTypeParam = svc.TryGetConstInt("LIBFPTR_PARAM_TAG_TYPE") ?? 1203;
+            int tagNumberParam = svc.TryGetConstInt("LIBFPTR_PARAM_TAG_NUMBER") ?? 65623;
             int tagValueParam = svc.TryGetConstInt("LIBFPTR_PARAM_TAG_VALUE") ?? 1204;
-            int dtTagValue = svc.TryGetConstInt("LIBFPTR_DT_TAG_VALUE")
+            int? dtTagValue = svc.TryGetConstInt("LIBFPTR_DT_TAG_VALUE")
                              ?? svc.TryGetConstInt("LIBFPTR_FNDT_TAG_VALUE")
-                             ?? svc.TryGetConstInt("LIBFPTR_FNDT_FN_INFO")
-                             ?? 0;
+                             ?? svc.TryGetConstInt("LIBFPTR_FNDT_FN_INFO");
 
-            // No data-type constant was found, so no query is sent and the caller gets null.
-            if (dtTagValue == 0)
+            // No data-type constant was found, so no query is sent and the caller gets null
+            // (LIBFPTR_FNDT_TAG_VALUE itself is 0).
+            if (dtTagValue == null)
                 return null;
 
-            fprn.setParam(paramDataType, dtTagValue);
-            fprn.setParam(tagTypeParam, tag);
+            fprn.setParam(paramDataType, dtTagValue.Value);
+            fprn.setParam(tagNumberParam, tag);
 
             int errCode;
             // If fnQueryData throws, for example because the library has no such method, queryData

@@ -48,6 +48,7 @@ public static partial class KktChecks
                 }
                 catch { /* пробуем следующее значение */ }
             }
+            log("Per-report флаг скрытия нулей недоступен: setParam(1180/1242) не принят.");
         }
         catch (Exception ex)
         {

@@ -201,8 +201,8 @@ namespace EvvoDex.Services
             // 1062 1018 1048 1017 1046 1009 1187 1189 1190 1290 bit8 1207
             try
             {
-                var rr = new KktRegistrationReader(_svc.Fptr, log)
-                                 .TryReadRegistrationExtended();
+                var rr = await Task.Run(() => new KktRegistrationReader(_svc.Fptr, log)
+                                 .TryReadRegistrationExtended());
                 snap.Inn = rr.Inn ?? "-";
                 snap.OrgName = rr.OrgName ?? "-";
                 snap.KktRegNumber = rr.KktRegNumber ?? "-";
@@ -387,8 +387,8 @@ namespace EvvoDex.Services
 
             try
             {
-                var rr = new KktRegistrationReader(_svc.Fptr, log)
-                                 .TryReadRegistrationExtended();
+                var rr = await Task.Run(() => new KktRegistrationReader(_svc.Fptr, log)
+                                 .TryReadRegistrationExtended());
                 snap.Inn = rr.Inn ?? "-";
                 snap.OrgName = rr.OrgName ?? "-";
                 snap.KktRegNumber = rr.KktRegNumber ?? "-";
@@ -404,7 +404,10 @@ namespace EvvoDex.Services
                 snap.ExciseEnabled = rr.ExciseEnabledText ?? "-";
                 if (!string.IsNullOrWhiteSpace(rr.FnNumber)) snap.FnNumber = rr.FnNumber;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                log($"FN read EXT EX: {ex.Message}");
+            }
 
             if (snap.Inn == "-" || string.IsNullOrWhiteSpace(snap.Inn))
             {

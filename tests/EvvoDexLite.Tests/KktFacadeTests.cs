@@ -28,6 +28,18 @@ public class KktFacadeTests
     }
 
     [Fact]
+    public async Task Ffd105Register_IsBelow11_AndItsNumberIsReadFromTheFnTag()
+    {
+        var (kkt, _, snap) = await FakeKkt.ConnectAsync(d => d.Registration[1209] = 2);
+
+        Assert.Equal("1.05", snap.FfdNumber);
+        Assert.False(snap.IsFfd11OrHigher);
+        Assert.False(snap.IsFfd12OrHigher);
+        // The registration query names no number, so it comes from FN tag 1037.
+        Assert.Equal("0000000001012345", KktChecks.TryReadRegistrationNumber(kkt.Service, Log));
+    }
+
+    [Fact]
     public async Task ConnectByWrongAddress_FailsAndStaysDisconnected()
     {
         var kkt = new KktFacade();
