@@ -63,12 +63,12 @@ public static class CloudConnectivityCheck
                 break;
 
             case TcpProbeKind.Timeout:
-                // A Timeout that carries SocketError.TimedOut is reported as blocked. Without it,
-                // the caller's timeoutMs is named as the cause.
+                // A Timeout is a silent drop whether or not it carries SocketError.TimedOut. Without
+                // it, the caller's timeoutMs is named as the cause.
                 if (raw.SocketError == System.Net.Sockets.SocketError.TimedOut)
                 {
-                    res.Reason = CloudUnreachableReason.TcpBlocked;
-                    res.Detail = "TCP заблокирован: " + raw.SocketError.ToString();
+                    res.Reason = CloudUnreachableReason.Timeout;
+                    res.Detail = "TCP timeout: " + raw.SocketError.ToString();
                 }
                 else
                 {

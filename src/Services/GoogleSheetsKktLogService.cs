@@ -584,7 +584,6 @@ namespace EvvoDex.Services
                         Range = $"{Esc(ws)}!N{sheetRow}",
                         Values = new List<IList<object>> { new List<object> { encRudesk } }
                     });
-                    _lastWrittenRudeskId = rudeskClean;
                 }
 
                 // Блокировка ККМ — O{sheetRow}
@@ -598,8 +597,10 @@ namespace EvvoDex.Services
                 }
 
                 await BatchUpdateValuesAsync(service, sid, writeRows).ConfigureAwait(false);
-                // The status and time are remembered only after the batch succeeds, so a failed
-                // write is retried on the next call.
+                // The status, time and ID are remembered only after the batch succeeds, so a
+                // failed write is retried on the next call.
+                if (!string.IsNullOrWhiteSpace(rudeskClean))
+                    _lastWrittenRudeskId = rudeskClean;
                 if (blockStatus != null)
                 {
                     _lastWrittenBlockStatus = blockStatus;

@@ -144,7 +144,7 @@ public sealed class NetworkInfoService
             log?.Invoke("InternalIP (socket): " + ex.Message);
         }
 
-        // 2) Берём первый IPv4 первого активного сетевого интерфейса
+        // 2) Берём первый IPv4 первого активного сетевого интерфейса, у которого он есть
         try
         {
             // Takes the first qualifying interface in OS order. This can differ from the interface
@@ -152,7 +152,8 @@ public sealed class NetworkInfoService
             var nic = NetworkInterface.GetAllNetworkInterfaces()
                 .FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up &&
                                      n.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
-                                     n.NetworkInterfaceType != NetworkInterfaceType.Tunnel);
+                                     n.NetworkInterfaceType != NetworkInterfaceType.Tunnel &&
+                                     n.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork));
             if (nic is not null)
             {
                 var unicast = nic.GetIPProperties().UnicastAddresses

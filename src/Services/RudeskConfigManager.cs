@@ -143,6 +143,9 @@ public class RudeskConfigManager
             };
             using var proc = new Process { StartInfo = psi };
             proc.Start();
+            // Standard error is drained in the background, so a child that writes much to it does
+            // not block before it closes stdout.
+            proc.BeginErrorReadLine();
             // ReadToEnd blocks until the child closes stdout. The 30-second wait only starts after
             // that.
             string stdout = proc.StandardOutput.ReadToEnd();

@@ -195,6 +195,7 @@ namespace EvvoDex.ViewModels
                 return;
             }
 
+            bool failed = false;
             try
             {
                 _busy = true;
@@ -210,13 +211,15 @@ namespace EvvoDex.ViewModels
                 // own result variable.
                 Log("EX: " + ex);
                 BusyText = "Ошибка: " + ex.Message;
+                failed = true;
             }
             finally
             {
                 _busy = false;
 
-                // После операции текст статуса не держим.
-                BusyText = "";
+                // После операции текст статуса не держим — кроме текста ошибки.
+                if (!failed)
+                    BusyText = "";
 
                 OnPropertyChanged(nameof(IsBusy));
                 RaiseDerivedUiState();

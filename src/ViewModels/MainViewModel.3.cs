@@ -616,6 +616,7 @@ namespace EvvoDex.ViewModels
                 return;
             }
             UiLog(LogLevel.Info, "Сервис ККМ: токен обновлён — запрашиваю задачи.");
+            WakeKkmApi("токен обновлён");
         }
 
         private void WakeKkmApi(string reason)

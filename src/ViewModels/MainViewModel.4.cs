@@ -231,13 +231,22 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // end.
             foreach (var full in Directory.EnumerateFiles(dir, "*.deferred.json").OrderBy(File.GetLastWriteTimeUtc))
             {
-                var baseName = full.Substring(0, full.Length - ".deferred.json".Length);
-                // Without .deferred.id, the sanitized file name is used as the id, which may
-                // differ from the real one.
-                var id = File.Exists(baseName + ".deferred.id")
-                    ? File.ReadAllText(baseName + ".deferred.id", Encoding.UTF8).Trim()
-                    : Path.GetFileName(baseName);
-                list.Add(KkmApiClient.ParseTask(id, File.ReadAllText(full, Encoding.UTF8)));
+                // A file that cannot be read or parsed is skipped (and kept), so the tasks after it
+                // still run.
+                try
+                {
+                    var baseName = full.Substring(0, full.Length - ".deferred.json".Length);
+                    // Without .deferred.id, the sanitized file name is used as the id, which may
+                    // differ from the real one.
+                    var id = File.Exists(baseName + ".deferred.id")
+                        ? File.ReadAllText(baseName + ".deferred.id", Encoding.UTF8).Trim()
+                        : Path.GetFileName(baseName);
+                    list.Add(KkmApiClient.ParseTask(id, File.ReadAllText(full, Encoding.UTF8)));
+                }
+                catch (Exception ex)
+                {
+                    this.Log("Сервис ККМ: отложенная задача " + Path.GetFileName(full) + " не прочитана: " + ex.Message);
+                }
             }
         }
         catch (Exception ex)

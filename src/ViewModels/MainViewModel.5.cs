@@ -612,7 +612,7 @@ namespace EvvoDex.ViewModels
             get
             {
                 var openedAt = _snap.ShiftOpenedAt;
-                if (!openedAt.HasValue || openedAt.Value.Year < 2000)
+                if (!openedAt.HasValue || openedAt.Value.Year <= 2000)
                 {
                     return "-";
                 }

@@ -230,7 +230,7 @@ public sealed record NextcloudShareLink
     public NextcloudShareLink WithPassword(string? password) =>
         this with { Password = string.IsNullOrEmpty(password) ? null : password };
 
-    public override string ToString() => SubPath == "/" ? ShareUrl : $"{ShareUrl}?path={SubPath}";
+    public override string ToString() => SubPath == "/" ? ShareUrl : $"{ShareUrl}?path={Uri.EscapeDataString(SubPath)}";
 
     internal Uri BuildUrl(Uri root, string path, bool trailingSlash)
     {
