@@ -149,18 +149,14 @@ public sealed class NetworkInfoService
         {
             // Takes the first qualifying interface in OS order. This can differ from the interface
             // that carries outgoing traffic, and from the one GetMacAddress picks by speed.
-            var nic = NetworkInterface.GetAllNetworkInterfaces()
-                .FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up &&
-                                     n.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
-                                     n.NetworkInterfaceType != NetworkInterfaceType.Tunnel &&
-                                     n.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork));
-            if (nic is not null)
-            {
-                var unicast = nic.GetIPProperties().UnicastAddresses
-                    .FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
-                if (unicast is not null)
-                    return unicast.Address.ToString();
-            }
+            var unicast = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up &&
+                            n.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
+                            n.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                .FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+            if (unicast is not null)
+                return unicast.Address.ToString();
         }
         catch (Exception ex)
         {
