@@ -139,8 +139,8 @@ namespace EvvoDex.Services
             // C1 holds the cashier name, with a leading label stripped. D1 holds the tax number:
             // only its digits are kept, and exactly 10 or 12 are required. Otherwise cashierInn
             // stays empty and a global issue is added.
-            var cashierName = ExtractCashierFromHeaderCell(CellText(ws.Cell(1, 3)));
-            var cashierInnRaw = CellText(ws.Cell(1, 4));
+            var cashierName = ExtractCashierFromHeaderCell(CellText(ws.Cell(CorrectionExcelTemplateService.CashierRow, CorrectionExcelTemplateService.CashierColumn)));
+            var cashierInnRaw = CellText(ws.Cell(CorrectionExcelTemplateService.CashierRow, CorrectionExcelTemplateService.CashierInnColumn));
             var cashierInn = "";
             if (!string.IsNullOrWhiteSpace(cashierInnRaw))
             {
@@ -176,7 +176,7 @@ namespace EvvoDex.Services
 
                 // Rows whose column M contains "Успешно" are skipped entirely and only set
                 // HasSkippedRows.
-                if (CellText(ws.Cell(row, 13)).Contains("Успешно", StringComparison.OrdinalIgnoreCase))
+                if (CellText(ws.Cell(row, CorrectionExcelTemplateService.ResultColumnIndex)).Contains("Успешно", StringComparison.OrdinalIgnoreCase))
                 {
                     res.HasSkippedRows = true;
                     continue;
