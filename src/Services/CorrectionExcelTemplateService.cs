@@ -326,7 +326,7 @@ public sealed class CorrectionExcelTemplateService
     {
         var dir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "EvvoDexLite", "pending-results");
+            AppIdentity.DataFolder, "pending-results");
         Directory.CreateDirectory(dir);
         return dir;
     }

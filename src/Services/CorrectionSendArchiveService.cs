@@ -20,7 +20,7 @@ public sealed class CorrectionSendArchiveService
     private readonly object _sync = new();
     private long _lastSequence;
 
-    public CorrectionSendArchiveService(string appFolderName = "EvvoDexLite")
+    public CorrectionSendArchiveService(string appFolderName = AppIdentity.DataFolder)
     {
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         _archiveDir = Path.Combine(appData, appFolderName, "logs", "archive");
