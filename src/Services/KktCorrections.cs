@@ -388,7 +388,7 @@ namespace EvvoDex.Services
                 // Мера количества (тег 2108) — передаётся для ФФД ≥ 1.2
                 int? pMeasureUnit = req.IsFfd12OrHigher
                     ? FirstConst(svc, "LIBFPTR_PARAM_MEASUREMENT_UNIT")
-                    : (int?)null;
+                    : null;
                 // Every position gets the piece unit, whatever the item is.
                 int measureUnitValue = req.IsFfd12OrHigher
                     ? ResolveMeasurementUnit(svc, CorrectionMeasurementUnit.Piece)
@@ -397,10 +397,10 @@ namespace EvvoDex.Services
                 // Предмет (1212) и способ (1214) расчёта — передаются для ФФД ≥ 1.2
                 int? pPaymentObject = req.IsFfd12OrHigher
                     ? FirstConst(svc, "LIBFPTR_PARAM_PAYMENT_OBJECT")
-                    : (int?)null;
+                    : null;
                 int? pPaymentMethod = req.IsFfd12OrHigher
                     ? FirstConst(svc, "LIBFPTR_PARAM_PAYMENT_METHOD")
-                    : (int?)null;
+                    : null;
 
                 if (pName is null || pPrice is null || pQty is null)
                 {
