@@ -67,9 +67,6 @@ public static class CorrectionChecksTask
         return list;
     }
 
-    // ---- новая, плоская форма (basisType / basisDate / basisNumber /
-    //      productName / paymentType ...)
-
     private static CorrectionReceiptRequest ParseFlat(JsonElement c, int n)
     {
         string? ext = IdStr(c, "correctionId");
@@ -275,8 +272,6 @@ public static class CorrectionChecksTask
 
         return req;
     }
-
-    // ---------------------------------------------------- утилиты JSON
 
     private static string? IdStr(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v)
