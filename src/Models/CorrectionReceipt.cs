@@ -170,17 +170,17 @@ public enum CorrectionPaymentType
 }
 
 /// <summary>
-/// Статусы найденного ZIP-архива в диалоге истории.
+/// Статусы документа коррекции, загруженного из Excel.
 /// </summary>
 public enum CorrectionImportStatus
 {
     /// <summary>Только что загружен из файла — не проверен и не отправлен.</summary>
     Imported,
 
-    /// <summary>Архив прошёл проверку.</summary>
+    /// <summary>Документ прошёл проверку.</summary>
     Valid,
 
-    /// <summary>В архиве есть ошибки — его нельзя отправить.</summary>
+    /// <summary>В документе есть ошибки — его нельзя отправить.</summary>
     Invalid,
 
     /// <summary>Чек коррекции уже был отправлен на ККТ.</summary>

@@ -59,7 +59,7 @@ namespace EvvoDex.ViewModels
         /// <summary>Общий список ошибок для нижней панели.</summary>
         public ObservableCollection<string> AllIssues { get; } = new ObservableCollection<string>();
 
-        /// <summary>Кассир из ячейки F4 текущего листа (РНМ ККМ). Автоматически, без ручного ввода.</summary>
+        /// <summary>Кассир из ячейки C1 текущего листа (РНМ ККМ). Автоматически, без ручного ввода.</summary>
         public string CashierName
         {
             get => _cashierName;
@@ -73,7 +73,7 @@ namespace EvvoDex.ViewModels
         }
         private string _cashierName = "";
 
-        /// <summary>ИНН кассира из ячейки H5 текущего листа. Автоматически, без ручного ввода.</summary>
+        /// <summary>ИНН кассира из ячейки D1 текущего листа. Автоматически, без ручного ввода.</summary>
         public string CashierInn
         {
             get => _cashierInn;
@@ -389,7 +389,7 @@ namespace EvvoDex.ViewModels
             _lastImportedForRnm = connectedRegRaw; // запоминаем, для какого РНМ прочитали
             OpenInExcelCommand.RaiseCanExecuteChanged();
 
-            // Кассир берётся из выбранного листа: F4 — кассир, H5 — ИНН.
+            // Кассир берётся из выбранного листа: C1 — кассир, D1 — ИНН.
             CashierName = result.SheetCashierName ?? "";
             CashierInn = result.SheetCashierInn ?? "";
 

@@ -58,7 +58,7 @@ public static class CorrectionChecksTask
         }
         else
         {
-            // один чек объект-ом, без списка
+            // один чек объектом, без списка
             list.Add(ParseCheck(args, 1));
         }
         // Only an empty array reaches this. The single-object form always adds one check.
