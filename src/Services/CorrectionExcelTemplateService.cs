@@ -340,7 +340,7 @@ public sealed class CorrectionExcelTemplateService
             // string.GetHashCode is randomized per process in .NET 8. The suffix therefore differs
             // between runs for the same path, and only the FILE line identifies the workbook. The
             // stamp has millisecond precision.
-            var tmp = $"pending-{stamp}-{Math.Abs(filePath.GetHashCode())}.txt";
+            var fileName = $"pending-{stamp}-{Math.Abs(filePath.GetHashCode())}.txt";
             var lines = new List<string>
             {
                 "FILE\t" + filePath,
@@ -361,7 +361,7 @@ public sealed class CorrectionExcelTemplateService
                 }));
             }
             // Write failures are swallowed, and the pending copy is then lost.
-            File.WriteAllLines(Path.Combine(dir, tmp), lines, System.Text.Encoding.UTF8);
+            File.WriteAllLines(Path.Combine(dir, fileName), lines, System.Text.Encoding.UTF8);
         }
         catch { }
     }

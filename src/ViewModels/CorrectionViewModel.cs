@@ -598,15 +598,15 @@ namespace EvvoDex.ViewModels
                     BusyText = $"Отправка {i + 1}/{queue.Count}: {doc.Id}";
                     var stopBatch = false;
 
-                    bool opened;
+                    bool printed;
                     string reason;
                     CorrectionSendResult resultKind;
                     try
                     {
                         // A false result is treated as a driver or register failure. The friendly
                         // reason comes from the last error the register reported.
-                        opened = await _main.PrintCorrectionReceiptAsync(doc.ToRequest());
-                        if (opened)
+                        printed = await _main.PrintCorrectionReceiptAsync(doc.ToRequest());
+                        if (printed)
                         {
                             resultKind = CorrectionSendResult.Success;
                             reason = "Успешно";
@@ -620,7 +620,7 @@ namespace EvvoDex.ViewModels
                     }
                     catch (PaperOutException poex)
                     {
-                        opened = false;
+                        printed = false;
                         // Нет бумаги: пакет останавливаем.
                         reason = LibFptrErrors.Format(44, poex.Message);
                         resultKind = CorrectionSendResult.PaperOut;
@@ -629,7 +629,7 @@ namespace EvvoDex.ViewModels
                     }
                     catch (Exception ex)
                     {
-                        opened = false;
+                        printed = false;
                         // Первопричина из ККТ — в ячейку Excel, если она есть.
                         var kktReason = _main.LastKktErrorFriendly;
                         reason = string.IsNullOrEmpty(kktReason) ? ex.Message : kktReason + " — " + ex.Message;
@@ -643,7 +643,7 @@ namespace EvvoDex.ViewModels
 
                     batchResults.Add(new CorrectionExcelTemplateService.DocResult(doc, resultKind, reason));
 
-                    if (opened)
+                    if (printed)
                     {
                         ok++;
                         sentDocsToRemove.Add(doc);
