@@ -1,5 +1,3 @@
-using EvvoDex.Models;
-
 namespace EvvoDex.Views;
 
 public enum FileStatusKind
