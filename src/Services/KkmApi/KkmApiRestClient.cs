@@ -1,4 +1,0 @@
-
-namespace EvvoDex.Services.KkmApi
-{
-}

@@ -1,7 +1,0 @@
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Text.Json.Nodes;
-
-namespace EvvoDex.Services.KkmApi
-{
-}

@@ -1,5 +1,0 @@
-using EvvoDex.Utils;
-
-namespace EvvoDex.Services.KkmApi
-{
-}
