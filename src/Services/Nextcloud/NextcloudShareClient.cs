@@ -567,8 +567,7 @@ namespace EvvoDex.Services.Nextcloud
         /// <summary>Чтение небольшого текстового файла целиком.</summary>
         public async Task<string> ReadTextAsync(string path, CancellationToken ct = default)
         {
-            // 4L << 20 = 4 194 304 bytes, the same value as DefaultMaxReadBytes.
-            byte[] bytes = await ReadBytesAsync(path, maxBytes: 4L << 20, ct).ConfigureAwait(false);
+            byte[] bytes = await ReadBytesAsync(path, maxBytes: DefaultMaxReadBytes, ct).ConfigureAwait(false);
             return DecodeText(bytes);
         }
 
@@ -720,9 +719,9 @@ namespace EvvoDex.Services.Nextcloud
                     // Some servers send the file version only in OC-ETag, so it is used when the
                     // standard ETag header is absent.
                     string? etag = NormalizeETag(http.Headers.ETag?.Tag) ?? NormalizeETag(FirstHeader(http, "OC-ETag"));
-                    switch ((int)http.StatusCode)
+                    switch (http.StatusCode)
                     {
-                        case 206: // Partial Content — фрагмент с нужного места
+                        case HttpStatusCode.PartialContent: // фрагмент с нужного места
                             ContentRangeHeaderValue? range = http.Content.Headers.ContentRange;
                             // A 206 must start exactly at the requested offset. Appending data
                             // from another position would corrupt the file.
@@ -741,7 +740,7 @@ namespace EvvoDex.Services.Nextcloud
 
                             total = range.Length;
                             break;
-                        case 200: // сервер отдал файл целиком
+                        case HttpStatusCode.OK: // сервер отдал файл целиком
                             if (offset > 0)
                             {
                                 Log($"Сервер не продолжил загрузку «{name}» с места обрыва — качаю с начала.");
@@ -753,7 +752,7 @@ namespace EvvoDex.Services.Nextcloud
                             loaded = 0;
                             total = http.Content.Headers.ContentLength;
                             break;
-                        case 416: // Range Not Satisfiable — возможно, часть уже скачана целиком
+                        case HttpStatusCode.RequestedRangeNotSatisfiable: // возможно, часть уже скачана целиком
                             // Полностью скачанная часть должна подтвердиться и по ETag, и по размеру.
                             long? rangeTotal = http.Content.Headers.ContentRange?.Length;
                             // A 416 without an ETag is not taken as proof that the file changed.
@@ -1148,13 +1147,13 @@ namespace EvvoDex.Services.Nextcloud
                 // ones are stored.
                 using var request = new HttpRequestMessage(HttpMethod.Get, _link.ShareUrl);
                 using HttpResponseMessage resp = await SendAsync(request, ct).ConfigureAwait(false);
-                switch ((int)resp.StatusCode)
+                switch (resp.StatusCode)
                 {
-                    case 404:
+                    case HttpStatusCode.NotFound:
                         return (ShareProbeKind.Deleted, DeletedMessage);
-                    case 429:
+                    case HttpStatusCode.TooManyRequests:
                         return (ShareProbeKind.Throttled, ThrottledMessage);
-                    case 200:
+                    case HttpStatusCode.OK:
                         // The body is read only for 200, the only status where the page content
                         // matters.
                         if (IsPasswordPage(await SafeReadStringAsync(resp, ct).ConfigureAwait(false),
