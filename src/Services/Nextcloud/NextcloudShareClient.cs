@@ -784,8 +784,7 @@ namespace EvvoDex.Services.Nextcloud
 
                     // When the file changed after listing, the listed size no longer applies, so
                     // the total stays unknown instead of falling back to it.
-                    long? availableSize = total ?? (resumeMatchesSource ? expectedSize : null);
-                    total = availableSize;
+                    total ??= resumeMatchesSource ? expectedSize : null;
                     // A size mismatch with a matching ETag throws InvalidDataException. The retry
                     // loop in DownloadAsync does not catch that, so there is no second attempt.
                     if (resumeMatchesSource && expectedSize.HasValue && total.HasValue && total != expectedSize)
@@ -1351,8 +1350,8 @@ namespace EvvoDex.Services.Nextcloud
 
                 // The root takes its name from displayname, because its path is just "/". When
                 // displayname is absent, the last segment of the share path is used.
-                string name2 = relative == "/" ? PropValue(Dav + "displayname") ?? LastSegment(sharePath!) : LastSegment(relative);
-                entries.Add(new RemoteEntry(relative, name2, isFolder, size,
+                string name = relative == "/" ? PropValue(Dav + "displayname") ?? LastSegment(sharePath!) : LastSegment(relative);
+                entries.Add(new RemoteEntry(relative, name, isFolder, size,
                     ParseHttpDate(PropValue(Dav + "getlastmodified")),
                     NormalizeETag(PropValue(Dav + "getetag")),
                     PropValue(Oc + "fileid"),

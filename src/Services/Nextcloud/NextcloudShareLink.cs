@@ -279,13 +279,13 @@ public sealed record NextcloudShareLink
     /// <summary>Путь для URL: каждый сегмент процентно-кодируется, «/» между ними остаётся как «/».</summary>
     public static string EscapePath(string? path)
     {
-        var trimmed = NormalizePath(path);
-        if (trimmed == "/")
+        var normalized = NormalizePath(path);
+        if (normalized == "/")
             return "";
         // For example, "/a b/c#" becomes "a%20b/c%23". The root gives "", so BuildUrl can return
         // the root untouched.
         return string.Join("/",
-            trimmed[1..].Split('/', StringSplitOptions.None).Select(Uri.EscapeDataString));
+            normalized[1..].Split('/', StringSplitOptions.None).Select(Uri.EscapeDataString));
     }
 
     private static IEnumerable<(string Key, string Value)> ParseQuery(string? query)
