@@ -1022,7 +1022,7 @@ namespace EvvoDex.Services
                     }
                 }
 
-                var hh = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
+                var nowStr = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
                 int writtenCount = 0;
                 var batch = new List<ValueRange>(monthlyStats.Count);
 
@@ -1056,7 +1056,7 @@ namespace EvvoDex.Services
                         Enc(s.TotalAmount.ToString("0.00", CultureInfo.InvariantCulture), ref logAesKey),
                         Enc(s.SuccessAmount.ToString("0.00", CultureInfo.InvariantCulture), ref logAesKey),
                         Enc(s.FailAmount.ToString("0.00", CultureInfo.InvariantCulture), ref logAesKey),
-                        Enc(hh, ref logAesKey),
+                        Enc(nowStr, ref logAesKey),
                         Enc(closeShiftCount.ToString(), ref logAesKey),
                         Enc(printLastDocCopyCount.ToString(), ref logAesKey),
                         Enc(s.FailBreakdown, ref logAesKey)

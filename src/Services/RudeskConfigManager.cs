@@ -80,12 +80,12 @@ public class RudeskConfigManager
         }
 
         // 2. Ищем любую папку с подпапкой config
-        string appData2 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        string localAppData2 = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // Second pass: every immediate subfolder of both roots that has a "config" child. The
         // first one that yields an ID is cached. An access error on one root skips only the rest
         // of that root.
-        var scanPaths = new[] { appData2, localAppData2 };
+        var scanPaths = new[] { appData, localAppData };
         foreach (var scanPath in scanPaths)
         {
             if (!Directory.Exists(scanPath)) continue;
