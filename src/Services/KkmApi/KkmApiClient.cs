@@ -231,7 +231,7 @@ public sealed class KkmApiClient : IDisposable
         // Integer division counts only whole 2 MB blocks, and negative sizes count as zero. For
         // example, a 5 MB body gives 2 blocks, so the timeout is 7 minutes.
         var perMb = TimeSpan.FromMinutes(Math.Max(0, bodyBytes) / (2L * 1024 * 1024)); // минута за каждые полные 2 МБ
-        var t = TimeSpan.FromMinutes(5) + perMb;
+        var t = UploadTimeout + perMb;
         return t < UploadTimeout ? UploadTimeout : t;
     }
 
@@ -252,7 +252,7 @@ public sealed class KkmApiClient : IDisposable
             return "{\"state\":\"error\"}";
         // Any state other than exactly "success", including a missing one, is sent as "error".
         var state = full["state"]?.ToString() == "success" ? "success" : "error";
-        var result = new JsonObject { ["state"] = (JsonNode)state };
+        var result = new JsonObject { ["state"] = state };
         if (state == "error")
         {
             var reason = full["reason"]?.ToString();
