@@ -712,17 +712,17 @@ namespace EvvoDex.Services.Nextcloud
             {
                 // Таймаут простоя: отсчитывается заново после каждого полученного куска.
                 guard.CancelAfter(DownloadIdleTimeout);
-                (HttpResponseMessage http, NextcloudEndpoint ep) = await SendWithFallbackAsync(
+                (HttpResponseMessage resp, NextcloudEndpoint ep) = await SendWithFallbackAsync(
                     e => BuildRequest(HttpMethod.Get, e, path, offset), guard.Token).ConfigureAwait(false);
-                using (http)
+                using (resp)
                 {
                     // Some servers send the file version only in OC-ETag, so it is used when the
                     // standard ETag header is absent.
-                    string? etag = NormalizeETag(http.Headers.ETag?.Tag) ?? NormalizeETag(FirstHeader(http, "OC-ETag"));
-                    switch (http.StatusCode)
+                    string? etag = NormalizeETag(resp.Headers.ETag?.Tag) ?? NormalizeETag(FirstHeader(resp, "OC-ETag"));
+                    switch (resp.StatusCode)
                     {
                         case HttpStatusCode.PartialContent: // фрагмент с нужного места
-                            ContentRangeHeaderValue? range = http.Content.Headers.ContentRange;
+                            ContentRangeHeaderValue? range = resp.Content.Headers.ContentRange;
                             // A 206 must start exactly at the requested offset. Appending data
                             // from another position would corrupt the file.
                             if (range is not { From: { } from } || from != offset)
@@ -750,11 +750,11 @@ namespace EvvoDex.Services.Nextcloud
                             // opens with Create, which truncates the old partial data.
                             offset = 0;
                             loaded = 0;
-                            total = http.Content.Headers.ContentLength;
+                            total = resp.Content.Headers.ContentLength;
                             break;
                         case HttpStatusCode.RequestedRangeNotSatisfiable: // возможно, часть уже скачана целиком
                             // Полностью скачанная часть должна подтвердиться и по ETag, и по размеру.
-                            long? rangeTotal = http.Content.Headers.ContentRange?.Length;
+                            long? rangeTotal = resp.Content.Headers.ContentRange?.Length;
                             // A 416 without an ETag is not taken as proof that the file changed.
                             bool suitable = etag == null || string.Equals(etag, meta?.ETag, StringComparison.Ordinal);
                             long? full = rangeTotal ?? meta?.Size ?? expectedSize;
@@ -767,7 +767,7 @@ namespace EvvoDex.Services.Nextcloud
                             Log($"Сервер не принял докачку «{name}» (HTTP 416) — качаю заново.");
                             return null;
                         default:
-                            throw await ErrorFromResponseAsync(http, path, guard.Token).ConfigureAwait(false);
+                            throw await ErrorFromResponseAsync(resp, path, guard.Token).ConfigureAwait(false);
                     }
 
                     SetEndpoint(ep);
@@ -807,7 +807,7 @@ namespace EvvoDex.Services.Nextcloud
                     await using (var fileStream = new FileStream(part, offset > 0 ? FileMode.Append : FileMode.Create,
                         FileAccess.Write, FileShare.Read, CopyBufferSize, FileOptions.Asynchronous))
                     {
-                        await using (Stream netStream = await http.Content.ReadAsStreamAsync(guard.Token).ConfigureAwait(false))
+                        await using (Stream netStream = await resp.Content.ReadAsStreamAsync(guard.Token).ConfigureAwait(false))
                         {
                             byte[] buffer = new byte[CopyBufferSize];
                             int lastPercent = Percent(loaded, total);
