@@ -1,1091 +1,735 @@
+using EvvoDex.Models;
+using EvvoDex.Services;
+using EvvoDex.Utils;
+using Microsoft.Win32;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using System.Xml.Linq;
-using ClosedXML.Excel;
-using EvvoDex.Models;
-using EvvoDex.Services;
 using EvvoDex.Services.KkmApi;
-using Microsoft.Win32;
+using static EvvoDex.Services.KktChecks;
 
-namespace EvvoDex.ViewModels;
-
-public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
+namespace EvvoDex.ViewModels
 {
-    private const string DEFAULT_SPREADSHEET_ID = "YOUR_SPREADSHEET_ID";
-    private const string DEFAULT_WORKSHEET_NAME = "KKT_INFO";
-    private const bool DEFAULT_ENABLED = true;
-
-    private readonly KktFacade _kkt;
-    private readonly FileLogger _logger;
-    private readonly KktHealthService _healthService;
-    private readonly NoticeBuilder _noticeBuilder;
-    private readonly Dispatcher _uiDispatcher;
-    private readonly DispatcherTimer _subscriptionCheckTimer;
-
-    private bool _busy;
-    private bool _disposed;
-    private KktSnapshot _previousSnap;
-
-    // ─── Activation / subscription state ───────────────────
-    private bool _isActivated;
-    private bool _hasCorrectionsSubscription;
-    private bool _isSubscriptionActive;
-    private DateTime? _subscriptionEndDateTime;
-    private bool _clockTampered;
-    // Activation lookups started at connect that have not ended; correction tasks wait for them.
-    private int _activationLookupsPending;
-
-    // ─── Tag 2108 after activation ─────────────────────────
-    private bool _tag2108Enabled;
-
-    private readonly DispatcherTimer _cloudRetryTimer;
-    private CancellationTokenSource _checksExportCts;
-
-    // KKM HTTP API: client, token state, failure streaks.
-    private KkmApiClient _kkmApiClient;
-    private int _kkmApiErrorStreak;
-    // True while a correction-document window is open.
-    private volatile bool _correctionWindowOpen;
-    private KkmApiState _kkmApiState = KkmApiState.TokenUnavailable;
-    private const int PendingMaxAttempts = 10;
-    private const string WaitArchive = ".wait-archive";
-    private const string WaitWorse = ".wait-worse";
-    private const string WaitBusy = ".wait-busy";
-    private volatile bool _kkmTaskBusyHeld;
-    // Last "token unavailable" message already logged.
-    private string _kkmTokenVaultErrorLogged;
-    // Consecutive config-call failures.
-    private int _kkmApiConfigStreak;
-// ────────────────────────────────────────────────────────
-
-    // ─── Unattended overnight cycle (24 h) ──────────────────
-    private const int NightRunCatchUpUntilHour = 6;
-    private const int NightRunMaxAttempts = 3;
-    private string _nightRunAttemptsFor;
-    private int _nightRunAttempts;
-    private DateTime? _nightRunLastAttemptAt;
-    private DispatcherTimer _nightRunTimer;
-    private volatile bool _nightRunActive;
-    private volatile bool _nightRunOwnsBusy;
-    private const int NightShutdownChecks = 3;
-    private bool _nightShutdownRunning;
-    private string _nightShutdownDecidedFor;
-    private const int NightShutdownUntilHour = 3;
-    // ────────────────────────────────────────────────────────
-
-    // ─── Cloud connection state ─────────────────────────────
-    private CloudConnState _cloudState = CloudConnState.Unknown;
-    // ────────────────────────────────────────────────────────
-
-    // ─── Export mode selection (Все чеки / Последние N / Период) ──
-    private bool _isLogEnabled;
-    private int _exportMode;
-    private DateTime? _exportDateFrom;
-    private DateTime? _exportDateTo;
-
-    // ─── Auto-update state ───────────────────────────────────
-    private bool _updateAvailable;
-    private UpdateInfo _pendingUpdate;
-    private bool _isDownloading;
-    private int _downloadPercent;
-    private CancellationTokenSource _updateCts;
-    private bool _updatePostponed;
-
-    // ─── Device info expanded ────────────────────────────
-    private bool _isDeviceInfoExpanded;
-    // ────────────────────────────────────────────────────────
-
-    // ─── Search mode toggle + IP address ───────────────────────
-    private bool _isIpMode;
-    private bool _isScanning;
-    private FoundKkmDevice _selectedDevice;
-    // ────────────────────────────────────────────────────────
-
-    // Log panel
-    public const int LiveLogCapacity = 200;
-    private bool _isLogPanelExpanded;
-
-    // ─── Startup settings ──
-    private bool _autoConnectOnStartup;
-    private bool _minimizeToTray;
-    // ────────────────────────────────────────────────────────
-
-    // ─── Cloud logging env configuration ───────────────────
-
-    private void InitializeCloudLoggingFromEnvironment()
+    public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
-        try
+        private readonly GoogleSheetsKktLogService _cloudLog = new GoogleSheetsKktLogService(AppIdentity.DataFolder);
+        private readonly AppUpdateService _updateService = new AppUpdateService();
+        private string _busyText = "";
+        private KktSnapshot _snap = new KktSnapshot();
+        private string _subscriptionEndDateStr = "";
+        /// <summary>
+        /// -1 means no sheet row is known yet. The cloud methods require 2 or more.
+        /// </summary>
+        private int _currentSheetRow = -1;
+        private string _currentLicenseKey = "";
+        // Лента событий согласно ТЗ части 3.1
+        public ObservableCollection<string> LogEntries { get; } = new ObservableCollection<string>();
+
+        // ---------------- Кэш 2108 (KKT_LOG) ----------------
+        private readonly CorrectionSendArchiveService _correctionArchive = new CorrectionSendArchiveService(AppIdentity.DataFolder);
+        private readonly NetworkInfoService _networkInfo = new NetworkInfoService();
+        private string _operatorInn = "";
+        // ---------------- Сервис ККМ (KKT_API) ----------------
+        private readonly CancellationTokenSource _kkmApiCts = new CancellationTokenSource();
+        private readonly object _kkmApiClientLock = new object();
+        private bool _kkmApiEnabled = true;
+        private string _kkmApiEnvironment = "prod";   // "prod" | "test"
+        private string _kkmApiStatusText = "";
+        private string _kkmApiLastTaskText = "";
+        private string _kkmApiToken = "";
+        // «Разбудить» цикл опроса KKT_API, например когда оператор ввёл новый токен
+        private readonly SemaphoreSlim _kkmApiWake = new SemaphoreSlim(0, 1);
+        /// <summary>
+        /// Task IDs are compared exactly, case-sensitively.
+        /// </summary>
+        private readonly HashSet<string> _kkmApiRejectedTasks = new(StringComparer.Ordinal);
+        private string _kkmRememberedKey = "";
+        private readonly HashSet<string> _kkmTokenCleaned = new(StringComparer.Ordinal);
+        private readonly Dictionary<string, (DateTime First, int Suppressed)> _kkmApiLogSeen = new();
+
+        // ---------------- Ночной цикл ----------------
+        private readonly AsyncLocal<bool> _nightRunFlow = new AsyncLocal<bool>();
+        private bool _nightRunEnabled = true;
+        private string _nightRunStatusText = "";
+        private bool _nightShutdownEnabled = true;
+        /// <summary>Предупреждения для UI.</summary>
+        public ObservableCollection<UiNotice> Notices { get; } = new ObservableCollection<UiNotice>();
+
+        /// <summary>Краткий текст причин блокировки для колонки Google-таблицы.</summary>
+        public string KkmBlockReasonsText { get; private set; } = "";
+        private string _lastLoggedBlockReasons = "";
+
+
+        // --- Кэш и состояние подключения (v1.2.013) ---
+        private string _cloudLastError = "";
+        private ZeroSumsDisableResult _zeroSumsState = ZeroSumsDisableResult.NotSupported;
+        private string _toiletCodeText = "";
+        private string _exportLastNText = "10";
+        private string _updateButtonText = "Обновить";
+        private string _downloadStatusText = "";
+        /// <summary>
+        /// "---" is the no-ID marker that the cloud calls translate to null.
+        /// </summary>
+        private string _rudeskId = "---";
+        private string _kkmIpAddress = "";
+        private string _kkmIpPort = "5555";
+        public ObservableCollection<FoundKkmDevice> FoundDevices { get; } = new ObservableCollection<FoundKkmDevice>();
+        public ObservableCollection<LogEvent> LiveLog { get; } = new ObservableCollection<LogEvent>();
+        private bool _startWithWindows = true;
+        private bool _trayNotifications = true;
+
+        public MainViewModel(FileLogger logger = null)
         {
-            var settingsStore = new AppSettingsStore("EvvoDexLite");
-            var settings = settingsStore.Load();
+            // Falls back to the current thread's dispatcher when there is no WPF Application.
+            _uiDispatcher = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
+            _logger = logger ?? new FileLogger(AppIdentity.DataFolder);
+            _kkt = new KktFacade();
+            _healthService = new KktHealthService();
+            _noticeBuilder = new NoticeBuilder("https://shop.example/order/fn-replacement");
 
-            // A key file named by the environment is imported on every start, even when a key is
-            // already stored. The embedded resource, then service_account.json next to the
-            // executable, are tried only when no key is stored yet.
-            var envKeyPath =
-                Environment.GetEnvironmentVariable("KKT_GOOGLE_SA_JSON_PATH")
-                ?? Environment.GetEnvironmentVariable("KKT_GCP_SA_PATH");
+            OperatorInn = InnRuntimeStore.GetCurrentInn() ?? "";
+            LoadSavedIpSettings();
+            LoadUiSettings();
+            // Cloud setup runs in the background so the constructor does not wait on the network.
+            // Its errors are only logged.
+            _ = Task.Run(() => { try { InitializeCloudLoggingFromEnvironment(); } catch (Exception ex) { Log($"Cloud init (bg) EX: {ex.Message}"); } });
 
-            if (!string.IsNullOrWhiteSpace(envKeyPath) && File.Exists(envKeyPath))
+            ConnectCommand = new RelayCommand(() => ConnectAsync(), () => !_busy && !_disposed);
+            DisconnectCommand = new RelayCommand(() => DisconnectAsync(), () => IsConnected && !_busy && !_disposed);
+            CheckShiftCommand = new RelayCommand(() => RefreshAsync(), () => IsConnected && !_busy && !_disposed);
+            OpenShiftCommand = new RelayCommand(() => OpenShiftAsync(), () => IsConnected && IsActivated && !_busy && !_disposed);
+            CloseShiftAllCommand = new RelayCommand(() => CloseShiftAllAsync(), () => IsConnected && IsActivated && !_busy && !_disposed);
+            PrintLastDocCopyCommand = new RelayCommand(() => PrintLastDocCopyAsync(), () => IsConnected && IsActivated && !_busy && !_disposed);
+            OpenCorrectionCommand = new RelayCommand(OpenCorrection, () => CanOpenCorrections && !_disposed);
+            ExportFnChecksCommand = new RelayCommand(() => ExportFnChecksJsonAsync(), () => IsConnected && !_busy && !_disposed);
+            ExportKktSettingsCommand = new RelayCommand(() => ExportKktSettingsAsync(), () => IsConnected && !_busy && !_disposed);
+            ImportKktSettingsCommand = new RelayCommand(() => ImportKktSettingsAsync(), () => IsConnected && !_busy && !_disposed);
+            WriteToiletCodeCommand = new RelayCommand(() => WriteToiletCodeAsync(), () => IsConnected && !_busy && !_disposed);
+
+            // Автопоиск
+            ScanNetworkCommand = new RelayCommand(() => ScanNetworkAsync(), () => !_isScanning && !_disposed);
+
+            // UI команды (v1.2.013)
+            InitUiCommands();
+
+            // Сервис ККМ: опрос задач для сервера выгрузки чеков
+            InitKkmApi();
+
+            // Ночной цикл
+            InitNightRun();
+
+            // Выгрузка чеков пользователю в «Документы» (json) и токен для неё
+            InitDocumentsExport();
+
+            // Команды обновления
+            UpdateCommand = new RelayCommand(() => DownloadUpdateAsync(), () => _updateAvailable && !_isDownloading && !IsConnected && !_disposed);
+            PostponeUpdateCommand = new RelayCommand(() => PostponeUpdate(), () => _updateAvailable && !_isDownloading && !_disposed);
+            CancelUpdateCommand = new RelayCommand(() => CancelUpdateDownload(), () => _isDownloading && !_disposed);
+            CheckUpdatesCommand = new RelayCommand(() => ManualCheckForUpdatesAsync(), () => !_busy && !_disposed);
+
+            // Тихий однократный опрос update.json (без пуша при ошибке, согласно ТЗ)
+            CheckForUpdatesOnStartupAsync();
+
+            // Таймер проверки истечения подписки (каждые 30 сек)
+            _subscriptionCheckTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+            // Expiry is noticed within 30 s of the end date passing.
+            _subscriptionCheckTimer.Tick += (_, _) => CheckSubscriptionExpiry();
+            _subscriptionCheckTimer.Start();
+
+            // Retry-timer: пере-подключаем к Google Sheets, как только сеть восстановится
+            _cloudRetryTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+            // Retries only while a register is connected and the cloud is marked Offline.
+            // Exceptions are caught here because this handler is async void.
+            _cloudRetryTimer.Tick += async (_, _) =>
             {
-                _cloudLog.ImportServiceAccountFromFile(envKeyPath, deleteSource: false, Log);
-            }
-            else if (!_cloudLog.HasServiceAccountKey())
-            {
-                if (TryImportEmbeddedServiceAccount())
-                {
-                    Log("Google Sheets: embedded service_account.json импортирован.");
-                }
-                else
-                {
-                    var localKeyPath = Path.Combine(AppContext.BaseDirectory, "service_account.json");
+                if (_disposed) return;
+                if (!_snap.IsConnected) return;
+                if (CloudState != CloudConnState.Offline) return;
 
-                    if (File.Exists(localKeyPath))
-                    {
-                        _cloudLog.ImportServiceAccountFromFile(localKeyPath, deleteSource: false, Log);
-                        Log("Google Sheets: local service_account.json импортирован.");
-                    }
-                }
-            }
+                Log("Авто-retry FindAndApplyActivation (CloudState=Offline)…");
+                try { await FindAndApplyActivationAsync(); }
+                catch (Exception ex) { Log($"Cloud retry EX: {ex.Message}"); }
+            };
+            _cloudRetryTimer.Start();
 
-            // Precedence runs from the environment variables, in the order listed, to saved
-            // settings and then the built-in default. A blank saved ID is not skipped here, so it
-            // reaches the check below and Configure is not called.
-            var spreadsheetId =
-                Environment.GetEnvironmentVariable("KKT_GOOGLE_SHEETS_ID")
-                ?? Environment.GetEnvironmentVariable("KKT_GOOGLE_SHEET_ID")
-                ?? settings.GoogleSpreadsheetId
-                ?? DEFAULT_SPREADSHEET_ID;
+            // Notice sources are wired before the first rebuild, so later changes also trigger a
+            // rebuild.
+            WireNotices();
+            RebuildNotices();
+            RaiseAll();
 
-            // Unlike the spreadsheet ID, a blank saved tab name is treated as unset and falls
-            // through to the default.
-            var worksheetName =
-                Environment.GetEnvironmentVariable("KKT_GOOGLE_SHEETS_TAB")
-                ?? Environment.GetEnvironmentVariable("KKT_GOOGLE_SHEET_TAB")
-                ?? (string.IsNullOrWhiteSpace(settings.GoogleWorksheetName) ? null : settings.GoogleWorksheetName)
-                ?? DEFAULT_WORKSHEET_NAME;
-
-            var enabledRaw = Environment.GetEnvironmentVariable("KKT_GOOGLE_SHEETS_ENABLED");
-
-            // When the variable is set, only "0" or "false" in any letter case disables cloud
-            // logging. Any other value, such as "no", enables it.
-            var enabled = string.IsNullOrWhiteSpace(enabledRaw)
-                ? settings.GoogleSheetsEnabled || DEFAULT_ENABLED
-                : !enabledRaw.Equals("0", StringComparison.OrdinalIgnoreCase) &&
-                  !enabledRaw.Equals("false", StringComparison.OrdinalIgnoreCase);
-
-            if (!string.IsNullOrWhiteSpace(spreadsheetId))
-            {
-                _cloudLog.Configure(spreadsheetId, worksheetName, enabled, Log);
-            }
-            else
-            {
-                Log("Google Sheets: SpreadsheetId не задан.");
-            }
-
-            Log($"Google Sheets init => enabled={enabled}, tab={worksheetName}, keyStored={_cloudLog.HasServiceAccountKey()}");
+            UiLog(LogLevel.Info, $"Программа запущена, версия {AppVersion.Current}.");
         }
-        catch (Exception ex)
+
+        public void Dispose()
         {
-            // Any failure here is only logged, so startup continues with cloud logging
-            // unconfigured or partly configured.
-            Log("InitializeCloudLoggingFromEnvironment EX: " + ex.Message);
+            if (_disposed) return;
+            _disposed = true;
+
+            try { _subscriptionCheckTimer.Stop(); } catch { }
+            try { _cloudRetryTimer.Stop(); } catch { }
+            try { StopNightRun(); } catch { }
+            try { _checksExportCts?.Cancel(); } catch { }
+            // Остановить опрос KKT_API ДО ожидания busy/освобождения ККМ
+            try { DisposeKkmApi(); } catch { }
+            // Wait for the running cash-register operation before disposing the driver, so it is
+            // not closed mid-command. After the limit it is disposed anyway.
+            try { WaitBusyReleased(TimeSpan.FromSeconds(5)); } catch { }
+            try { _kkt.Dispose(); } catch { }
+            GC.SuppressFinalize(this);
         }
-    }
-
-    private bool TryImportEmbeddedServiceAccount()
-    {
-        try
+        private void WaitBusyReleased(TimeSpan limit)
         {
-            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("EvvoDex.service_account.json");
-            if (stream == null)
-                return false;
-
-            // A fresh GUID name per call keeps concurrent or leftover temp files from colliding.
-            var tmpPath = Path.Combine(Path.GetTempPath(), $"dorvilor_sa_{Guid.NewGuid():N}.json");
-
-            try
+            var sw = Stopwatch.StartNew();
+            // On the UI thread a plain sleep loop would starve the continuation that clears _busy.
+            // Each pass therefore pushes a nested dispatcher frame, which lets queued work run
+            // until the Background-priority item ends the frame.
+            bool haveDispatcher = _uiDispatcher.CheckAccess();
+            while (_busy && sw.Elapsed < limit)
             {
-                using (var fs = File.Create(tmpPath))
-                    stream.CopyTo(fs);
-                // The import reads from a path, so the resource has to be copied to disk first. If
-                // the import throws, the outer catch returns false after the finally block has
-                // already deleted the file.
-                _cloudLog.ImportServiceAccountFromFile(tmpPath, deleteSource: false, Log);
-                return true;
+                if (haveDispatcher)
+                {
+                    var frame = new DispatcherFrame();
+                    _uiDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                    Dispatcher.PushFrame(frame);
+                }
+                // The 50 ms pause keeps the wait from spinning when called off the UI thread,
+                // where no frame is pushed.
+                Thread.Sleep(50);
             }
-            finally
+            if (_busy) Log("Закрытие программы: операция с кассой не завершилась за 5 с — закрываю драйвер ККМ.");
+        }
+
+        // -------------------------------------------------------------
+        // Проверка истечения подписки (из ТЗ)
+        // -------------------------------------------------------------
+        private void CheckSubscriptionExpiry()
+        {
+            if (!_subscriptionEndDateTime.HasValue) return;
+            if (DateTime.Now <= _subscriptionEndDateTime.Value) return;
+            // Acts only on the active-to-expired transition, so the log and notifications fire
+            // once. Only ApplySheetRowData can set the subscription active again.
+            if (!_isSubscriptionActive) return;
+
+            _isSubscriptionActive = false;
+            // Corrections share the same subscription, so they expire with it.
+            _hasCorrectionsSubscription = false;
+
+            Log($"Подписка истекла (срок: {_subscriptionEndDateStr}).");
+
+            OnPropertyChanged(nameof(IsSubscriptionActive));
+            OnPropertyChanged(nameof(HasCorrectionsSubscription));
+            OnPropertyChanged(nameof(CanOpenCorrections));
+            OnPropertyChanged(nameof(SubscriptionHint));
+            RaiseCommandStates();
+            RebuildNotices();
+        }
+        // -------------------------------------------------------------
+        // Облачная интеграция (Google Sheets)
+        // -------------------------------------------------------------
+        public async Task FindAndApplyActivationAsync()
+        {
+            // The registration number is read once, so all retries and the sheet lookup use the
+            // same value even if the snapshot changes meanwhile. "-" means it is not known.
+            string rnmForFail = _snap.KktRegNumber;
+            if (string.IsNullOrWhiteSpace(rnmForFail) || rnmForFail == "-")
+                return; // касса не подключена или рнм неизвестен
+
+            // UI-лампочка: запускаем проверку. Фактический результат перезапишет ниже.
+            await UiInvokeAsync(() => CloudState = CloudConnState.Checking).ConfigureAwait(false);
+
+            // Pre-check доступности Google Sheets — быстрый TCP-петинг vs ~10 с зависания HTTP
+            var probe = await CloudConnectivityCheck.ProbeAsync(2000).ConfigureAwait(false);
+            if (!probe.Reachable)
             {
+                Log($"Облако недоступно: {probe}");
+                await UiInvokeAsync(() =>
+                {
+                    CloudLastError = probe.Reason.ToString() + ": " + probe.Detail;
+                    CloudState = CloudConnState.Offline;
+                }).ConfigureAwait(false);
+                return;
+            }
+
+            const int maxAttempts = 4;
+            Exception lastEx = null;
+            // There must be one entry per attempt. The delays before attempts are 0, 1, 2 and 4 s,
+            // so up to 7 s of waiting plus four sheet calls.
+            int[] backoffsMs = { 0, 1000, 2000, 4000 };
+
+            for (int attempt = 0; attempt < maxAttempts; attempt++)
+            {
+                if (backoffsMs[attempt] > 0)
+                    await Task.Delay(backoffsMs[attempt]).ConfigureAwait(false);
+
                 try
                 {
-                    File.Delete(tmpPath);
-                }
-                catch (Exception ex)
-                {
-                    // Секрет лежал ровно столько, чтобы импорт прочитал его — файл обязан исчезать.
-                    Log("TryImportEmbeddedServiceAccount: не удалось удалить tmp-файл " + tmpPath + ": " + ex.Message);
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            Log("TryImportEmbeddedServiceAccount EX: " + ex.Message);
-            return false;
-        }
-    }
+                    // "---" is the initial RudeskId and means no ID, which is sent as null. Spaces
+                    // are removed, so "123 456 789" becomes "123456789".
+                    string redClientForSheet = (RudeskId == null || RudeskId == "---")
+                        ? null
+                        : RudeskId.Replace(" ", "").Trim();
 
-    // ─── Connect / disconnect ────────────────────────────────
+                    var data = await _cloudLog.FindOrCreateByRnmAsync(rnmForFail, _snap, Log, redClientForSheet).ConfigureAwait(false);
+                    if (data == null)
+                    {
+                        // Не исключение, но и не строка — идём по retry-петле.
+                        Log($"FindOrCreateByRnm: попытка {attempt + 1}/{maxAttempts} вернула null.");
+                        // Cleared so that, if the last attempt returns null, the final error says
+                        // "empty response" rather than repeating an older exception.
+                        lastEx = null;
+                        continue;
+                    }
 
-    private async Task ConnectAsync() =>
-        await RunBusy(async () =>
-        {
-            BusyText = "Идёт поиск ККТ...";
-            Log("=== CONNECT CLICK ===");
-
-            UiLog(LogLevel.Info, _isIpMode
-                ? $"Подключение к ККМ по адресу {_kkmIpAddress}:{_kkmIpPort}…"
-                : "Поиск ККМ по USB…");
-
-            if (_isIpMode)
-            {
-                var host = _kkmIpAddress?.Trim();
-
-                if (string.IsNullOrWhiteSpace(host))
-                {
-                    BusyText = "Укажите IP-адрес ККМ.";
-                    Log("Попытка подключения без IP-адреса.");
+                    // The sheet row, license key and flags are applied on the UI thread, because
+                    // ApplySheetRowData raises PropertyChanged and command-state changes.
+                    await UiInvokeAsync(() =>
+                    {
+                        _currentSheetRow = data.SheetRow;
+                        // ИНН из строки таблицы не затираем.
+                        _currentLicenseKey = data.LicenseKey ?? "";
+                        ApplySheetRowData(data);
+                        CloudLastError = "";
+                        CloudState = CloudConnState.Online;
+                    }).ConfigureAwait(false);
                     return;
                 }
-
-                // A port that is missing, non-numeric or outside 1–65535 falls back to 5555, so
-                // "70000" or "abc" both connect to 5555.
-                if (!int.TryParse(_kkmIpPort, out var port) || port <= 0 || port > 65535)
-                    port = 5555;
-
-                Log($"IP-режим: {host}:{port}");
-                _snap = await _kkt.ConnectByIpAsync(Log, host, port);
-            }
-            else
-            {
-                _snap = await _kkt.ConnectAsync(Log);
-            }
-
-            // The baseline is cleared so that nothing is compared with a snapshot taken before
-            // this connection.
-            _previousSnap = null;
-
-            RaiseAll();
-            RebuildNotices();
-
-            if (IsConnected)
-                UiLog(LogLevel.Success, $"ККМ подключена: {ModelName} (зав. № {SerialNumber}).");
-            else
-                UiLog(LogLevel.Error, "ККМ не найдена. Проверьте кабель/питание или задайте IP вручную.");
-
-            // Move all potentially slow operations (network, device) to background.
-            Interlocked.Increment(ref _activationLookupsPending);
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    // Each background step has its own try so that one failure does not stop the
-                    // rest. Activation runs first, and the cloud is updated again after the 2108
-                    // step so the report carries _tag2108Enabled.
-                    await FindAndApplyActivationAsync();
-                }
                 catch (Exception ex)
                 {
-                    Log("Bg FindAndApplyActivation EX: " + ex.Message);
+                    lastEx = ex;
+                    Log($"FindOrCreateByRnm (attempt {attempt + 1}): {ex.Message}");
                 }
-                finally
-                {
-                    Interlocked.Decrement(ref _activationLookupsPending);
-                }
-
-                try
-                {
-                    await SmartUpdateToCloudAsync();
-                }
-                catch (Exception ex)
-                {
-                    Log("Bg SmartUpdateToCloud EX: " + ex.Message);
-                }
-
-                // ─── Zero-sums check (after activation block) ──
-                try
-                {
-                    var result = await Task.Run(() => KktChecks.TryDisableZeroSumsPrinting(_kkt.Service, Log));
-                    ZeroSumsState = result;
-                    Log("Нулевые суммы Z-отчёта: " + result.ToString());
-                }
-                catch (Exception ex)
-                {
-                    Log("TryDisableZeroSumsPrinting (bg): " + ex.Message);
-                    // A failed attempt sets Failed explicitly, so ZeroSumsState always reflects
-                    // this connection's outcome.
-                    ZeroSumsState = KktChecks.ZeroSumsDisableResult.Failed;
-                }
-
-                // ─── Toilet code ("код от туалета") read-back ──
-                try
-                {
-                    var kktCode = await Task.Run(() => KktChecks.TryReadToiletCodeFromCliche(_kkt.Service, Log));
-                    // The code is applied only if the register is still connected, because the
-                    // user may have disconnected while the read was running. The property is set
-                    // on the UI dispatcher.
-                    if (kktCode != null && _snap.IsConnected)
-                        await UiInvokeAsync(() => { ToiletCodeText = kktCode; });
-                }
-                catch (Exception ex)
-                {
-                    Log("Чтение кода от туалета (bg): " + ex.Message);
-                }
-
-                // ─── Tag 2108 setup ──
-                try
-                {
-                    _tag2108Enabled = await Task.Run(() =>
-                        EvvoDex.Services.KktChecks.TryEnableAutoMeasurementUnitInDriver(_kkt.Service, Log));
-
-                    await SmartUpdateToCloudAsync();
-                }
-                catch (Exception ex)
-                {
-                    Log("AutoMeasurementUnit (bg): " + ex.Message);
-                    // On an exception the flag is reset, so the cloud report never shows 2108 as
-                    // enabled after a failed setup.
-                    _tag2108Enabled = false;
-                }
-                // ────────────────────────────────────────────
-
-                try
-                {
-                    await SyncCorrectionLogToCloudAsync();
-                }
-                catch (Exception ex)
-                {
-                    Log("Bg SyncCorrectionLogToCloudAsync EX: " + ex.Message);
-                }
-            });
-
-            // The baseline is taken right after the background task is started, not after it
-            // finishes, so values it changes later are compared against this snapshot.
-            _previousSnap = CloneSnap(_snap);
-        });
-
-    /// <summary>Главное окно отмечает, что окно чеков коррекции открыто (его читают ночной прогон и задачи сервиса ККМ).</summary>
-    public void SetCorrectionWindowOpen(bool open) => _correctionWindowOpen = open;
-
-    /// <summary>
-    /// Returns true when there is nothing to release or when a disconnect was started. The
-    /// disconnect is not awaited, so the port may still be held when this returns. Returns false,
-    /// leaving the connection open, while a busy operation, the overnight cycle or a correction
-    /// window is active.
-    /// </summary>
-    public bool TryDisconnectForHiddenWindow()
-    {
-        if (_disposed || !_snap.IsConnected)
-        {
-            return true;
-        }
-
-        if (_busy || _nightRunActive || _correctionWindowOpen)
-        {
-            return false;
-        }
-
-        Log("Окно свёрнуто — отключаюсь от ККМ, порт освобождается.");
-        _ = DisconnectAsync();
-        return true;
-    }
-
-    private async Task DisconnectAsync() =>
-        await RunBusy(async () =>
-        {
-            BusyText = "Отключение...";
-            Log("=== DISCONNECT CLICK ===");
-            UiLog(LogLevel.Info, "Отключение от ККМ.");
-
-            _snap = _kkt.Disconnect(Log);
-            _previousSnap = null;
-            // The known spreadsheet row is forgotten, with -1 meaning none, so the next connection
-            // does not write into the row of a previous register.
-            _currentSheetRow = -1;
-
-            RaiseAll();
-            RebuildNotices();
-
-            if (UpdateAvailable && _pendingUpdate != null)
-                UiLog(LogLevel.Info, $"ККМ отключена — можно установить обновление {_pendingUpdate.NewVersion.ToString(3)}.");
-        });
-
-    private async Task RefreshAsync() =>
-        await RunBusy(async () =>
-        {
-            BusyText = "Обновляю данные...";
-            Log("=== REFRESH CLICK ===");
-
-            _snap = await _kkt.RefreshShiftAsync(Log);
-
-            RaiseAll();
-            RebuildNotices();
-
-            await SmartUpdateToCloudAsync();
-
-            _previousSnap = CloneSnap(_snap);
-        });
-
-    private async Task OpenShiftAsync()
-    { 
-            // The activation check runs outside RunBusy, so a blocked request never enters the
-            // busy state. BusyText only carries the message.
-            if (!IsActivated)
-            {
-                BusyText = "Нет активации. Обратитесь к администратору.";
-                Log("Открытие смены заблокировано: нет активации.");
-                return;
-            }
-        await RunBusy(async () =>
-        {
-            BusyText = "Открываю смену...";
-            Log("=== OPEN SHIFT CLICK ===");
-
-            _snap = await _kkt.OpenShiftIfClosedAsync(Log);
-
-            RaiseAll();
-            RebuildNotices();
-
-            await SmartUpdateToCloudAsync();
-
-            _previousSnap = CloneSnap(_snap);
-        });
-    }
-
-    private async Task CloseShiftAllAsync() =>
-        await RunBusy(async () =>
-        {
-            BusyText = "Закрываю смену...";
-            Log("=== CLOSE SHIFT ALL CLICK ===");
-            UiLog(LogLevel.Info, "Закрытие смены (Z-отчёт)…");
-
-            _snap = await _kkt.CloseShiftAndRefreshAsync(Log, false);
-
-            // The counter is incremented before the close is verified, so failed closes are
-            // counted too.
-            IncrementButtonCounter(s => s.CloseShiftCounts);
-
-            RaiseAll();
-            RebuildNotices();
-
-            await SmartUpdateToCloudAsync();
-
-            _previousSnap = CloneSnap(_snap);
-
-            // Success is judged by the refreshed shift text rather than by the call's return
-            // value. The comparison ignores case.
-            if (!string.Equals(_snap.ShiftText, "ЗАКРЫТА", StringComparison.OrdinalIgnoreCase))
-            {
-                BusyText = "Не удалось закрыть смену. Проверьте ОФД/ФН.";
-                Log("Закрытие смены не подтверждено: ShiftText=" + _snap.ShiftText);
-                Notify("Смена не закрыта", "Проверьте состояние ОФД и ФН.", StatusLevel.Critical);
-            }
-            else
-            {
-                UiLog(LogLevel.Success, "Смена закрыта, Z-отчёт сформирован.");
-                Notify("Смена закрыта", "Z-отчёт сформирован успешно.", StatusLevel.Ok);
-            }
-        });
-
-    // ─── Last document copy ──────────────────────────────────
-
-    private async Task PrintLastDocCopyAsync()
-    { 
-            if (!IsActivated)
-            {
-                BusyText = "Нет активации. Обратитесь к администратору.";
-                Log("Печать копии заблокирована: нет активации.");
-                return;
-            }
-        await RunBusy(async () =>
-        {
-            BusyText = "Печатаю копию последнего документа...";
-            Log("=== PRINT LAST DOC COPY CLICK ===");
-            UiLog(LogLevel.Info, "Печать копии последнего документа…");
-
-            // A failed print is only reported. The counter, refresh and cloud update still run.
-            if (!await _kkt.PrintLastDocumentCopyAsync(Log))
-            {
-                BusyText = "Не удалось распечатать копию документа.";
-                Log("PrintLastDocumentCopyAsync вернул false.");
             }
 
-            IncrementButtonCounter(s => s.PrintLastDocCopyCounts);
-
-            _snap = await _kkt.RefreshShiftAsync(Log);
-
-            RaiseAll();
-            RebuildNotices();
-
-            await SmartUpdateToCloudAsync();
-
-            _previousSnap = CloneSnap(_snap);
-        });
-    }
-
-    // ─── Correction open ───────────────────────────────────
-
-    private void OpenCorrection()
-    {
-        // The checks run in a fixed order and only the first failing one is reported: connection,
-        // activation, clock, subscription, then shift age.
-        if (!IsConnected)
-        {
-            BusyText = "Сначала подключитесь к ККТ.";
-            Log("Коррекции: нет подключения.");
-            return;
-        }
-
-        if (!IsActivated)
-        {
-            BusyText = "Нет активации. Обратитесь к администратору.";
-            Log("Коррекции: нет активации.");
-            return;
-        }
-
-        if (_clockTampered)
-        {
-            BusyText = "Часы ПК переведены назад! Коррекции заблокированы.";
-            Log("Коррекции: обнаружена подмена часов.");
-            return;
-        }
-
-        if (!IsSubscriptionActive || !HasCorrectionsSubscription)
-        {
-            // The end date is shown when it is known. Otherwise the message says there is no
-            // corrections subscription at all.
-            var reason = !string.IsNullOrWhiteSpace(_subscriptionEndDateStr)
-                ? "Подписка истекла (" + _subscriptionEndDateStr + ")."
-                : "Нет подписки на чеки коррекции.";
-            BusyText = reason;
-            Log("Коррекции: " + reason);
-            return;
-        }
-
-        if (IsShiftExpired24h)
-        {
-            BusyText = "Смена > 24ч. Сначала закройте смену.";
-            Log("Коррекции: смена превышает 24 часа.");
-            return;
-        }
-
-        OpenCorrectionRequested?.Invoke();
-    }
-
-    // ─── Toilet code ("код от туалета") write to cliche ──────
-
-    private async Task WriteToiletCodeAsync()
-    {
-        // The terminator is detected after trimming trailing spaces only, so "1234# " gives code
-        // "1234" with "#", "1234\r\n" gives "1234" with "\n", and "12##" keeps "12#" because a
-        // single '#' is stripped. Any other ending gets an empty terminator.
-        var raw = ToiletCodeText ?? "";
-        var code = raw.TrimEnd(' ');
-        string terminator = "";
-
-        if (code.EndsWith("#", StringComparison.Ordinal))
-        {
-            terminator = "#";
-            code = code.Substring(0, code.Length - 1);
-        }
-        else if (code.EndsWith("\n", StringComparison.Ordinal) || code.EndsWith("\r", StringComparison.Ordinal))
-        {
-            terminator = "\n";
-            code = code.TrimEnd('\r', '\n');
-        }
-
-        // Leading and inner text survive apart from outer whitespace, so "  12 34 " becomes "12
-        // 34". An input that is empty after this cleanup takes the clear path below, not the write
-        // path.
-        var cleaned = code.Trim();
-
-        if (cleaned.Length == 0)
-        {
-            var confirm = System.Windows.MessageBox.Show(
-                "Поле пустое. Убрать код от туалета из клише чека?\n\n" +
-                "Строка с кодом и её разделители перестанут печататься в шапке чека.",
-                "Код от туалета",
-                System.Windows.MessageBoxButton.YesNo,
-                System.Windows.MessageBoxImage.Question);
-
-            if (confirm != System.Windows.MessageBoxResult.Yes)
-                return;
-
-            await RunBusy(async () =>
+            // Все попытки исчерпаны — Offline + описание последней ошибки в log
+            await UiInvokeAsync(() =>
             {
-                BusyText = "Убираю код от туалета из клише чека...";
-                Log("=== TOILET CODE CLEAR CLICK ===");
-                UiLog(LogLevel.Info, "Убираю код от туалета из клише чека…");
-
-                var driver = _kkt.Service.GetDriver();
-                var result = SaveToiletCode(driver, "", "");
-
-                if (result.Ok)
-                {
-                    // Clearing stores null rather than an empty string, the same as
-                    // SaveToiletCodeSetting does for any empty value.
-                    SaveToiletCodeSetting(null);
-                    ToiletCodeText = "";
-
-                    _snap = await _kkt.RefreshShiftAsync(Log);
-
-                    RaiseAll();
-                    RebuildNotices();
-
-                    await SmartUpdateToCloudAsync();
-
-                    _previousSnap = CloneSnap(_snap);
-
-                    BusyText = "Код от туалета убран из клише чека.";
-                    UiLog(LogLevel.Success, "Код от туалета убран из клише чека:\n" + result.FieldsSummary);
-                    Log("Код от туалета убран из 2003. Лог полей:\n" + result.FieldsSummary);
-                    Notify("Код от туалета", "Код убран из клише чека. Напечатайте чек, чтобы убедиться в отсутствии кода на чеке.", StatusLevel.Ok);
-                }
-                else
-                {
-                    BusyText = "Не удалось убрать код от туалета из клише чека. Подробности — в логе.";
-                    UiLog(LogLevel.Error, "Не удалось убрать код от туалета из клише чека:\n" + result.FieldsSummary);
-                    Log("Не удалось убрать код от туалета. Лог полей:\n" + result.FieldsSummary);
-                    Notify("Код от туалета", "Не удалось убрать код из клише чека. Проверьте доступ к ККТ и повторите.", StatusLevel.Critical);
-                }
-            });
-
-            return;
+                CloudState = CloudConnState.Offline;
+                // lastEx is non-null only if the final attempt threw.
+                CloudLastError = lastEx != null ? $"API: {lastEx.Message}" : "API: получен пустой ответ от Google Sheets";
+            }).ConfigureAwait(false);
+            if (lastEx != null)
+                Log($"FindAndApplyActivationAsync: все попытки исчерпаны. Last EX: {lastEx.Message}");
         }
 
-        await RunBusy(async () =>
+        public async Task RereadActivationAsync()
         {
-            BusyText = "Записываю код от туалета в клише чека...";
-            Log("=== TOILET CODE WRITE CLICK ===");
-            UiLog(LogLevel.Info, "Записываю код от туалета в клише чека…");
-
-            var driver = _kkt.Service.GetDriver();
-            var result = SaveToiletCode(driver, cleaned, terminator);
-
-            if (result.Ok)
-            {
-                // The raw field text is stored, terminator included, not the cleaned code that
-                // went to the device.
-                SaveToiletCodeSetting(ToiletCodeText);
-
-                _snap = await _kkt.RefreshShiftAsync(Log);
-
-                RaiseAll();
-                RebuildNotices();
-
-                await SmartUpdateToCloudAsync();
-
-                _previousSnap = CloneSnap(_snap);
-
-                BusyText = "Код от туалета записан в клише чека.";
-                UiLog(LogLevel.Success, "Код от туалета записан в клише чека:\n" + result.FieldsSummary);
-                Log("Код от туалета записан в 2003. Лог полей:\n" + result.FieldsSummary);
-                Notify("Код от туалета", "Код записан в клише чека. Напечатайте чек, чтобы убедиться что код появился на чеке.", StatusLevel.Ok);
-            }
-            else
-            {
-                BusyText = "Не удалось записать код от туалета. Подробности — в логе.";
-                UiLog(LogLevel.Error, "Не удалось записать код от туалета в клише чека:\n" + result.FieldsSummary);
-                Log("Не удалось записать код от туалета. Лог полей:\n" + result.FieldsSummary);
-                Notify("Код от туалета", "Не удалось записать код в клише чека. Проверьте доступ к ККТ и повторите.", StatusLevel.Critical);
-            }
-        });
-    }
-
-    // Пустой код убирает строку из клише. Драйвер берётся из сервиса ККМ, параметр driver не нужен.
-    private (bool Ok, string FieldsSummary) SaveToiletCode(object driver, string code, string terminator)
-    {
-        if (code.Length == 0)
-        {
-            var (removed, details) = KktChecks.TryRemoveToiletCodeFromCliche(_kkt.Service, Log);
-            return (removed is KktChecks.ToiletCodeWriteResult.Removed or KktChecks.ToiletCodeWriteResult.NotFound, details);
-        }
-
-        var (written, summary) = KktChecks.TryWriteToiletCodeToCliche(_kkt.Service, code, terminator, Log);
-        return (written is KktChecks.ToiletCodeWriteResult.Written or KktChecks.ToiletCodeWriteResult.Updated, summary);
-    }
-
-    private void SaveToiletCodeSetting(string value)
-    {
-        try
-        {
-            var store = new AppSettingsStore("EvvoDexLite");
-            var settings = store.Load();
-
-            // When the stored settings could not be read, nothing is saved, so an object from a
-            // failed read is never written back over the file.
-            if (settings.IsReadFailure)
-            {
-                return;
-            }
-
-            settings.ToiletCode = string.IsNullOrEmpty(value) ? null : value;
-            store.Save(settings);
-        }
-        catch (Exception ex)
-        {
-            Log("Save ToiletCode EX: " + ex.Message);
-        }
-    }
-
-    // ─── Export FN checks JSON ────────────────────
-
-    private async Task ExportFnChecksJsonAsync()
-    { 
-        if (!IsConnected)
-        {
-            BusyText = "Сначала подключитесь к ККТ.";
-            Log("Выгрузка чеков ФН: нет подключения.");
-            return;
-        }
-
-        // A missing FN number, or the "-" placeholder, becomes "fn" in the file name.
-        var fn = (_snap.FnNumber ?? "").Trim();
-        if (fn == "-" || fn.Length == 0)
-            fn = "fn";
-
-        // ─── Validate export mode inputs and build filename ──
-        DateTime? dateFrom = null;
-        DateTime? dateTo = null;
-        int? lastChecks = null;
-
-        if (IsExportModeLastN)
-        {
-            var nText = (ExportLastNText ?? "").Trim();
-            // N must parse as a positive integer, so "0", "-5" and "abc" are refused before the
-            // dialog opens.
-            if (!int.TryParse(nText, out var n) || n <= 0)
-            {
-                System.Windows.MessageBox.Show(
-                    "Укажите корректное количество последних чеков (целое число больше 0).",
-                    "Выгрузка чеков из ФН",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Warning);
-                return;
-            }
-            lastChecks = n;
-        }
-        else if (IsExportModePeriod)
-        {
-            // Time of day is dropped, so the period bounds are whole days.
-            dateFrom = ExportDateFrom?.Date;
-            dateTo = ExportDateTo?.Date;
-
-            if (dateFrom.HasValue && dateTo.HasValue && dateFrom > dateTo)
-            {
-                // Swap silently for user convenience.
-                var swap = dateTo;
-                dateTo = dateFrom;
-                dateFrom = swap;
-            }
-
-            // One open end is allowed and means the start or the end of the FN. Both dates empty
-            // is refused.
-            if (!dateFrom.HasValue && !dateTo.HasValue)
-            {
-                System.Windows.MessageBox.Show(
-                    "Выберите хотя бы одну дату периода (или переключитесь на «Все чеки»).",
-                    "Выгрузка чеков из ФН",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Warning);
-                return;
-            }
-        }
-
-        var suffix = "";
-        // With N = 50 the suffix is "_last50". For a period it is "_<from>..<to>" in yyyy-MM-dd
-        // form, and a missing end formats as empty, for example "_..<to>".
-        if (lastChecks.HasValue)
-            suffix = $"_last{lastChecks.Value}";
-        else if (dateFrom.HasValue || dateTo.HasValue)
-            suffix = $"_{dateFrom:yyyy-MM-dd}..{dateTo:yyyy-MM-dd}";
-
-        var dlg = new SaveFileDialog
-        {
-            Title = "Сохранить чеки из ФН (JSON)",
-            Filter = "JSON файл (*.json)|*.json",
-            FileName = $"checks_{fn}{suffix}_{DateTime.Now:yyyy-MM-dd_HH-mm}.json"
-        };
-
-        if (dlg.ShowDialog() != true)
-            return;
-
-        await RunBusy(async () =>
-        {
-            BusyText = "Читаю чеки из ФН...";
-            Log("=== EXPORT FN CHECKS JSON CLICK ===");
-            UiLog(LogLevel.Info, "Выгрузка чеков из ФН…");
-
-            if (lastChecks.HasValue)
-                Log($"Режим выгрузки: последние {lastChecks.Value} чеков.");
-            else if (dateFrom.HasValue || dateTo.HasValue)
-                Log("Период выгрузки: " +
-                    (dateFrom.HasValue ? dateFrom.Value.ToString("yyyy-MM-dd") : "начало ФН") +
-                    " — " +
-                    (dateTo.HasValue ? dateTo.Value.ToString("yyyy-MM-dd") : "конец ФН"));
-
-            // In last-N mode progress counts checks. Otherwise it counts FN documents scanned.
-            var progressLabel = lastChecks.HasValue ? "чек" : "документ";
-
-            var result = await Task.Run(() =>
-                FnCheckJsonExportService.ExportChecksJson(
-                    _kkt.Service,
-                    Log,
-                    (cur, total) => { BusyText = $"Чтение ФН: {progressLabel} {cur} из {total}..."; },
-                    fallbackFn: _snap.FnNumber,
-                    fallbackRnm: _snap.KktRegNumber,
-                    fallbackInn: _snap.Inn,
-                    fallbackAddress: _snap.RetailAddress,
-                    dateFrom: dateFrom,
-                    dateTo: dateTo,
-                    lastChecks: lastChecks,
-                    ofdName: _snap.OfdName));
-
-            // The file is written only after the whole read has finished, so an exception while
-            // reading creates no file.
-            await File.WriteAllTextAsync(dlg.FileName, result.Json);
-
-            Log($"Чеки из ФН сохранены: {dlg.FileName} (чеков: {result.ChecksCount}, документов просмотрено: {result.DocumentsScanned}).");
-
-            var periodNote = "";
-            if (lastChecks.HasValue)
-                periodNote = $"\nРежим: последние {lastChecks.Value} чеков";
-            else if (dateFrom.HasValue || dateTo.HasValue)
-                periodNote = "\nПериод: " +
-                    (dateFrom.HasValue ? dateFrom.Value.ToString("dd.MM.yyyy") : "начало ФН") +
-                    " — " +
-                    (dateTo.HasValue ? dateTo.Value.ToString("dd.MM.yyyy") : "конец ФН");
-
-            System.Windows.MessageBox.Show(
-                $"Готово!{periodNote}\n\nЧеков выгружено: {result.ChecksCount}\nДокументов ФН просмотрено: {result.DocumentsScanned}\n\nФайл: {dlg.FileName}",
-                "Выгрузка чеков из ФН",
-                MessageBoxButton.OK,
-                MessageBoxImage.Information);
-        });
-        }
-
-    // ─── KKT settings backup / restore (tag 2006) ──
-
-    private async Task ExportKktSettingsAsync()
-    {
-        if (!IsConnected)
-        {
-            BusyText = "Сначала подключитесь к ККТ.";
-            Log("Экспорт настроек ККТ: нет подключения.");
-            return;
-        }
-
-        var serialTag = (_snap.SerialNumber ?? "").Trim();
-        if (serialTag == "-" || serialTag.Length == 0)
-            serialTag = "kkt";
-
-        var dlg = new Microsoft.Win32.SaveFileDialog
-        {
-            Title = "Сохранить настройки ККТ (JSON)",
-            Filter = "JSON файл (*.json)|*.json",
-            FileName = $"settings_{serialTag}_{DateTime.Now:yyyy-MM-dd_HH-mm}.json"
-        };
-
-        if (dlg.ShowDialog() != true)
-            return;
-
-        await RunBusy(async () =>
-        {
-            BusyText = "Читаю настройки ККТ (тег 2006)...";
-            Log("=== EXPORT KKT SETTINGS CLICK ===");
-            UiLog(LogLevel.Info, "Чтение настроек ККТ (тег 2006)…");
-
-            string json;
+            // _currentSheetRow stays -1 until a sheet row has been found. Rows below 2 are never
+            // reread or written.
+            if (_currentSheetRow < 2) return;
             try
             {
-                // If export with the current snapshot throws, it is retried once without it. A
-                // second failure propagates to RunBusy and no file is written.
-                json = KktSettingsBackupService.ExportSettings(_kkt.Service.GetDriver(), Log, _snap);
+                // Without ConfigureAwait, the rest runs back on the caller's context, where
+                // ApplySheetRowData raises UI notifications.
+                var data = await _cloudLog.RereadActivationAsync(_currentSheetRow, Log);
+                if (data == null) return;
+                // Обновляем только если лицензия вернула значение (не затираем кэш null-ом). ИНН не перечитывается.
+                if (!string.IsNullOrWhiteSpace(data.LicenseKey))
+                    _currentLicenseKey = data.LicenseKey;
+                ApplySheetRowData(data);
             }
             catch (Exception ex)
             {
-                Log("Экспорт настроек: TryReadSnapshot не прошёл — ставлю null: " + ex);
-                json = KktSettingsBackupService.ExportSettings(_kkt.Service.GetDriver(), Log);
+                Log($"RereadActivationAsync EX: {ex.Message}");
             }
-
-            await File.WriteAllTextAsync(dlg.FileName, json);
-
-            // The summary is parsed back from the JSON just written, so the counts shown are the
-            // ones the file actually holds.
-            var info = KktSettingsBackupService.ParseBackupFile(json);
-
-            Log($"Настройки ККТ сохранены: {dlg.FileName} (модель {info.Name}, зав. № {info.Serial}, параметров: {info.ParamsCount}).");
-            UiLog(LogLevel.Success, $"Настройки ККТ сохранены ({info.ParamsCount} параметров).");
-
-            System.Windows.MessageBox.Show(
-                $"Готово!\n\nМодель: {info.Name}\nЗаводской номер: {info.Serial}\nНастроек выгружено: {info.ParamsCount}\n\nФайл: {dlg.FileName}",
-                "Экспорт настроек ККТ",
-                MessageBoxButton.OK,
-                MessageBoxImage.Information);
-        });
-    }
-
-    private async Task ImportKktSettingsAsync()
-    {
-        if (!IsConnected)
-        {
-            BusyText = "Сначала подключитесь к ККТ.";
-            Log("Импорт настроек ККТ: нет подключения.");
-            return;
         }
 
-        var dlg = new Microsoft.Win32.OpenFileDialog
+        private void ApplySheetRowData(SheetRowData data)
         {
-            Title = "Загрузить настройки ККТ из JSON",
-            Filter = "JSON файл (*.json)|*.json|Все файлы (*.*)|*.*"
-        };
-
-        if (dlg.ShowDialog() != true)
-            return;
-
-        string json;
-        KktSettingsBackupService.BackupFileInfo info;
-
-        try
-        {
-            json = await File.ReadAllTextAsync(dlg.FileName);
-            info = KktSettingsBackupService.ParseBackupFile(json);
-        }
-        catch (Exception ex)
-        {
-            System.Windows.MessageBox.Show(
-                "Не удалось прочитать файл настроек:\n" + ex.Message,
-                "Импорт настроек ККТ",
-                MessageBoxButton.OK,
-                MessageBoxImage.Error);
-            return;
-        }
-
-        // Проверяем совместимость ДО записи: номера настроек между платформами 3.X и 5.X не совпадают.
-        // Проверяем семейство платформы (major), а не полную версию.
-        KktSettingsBackupService.DeviceInfo dev = null;
-        try
-        {
-            dev = await Task.Run(() => KktSettingsBackupService.ReadDeviceInfo(_kkt.Service.GetDriver(), Log));
-        }
-        catch (Exception ex)
-        {
-            Log("ReadDeviceInfo перед импортом EX: " + ex.Message);
-        }
-
-        var filePlatformMajor = info.PlatformMajor;
-        var kktPlatformMajor = dev?.PlatformMajor ?? 0;
-
-        // The import is rejected only when both platform majors are known and differ. A zero on
-        // either side, for example because ReadDeviceInfo threw and dev stayed null, skips this
-        // check and the import goes on to the confirmation.
-        if (filePlatformMajor > 0 && kktPlatformMajor > 0 && filePlatformMajor != kktPlatformMajor)
-        {
-            Log($"Импорт отклонён: платформа файла {filePlatformMajor}.X, платформа кассы {kktPlatformMajor}.X.");
-
-            // dev is non-null here, because kktPlatformMajor can only be above zero when dev was
-            // read.
-            System.Windows.MessageBox.Show(
-                "Файл настроек несовместим с этой кассой!\n\n" +
-                $"Файл сохранён с кассы платформы {filePlatformMajor}.X ({info.Name}, прошивка {info.Version}),\n" +
-                $"а подключена касса платформы {kktPlatformMajor}.X ({dev.ModelName}, прошивка {dev.Firmware}).\n\n" +
-                "Номера настроек на платформах 3.X и 5.X не совпадают — запись такого файла испортит настройки кассы.",
-                "Импорт настроек ККТ",
-                MessageBoxButton.OK,
-                MessageBoxImage.Error);
-            return;
-        }
-
-        // The serial read from the device takes precedence over the one cached in the snapshot.
-        var kktSerial = (dev?.Serial ?? _snap.SerialNumber ?? "").Trim();
-        var warnExtra = "";
-        // "-" and empty values count as unknown and disable the check. The serial comparison
-        // ignores case, and model names are compared only once the serials already differ.
-        if (info.Serial != "-" && kktSerial.Length > 0 && kktSerial != "-" &&
-            !string.Equals(info.Serial, kktSerial, StringComparison.OrdinalIgnoreCase))
-        {
-            warnExtra = $"\n\n⚠ ВНИМАНИЕ: файл сохранён с другой кассы!\nВ файле: {info.Serial}\nПодключена: {kktSerial}";
-
-            var kktName = (dev?.ModelName ?? _snap.ModelName ?? "").Trim();
-            if (info.Name != "-" && kktName.Length > 0 && kktName != "-" &&
-                !string.Equals(info.Name, kktName, StringComparison.OrdinalIgnoreCase))
+            // Only "Да" (any case) activates. Empty, null or any other value deactivates.
+            bool newActivated = string.Equals(data.Activation, "Да", StringComparison.OrdinalIgnoreCase);
+            if (newActivated != _isActivated)
             {
-                warnExtra += $"\n\n⚠ Модели тоже разные!\nВ файле: {info.Name}\nПодключена: {kktName}\nЧасть настроек может не записаться или иметь другие диапазоны.";
+                Log($"Активация изменена: {_isActivated} → {newActivated} (из Google Sheets, колонка H='{data.Activation}')");
+            }
+            _isActivated = newActivated;
+            _clockTampered = data.ClockTampered;
+
+            _subscriptionEndDateStr = data.SubscriptionEndDate;
+            // Cleared before parsing, so a blank or unparseable date leaves no end date.
+            // notExpired is then true, meaning no expiry limit.
+            _subscriptionEndDateTime = null;
+            if (!string.IsNullOrWhiteSpace(data.SubscriptionEndDate))
+            {
+                _subscriptionEndDateTime = GoogleSheetsKktLogService.TryParseDate(data.SubscriptionEndDate);
+            }
+
+            bool subActive = string.Equals(data.Subscription, "Да", StringComparison.OrdinalIgnoreCase);
+            // Still active at the exact end instant. It expires only once the time is past.
+            bool notExpired = !_subscriptionEndDateTime.HasValue || DateTime.Now <= _subscriptionEndDateTime.Value;
+            // Если зафиксирован сдвиг часов — подписку не трактуем как активную.
+            bool newSubActive = subActive && notExpired && !_clockTampered;
+            if (newSubActive != _isSubscriptionActive)
+            {
+                Log($"Подписка изменена: {_isSubscriptionActive} → {newSubActive} (колонка I='{data.Subscription}', срок='{data.SubscriptionEndDate}', истёк={!notExpired}, часы={_clockTampered})");
+            }
+            _isSubscriptionActive = newSubActive;
+            _hasCorrectionsSubscription = _isSubscriptionActive; // архивация 2108 привязана к той же подписке
+
+            OnPropertyChanged(nameof(IsActivated));
+            OnPropertyChanged(nameof(IsSubscriptionActive));
+            OnPropertyChanged(nameof(HasCorrectionsSubscription));
+            OnPropertyChanged(nameof(CanOpenCorrections));
+            OnPropertyChanged(nameof(SubscriptionHint));
+            OnPropertyChanged(nameof(ActivationHint));
+            OnPropertyChanged(nameof(ClockTampered));
+            RaiseCommandStates();
+            RebuildNotices();
+        }
+
+        public async Task SmartUpdateToCloudAsync()
+        {
+            // Requires a known sheet row and a live connection. Otherwise nothing is written.
+            if (_currentSheetRow < 2 || !_snap.IsConnected) return;
+
+            try
+            {
+                string redClient = (RudeskId == null || RudeskId == "---")
+                    ? null
+                    : RudeskId.Replace(" ", "").Trim();
+                // Block reasons are recomputed from the current snapshot on every call.
+                var blockReasons = KktBlockReasons.Analyze(_snap, BlockErrorCode, LastKktErrorRawText, null);
+                string blockReasonsSheet = KktBlockReasons.ToSheetValue(_snap, blockReasons, null);
+                await _cloudLog.UpdateDeviceDataIfChangedAsync(_currentSheetRow, _snap, _previousSnap, _clockTampered, Log, _currentLicenseKey, _tag2108Enabled, redClient, blockReasonsSheet);
+            }
+            catch (Exception ex)
+            {
+                Log($"SmartUpdateToCloudAsync EX: {ex.Message}");
             }
         }
 
-        var confirm = System.Windows.MessageBox.Show(
-            $"Записать настройки в ККТ?\n\nФайл: {Path.GetFileName(dlg.FileName)}\nМодель в файле: {info.Name}\nЗаводской номер в файле: {info.Serial}\nНастроек: {info.ParamsCount}{warnExtra}",
-            "Импорт настроек ККТ",
-            MessageBoxButton.YesNo,
-            warnExtra.Length > 0 ? MessageBoxImage.Warning : MessageBoxImage.Question);
-
-        if (confirm != MessageBoxResult.Yes)
-            return;
-
-        await RunBusy(async () =>
+        public async Task SyncCorrectionLogToCloudAsync()
         {
-            BusyText = "Записываю настройки в ККТ (тег 2006)...";
-            Log("=== IMPORT KKT SETTINGS CLICK ===");
-            UiLog(LogLevel.Info, "Запись настроек в ККТ (тег 2006)…");
-
-            var result = KktSettingsBackupService.ImportSettings(_kkt.Service.GetDriver(), info, Log, _snap);
-
-            // Zero means the device accepted and applied the written records. Only then are the
-            // snapshot, cloud row and baseline refreshed. A non-zero code leaves them as they were
-            // and warns that the write may not have taken effect.
-            if (result.ApplyResult == 0)
+            if (!_snap.IsConnected) return;
+            try
             {
-                Log($"Импорт настроек и применение ККТ выполнены. Изменено {result.ParamsChanged} из {result.ParamsTotal} записей.");
-                UiLog(LogLevel.Success, "Настройки записаны и применены.");
-
-                _snap = await _kkt.RefreshShiftAsync(Log);
-                RaiseAll();
-                RebuildNotices();
-
-                await SmartUpdateToCloudAsync();
-                _previousSnap = CloneSnap(_snap);
-
-                System.Windows.MessageBox.Show(
-                    $"Готово!\n\nЗаписано записей 2006: {result.ParamsTotal}\nИзменилось записей: {result.ParamsChanged}\nПрименение ККТ (Command 9): успешно, код 0.\n\n⚠️ ЧАСТЬ НАСТРОЕК МОЖЕТ ТРЕБОВАТЬ ПЕРЕЗАГРУЗКИ кассы (питание выкл/вкл), чтобы быть применёнными к работе.",
-                    "Импорт настроек ККТ",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Information);
+                var allStats = _correctionArchive.GetAllMonthlyStats();
+                // With no monthly stats, the cloud is not contacted at all.
+                if (allStats.Count == 0) { Log($"KKT_LOG: нет данных для выгрузки."); return; }
+                // Settings are reloaded on each sync, so the close-shift and reprint counters are
+                // current.
+                var acct = new AppSettingsStore(AppIdentity.DataFolder).Load();
+                Log($"KKT_LOG: найдено {allStats.Count} месяцев с данными.");
+                await _cloudLog.SyncCorrectionStatsToLogAsync(_snap, allStats, Log, acct.CloseShiftCounts, acct.PrintLastDocCopyCounts);
             }
-            else
+            catch (Exception ex)
             {
-                var applyStatus = $"command 9 вернул код {result.ApplyResult}";
-                Log($"ВНИМАНИЕ: запись записей 2006 выполнена, но: {applyStatus}. Изменено {result.ParamsChanged} из {result.ParamsTotal}.");
-                UiLog(LogLevel.Error, $"Настройки записаны, но ККТ не приняла изменения (код {result.ApplyResult}).");
-
-                System.Windows.MessageBox.Show(
-                    $"Настройки записаны, но из-за невалидного порядка /\nнедоступности чтения настроек из кассы изменения МОГЛИ\nне вступить в силу!!!\n\n" +
-                    $"Записей 2006: {result.ParamsTotal}\nИзменилось записей: {result.ParamsChanged}\nApplyKktParams (Command 9): {applyStatus}\n\nЕсли изменения не проявились в работе — потребуется перезагрузка ККТ (питание выкл/вкл).",
-                    "Импорт настроек ККТ",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Warning);
+                Log($"SyncCorrectionLogToCloudAsync EX: {ex.Message}");
             }
-        });
+        }
+
+        private void LoadSavedIpSettings()
+        {
+            try
+            {
+                var store = new AppSettingsStore(AppIdentity.DataFolder);
+                var s = store.Load();
+                if (!string.IsNullOrWhiteSpace(s.LastIpAddress)) _kkmIpAddress = s.LastIpAddress;
+                // A stored port of 0 or less keeps the default 5555.
+                if (s.LastIpPort > 0) _kkmIpPort = s.LastIpPort.ToString();
+                // Only the exact value "IP" switches to IP mode. Nothing here switches it back
+                // off.
+                if (s.LastConnectionMode == "IP") _isIpMode = true;
+                if (!string.IsNullOrWhiteSpace(s.ToiletCode)) _toiletCodeText = s.ToiletCode;
+                _networkInfo.LoadFromCache(s.CachedExternalIp, s.CachedInternalIp, s.CachedMacAddress);
+            }
+            catch (Exception ex) { Log($"LoadSavedIpSettings EX: {ex.Message}"); }
+        }
+
+        internal void Log(string s)
+        {
+            // Each sink is guarded on its own, so a failing file write still reaches the live log,
+            // and Log never throws.
+            try { _logger.WriteLine(s); } catch { }
+            try { PushLiveLog(s); } catch { }
+        }
+
+        private void OnPropertyChanged([CallerMemberName] string p = null) =>
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
+
+        /// <summary>
+        /// Выполнить действие на UI-Dispatcher. Если Application.Current == null или мы уже
+        /// на UI-потоке — действие выполняется сразу.
+        /// </summary>
+        private static Task UiInvokeAsync(System.Action action)
+        {
+            var disp = Application.Current?.Dispatcher;
+            // With no Application (for example during shutdown) or already on the UI thread, the
+            // action runs inline and the returned task is already complete.
+            if (disp == null || disp.CheckAccess())
+            {
+                action();
+                return Task.CompletedTask;
+            }
+            return disp.InvokeAsync(action).Task;
+        }
+
+        // Выгрузка чеков пользователю в «Документы» (json) и токен для неё.
+        public RelayCommand ExportChecksToDocumentsCommand { get; private set; }
+        public RelayCommand OpenChecksDocumentsFolderCommand { get; private set; }
+        public RelayCommand RefreshKkmApiTokenCommand { get; private set; }
+        /// <summary>Остановить текущую выгрузку вручную.</summary>
+        public RelayCommand StopChecksExportCommand { get; private set; }
+        /// <summary>Выгрузка в Документы сейчас идёт — кнопка показывает «Остановить».</summary>
+        public bool IsChecksExportRunning => _checksExportCts != null;
+        /// <summary>
+        /// Смена источника отмены выгрузки: обновление привязки IsChecksExportRunning и
+        /// пересчёт CanExecute кнопки «Остановить» на UI-Dispatcher.
+        /// </summary>
+        private void SetChecksExportCts(CancellationTokenSource cts)
+        {
+            _checksExportCts = cts;
+            OnPropertyChanged(nameof(IsChecksExportRunning));
+            // Invoke blocks the calling thread until the UI thread has refreshed the Stop button.
+            _uiDispatcher.Invoke(() => StopChecksExportCommand?.RaiseCanExecuteChanged());
+        }
+
+        private void StopChecksExport()
+        {
+            // A local copy is used because the field can be replaced while this runs.
+            CancellationTokenSource cts = _checksExportCts;
+            if (cts == null || cts.IsCancellationRequested) return;
+            Log("Выгрузка в Документы: нажата «Остановить».");
+            BusyText = "Выгрузка в Документы: останавливаю (дочитываю текущий документ)…";
+            // The source may have been disposed after it was read. Cancelling it then is ignored.
+            try { cts.Cancel(); } catch (ObjectDisposedException) { }
+            StopChecksExportCommand.RaiseCanExecuteChanged();
+        }
+
+        /// <summary>Время раунда для подписи: «12 с», «7 мин 03 с», «2 ч 14 мин».</summary>
+        private static string FormatElapsed(TimeSpan t)
+        {
+            // Whole hours are truncated and can exceed 24. 8040 s gives "2 ч 14 мин", 423 s gives
+            // "7 мин 03 с", and a negative span gives "0 с".
+            if (t.TotalHours >= 1.0) return (int)t.TotalHours + " ч " + t.Minutes.ToString("00") + " мин";
+            if (t.TotalMinutes >= 1.0) return (int)t.TotalMinutes + " мин " + t.Seconds.ToString("00") + " с";
+            return Math.Max(0, (int)t.TotalSeconds) + " с";
+        }
+
+        public string ChecksDocumentsFolderText
+        {
+            get { return "Папка: " + Services.KkmApi.DocumentsChecksExport.BaseDir; }
+        }
+
+        private void InitDocumentsExport()
+        {
+            ExportChecksToDocumentsCommand = new RelayCommand(() => ExportChecksToDocumentsAsync(), () => IsConnected && !_busy && !_disposed);
+            StopChecksExportCommand = new RelayCommand(StopChecksExport, () => { var c = _checksExportCts; return c != null && !c.IsCancellationRequested; });
+            OpenChecksDocumentsFolderCommand = new RelayCommand(OpenChecksDocumentsFolder);
+            RefreshKkmApiTokenCommand = new RelayCommand(RefreshKkmApiToken, () => IsConnected && !_disposed);
+        }
+
+        private void RaiseDocumentsExportCommandStates()
+        {
+            ExportChecksToDocumentsCommand?.RaiseCanExecuteChanged();
+            RefreshKkmApiTokenCommand?.RaiseCanExecuteChanged();
+        }
+
+        /// <summary>
+        /// Непробитые документы по дням для РНМ → в Google-таблицу (KKT_UNREAD).
+        /// </summary>
+        private async Task SyncUnreadDaysToCloudAsync(string rnm)
+        {
+            try
+            {
+                var unread = await Task.Run(() =>
+                    Services.KkmApi.ChecksUploadTask.CollectUnreadDays(rnm, Log)).ConfigureAwait(false);
+                await _cloudLog.SyncUnreadDaysAsync(_snap, unread, Log).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Log("KKT_UNREAD: не удалось записать в Google-таблицу: " + ex.Message);
+            }
+        }
+
+        private async Task ExportChecksToDocumentsAsync()
+        {
+            // The identity is built before the connection check. Either a missing connection or a
+            // missing identity stops the export.
+            var kkt = TryBuildKktIdentity();
+            if (!IsConnected || kkt == null)
+            {
+                MessageBox.Show("Подключите ККМ: нужны её РНМ и ИНН.", "Выгрузка в Документы", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            await RunBusy(() => ExportChecksToDocumentsAsync(kkt));
+        }
+
+        /// <summary>РНМ, ИНН, ФН, адрес и ОФД из снимка ККМ; null без РНМ или ИНН.</summary>
+        private KktIdentity? TryBuildKktIdentity()
+        {
+            var snap = _snap;
+            string? rnm = Clean(snap.KktRegNumber), inn = Clean(snap.Inn);
+            if (rnm == null || inn == null) return null;
+            return new KktIdentity(rnm, inn, Clean(snap.FnNumber) ?? "", Clean(snap.RetailAddress) ?? "", Clean(snap.OfdName) ?? "");
+        }
+
+        /// <summary>РНМ подключённой ККМ или null.</summary>
+        private string? CurrentRnm() => _snap.IsConnected ? Clean(_snap.KktRegNumber) : null;
+
+        private void OpenChecksDocumentsFolder()
+        {
+            string rnm = CurrentRnm();
+            // Falls back to the base folder when there is no registration number or its subfolder
+            // does not exist yet.
+            string dir = (rnm != null && Directory.Exists(Services.KkmApi.DocumentsChecksExport.DirFor(rnm)))
+                ? Services.KkmApi.DocumentsChecksExport.DirFor(rnm)
+                : Services.KkmApi.DocumentsChecksExport.BaseDir;
+            OpenFolder(dir);
+        }
+
+        /// <summary>Открыть папку в проводнике (создаётся при необходимости).</summary>
+        private void OpenFolder(string dir)
+        {
+            try
+            {
+                // Creates the folder if it is missing, so Explorer always has a target. It does
+                // nothing if the folder already exists.
+                Directory.CreateDirectory(dir);
+                // Quoted so paths with spaces reach Explorer as one argument.
+                Process.Start(new ProcessStartInfo("explorer.exe", "\"" + dir + "\"") { UseShellExecute = true });
+            }
+            catch (Exception ex) { Log("Открытие папки выгрузки EX: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// Сбросить текущий токен подключённой ККМ. Без РНМ/ИНН — сообщение в строке состояния.
+        /// </summary>
+        private void RefreshKkmApiToken()
+        {
+            // The cached token is cleared before the credential check, so it stays empty even when
+            // the check fails.
+            _kkmApiToken = "";
+            if (TryBuildKkmApiCredentials() == null)
+            {
+                BusyText = "Токен не получен: нет РНМ/ИНН подключённой ККМ.";
+                OnPropertyChanged(nameof(KkmApiToken));
+                return;
+            }
+            UiLog(LogLevel.Info, "Сервис ККМ: токен обновлён — запрашиваю задачи.");
+            WakeKkmApi("токен обновлён");
+        }
+
+        private void WakeKkmApi(string reason)
+        {
+            // The error streak is reset so the woken poll starts without counting earlier
+            // failures.
+            _kkmApiErrorStreak = 0;
+            Log("Сервис ККМ: " + reason + " — сразу запрашиваю задачу на выгрузку.");
+            // The semaphore holds at most one permit, so repeated wakes before the loop runs
+            // collapse into one. Full and disposed states are ignored.
+            try { if (_kkmApiWake.CurrentCount == 0) _kkmApiWake.Release(); }
+            catch (SemaphoreFullException) { }
+            catch (ObjectDisposedException) { }
+        }
+
+        public bool KkmApiEnabled
+        {
+            get { return _kkmApiEnabled; }
+            set
+            {
+                // Setting the same value neither saves nor logs.
+                if (_kkmApiEnabled == value) return;
+                _kkmApiEnabled = value;
+                OnPropertyChanged(nameof(KkmApiEnabled));
+                SaveKkmApiSettings(s => s.KkmApiEnabled = value);
+                Log("Сервис ККМ: опрос задач " + (value ? "включён" : "выключен") + ".");
+            }
+        }
+
+        /// <summary>Тестовый сервер вместо рабочего.</summary>
+        public bool KkmApiUseTestServer
+        {
+            get { return KkmApiClient.IsTestEnvironment(_kkmApiEnvironment); }
+            set
+            {
+                string env = value ? "test" : "prod";
+                if (_kkmApiEnvironment == env) return;
+                _kkmApiEnvironment = env;
+                OnPropertyChanged(nameof(KkmApiUseTestServer));
+                OnPropertyChanged(nameof(KkmApiServerText));
+                SaveKkmApiSettings(s => s.KkmApiEnvironment = env);
+                // Called after the environment changes, so the next request goes to the new
+                // server.
+                ResetKkmApiClient();
+                Log("Сервис ККМ: сервер → " + KkmApiServerText + ".");
+            }
+        }
+
+        /// <summary>Хост активного сервера — для подписей в интерфейсе.</summary>
+        public string KkmApiServerText { get { return CurrentKkmApiBaseUri().Host; } }
+
+        public KkmApiState KkmApiStatus { get { return _kkmApiState; } }
+
+        /// <summary>Модификатор светофора карточки «Сервис ККМ»: ok / busy / warn / error / off.</summary>
+        public string KkmApiStatusLevel
+        {
+            get
+            {
+                switch (_kkmApiState)
+                {
+                    case KkmApiState.Online: return "ok";
+                    case KkmApiState.Running: return "busy";
+                    // Busy and NotBound both show as a warning. Any state not listed shows as off.
+                    case KkmApiState.Busy:
+                    case KkmApiState.NotBound: return "warn";
+                    case KkmApiState.Error: return "error";
+                    default: return "off";
+                }
+            }
+        }
+
+        public string KkmApiStatusText { get { return _kkmApiStatusText; } }
+
+        /// <summary>Последняя задача на выгрузку.</summary>
+        public string KkmApiLastTaskText { get { return _kkmApiLastTaskText; } }
+
+        /// <summary>Токен выгрузки для РНМ подключённой ККМ; сохраняется в хранилище токенов.
+        /// Пусто — токена пока нет.</summary>
+        public string KkmApiToken
+        {
+            get { return _kkmApiToken; }
+            set
+            {
+                string token = (value ?? "").Trim();
+                string rnm = CurrentRnm();
+                // Ignored when nothing changed or no register is connected, because a token is
+                // stored per registration number.
+                if (token == _kkmApiToken || rnm == null) return;
+                // Empty tokens and tokens containing spaces are rejected. Raising the change makes
+                // the binding show the old value again.
+                if (token.Length == 0 || token.Contains(' '))
+                {
+                    OnPropertyChanged(nameof(KkmApiToken)); // вернуть значение в поле, не записывая мусор
+                    return;
+                }
+                // The vault is written first. The in-memory token changes only if that write
+                // succeeds.
+                if (!KkmTokenVault.Write(rnm, token, out string error))
+                {
+                    Log($"Сервис ККМ: новый токен для РНМ {rnm} не сохранён ({error}) — остаётся прежний.");
+                    OnPropertyChanged(nameof(KkmApiToken));
+                    return;
+                }
+                _kkmApiToken = token;
+                RemoveTokenFromSettings(rnm, token, true);
+                OnPropertyChanged(nameof(KkmApiToken));
+                Log("Сервис ККМ: токен для РНМ " + rnm + " изменён вручную.");
+                // Новый токен: сразу проверяем задачи на сервере — не дожидаясь следующего сна
+                WakeKkmApi("получен новый токен");
+            }
+        }
+
+        public RelayCommand CopyKkmApiTokenCommand { get; private set; }
+        public RelayCommand ImportKkmApiTokenCommand { get; private set; }
     }
 }
