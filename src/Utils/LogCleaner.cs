@@ -1,5 +1,0 @@
-using System.Text.Json.Nodes;
-
-namespace EvvoDex.Utils
-{
-}

@@ -1,5 +1,0 @@
-using Microsoft.Win32;
-
-namespace EvvoDex.Utils
-{
-}

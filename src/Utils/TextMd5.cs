@@ -1,5 +1,0 @@
-using System.Security.Cryptography;
-
-namespace EvvoDex.Utils
-{
-}
