@@ -21,7 +21,7 @@ public sealed class NoticeBuilder
     {
         var list = new List<UiNotice>();
 
-        // ── 1.1 Блокирующие причины (агрегированные) ──
+        // ── Блокирующие причины (агрегированные) ──
         var blocking = h.BlockReasons.Where(r => r.Severity == BlockSeverity.Blocking).ToList();
         if (h.IsBlocked)
         {
@@ -32,7 +32,7 @@ public sealed class NoticeBuilder
             list.Add(new UiNotice(NoticeLevel.Error, message, "Подробнее", "dorvilor://kkm-block"));
         }
 
-        // ── 1.2 Предупреждения из блокирующих причин (c Severity=Warning) ──
+        // ── Предупреждения из блокирующих причин (c Severity=Warning) ──
         foreach (var r in h.BlockReasons.Where(r => r.Severity == BlockSeverity.Warning))
             list.Add(new UiNotice(NoticeLevel.Warning, r.Text + (string.IsNullOrWhiteSpace(r.Action) ? "" : ". " + r.Action)));
 

@@ -281,7 +281,7 @@ namespace EvvoDex.ViewModels
             catch (Exception ex) { Log("IncrementButtonCounter EX: " + ex.Message); }
         }
 
-        // КТО: копия снимка — чтобы _previousSnap не делил ссылку с Snap
+        // Копия снимка — чтобы _previousSnap не делил ссылку с Snap
         // и сравнивался с актуальной кассой, а не зеркалом самого себя.
         private static KktSnapshot CloneSnap(KktSnapshot s) => new KktSnapshot
         {
@@ -318,7 +318,7 @@ namespace EvvoDex.ViewModels
         };
 
         // ==========================================================
-        // КТО: Обновления приложения
+        // Обновления приложения
         // ==========================================================
 
         /// <summary>
@@ -495,7 +495,7 @@ namespace EvvoDex.ViewModels
 
                 Log("=== UPDATE START ===");
 
-                // КТО: лог только на каждые скачанные 10%, без дубликатов.
+                // Лог только на каждые скачанные 10%, без дубликатов.
                 int lastPct = 0;
                 // mbDetail is kept between callbacks so the phase text shows the latest megabyte
                 // figures.
@@ -610,7 +610,7 @@ namespace EvvoDex.ViewModels
             }
             finally
             {
-                // КТО: освобождаем CTS, чтобы кнопка «Отменить» не дёргала
+                // Освобождаем CTS, чтобы кнопка «Отменить» не дёргала
                 // удалённый CTS при гонке.
                 _updateCts = null;
                 // The field is set to null before Dispose. A cancel that read the field just

@@ -31,7 +31,7 @@ namespace EvvoDex.ViewModels
         /// </summary>
         private int _currentSheetRow = -1;
         private string _currentLicenseKey = "";
-        // Лента событий согласно ТЗ части 3.1
+        // Лента событий
         public ObservableCollection<string> LogEntries { get; } = new ObservableCollection<string>();
 
         // ---------------- Кэш 2108 (KKT_LOG) ----------------
@@ -69,7 +69,7 @@ namespace EvvoDex.ViewModels
         private string _lastLoggedBlockReasons = "";
 
 
-        // --- Кэш и состояние подключения (v1.2.013) ---
+        // --- Кэш и состояние подключения ---
         private string _cloudLastError = "";
         private ZeroSumsDisableResult _zeroSumsState = ZeroSumsDisableResult.NotSupported;
         private string _toiletCodeText = "";
@@ -118,7 +118,7 @@ namespace EvvoDex.ViewModels
             // Автопоиск
             ScanNetworkCommand = new RelayCommand(() => ScanNetworkAsync(), () => !_isScanning && !_disposed);
 
-            // UI команды (v1.2.013)
+            // UI команды
             InitUiCommands();
 
             // Сервис ККМ: опрос задач для сервера выгрузки чеков
@@ -136,7 +136,7 @@ namespace EvvoDex.ViewModels
             CancelUpdateCommand = new RelayCommand(() => CancelUpdateDownload(), () => _isDownloading && !_disposed);
             CheckUpdatesCommand = new RelayCommand(() => ManualCheckForUpdatesAsync(), () => !_busy && !_disposed);
 
-            // Тихий однократный опрос update.json (без пуша при ошибке, согласно ТЗ)
+            // Тихий однократный опрос update.json (без пуша при ошибке)
             CheckForUpdatesOnStartupAsync();
 
             // Таймер проверки истечения подписки (каждые 30 сек)
