@@ -27,7 +27,7 @@ namespace EvvoDex.ViewModels
             }
             var now = DateTime.Now;
             // Only hours 1 and 2 pass, so the window is 01:00:00 up to 02:59:59.
-            if (now.Hour < 1 || now.Hour >= 3)
+            if (now.Hour < 1 || now.Hour >= NightShutdownUntilHour)
             {
                 return;
             }
@@ -130,7 +130,7 @@ namespace EvvoDex.ViewModels
                 // Требуем три проверки ПОДРЯД с паузой. Если три подряд не набрать
                 // к 03:00 (но не раньше чем через 10 минут) — компьютер не выключаем;
                 // причины в лог.
-                var giveUpAt = DateTime.Today.AddHours(3);
+                var giveUpAt = DateTime.Today.AddHours(NightShutdownUntilHour);
                 if (giveUpAt < DateTime.Now.AddMinutes(10))
                 {
                     giveUpAt = DateTime.Now.AddMinutes(10);
@@ -139,7 +139,7 @@ namespace EvvoDex.ViewModels
                 // The passes must come one after another. Any failed check resets the count to
                 // zero, so the shortest path is three passes about 10 seconds apart, plus
                 // disconnect time.
-                while (passed < 3)
+                while (passed < NightShutdownChecks)
                 {
                     if (_disposed)
                     {
@@ -157,8 +157,8 @@ namespace EvvoDex.ViewModels
                     if (problem == null)
                     {
                         passed++;
-                        Log($"Ночное выключение: проверка {passed} из {3} пройдена — прогон закончен, касса свободна, порт отключён.");
-                        if (passed < 3)
+                        Log($"Ночное выключение: проверка {passed} из {NightShutdownChecks} пройдена — прогон закончен, касса свободна, порт отключён.");
+                        if (passed < NightShutdownChecks)
                         {
                             // There is no pause after the third pass. The final re-check and the
                             // shutdown command follow at once.

@@ -355,7 +355,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
 
         var now = DateTime.Now;
-        if (now.Hour >= 6)
+        if (now.Hour >= MainViewModel.NightRunCatchUpUntilHour)
         {
             return;
         }
@@ -386,7 +386,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             this._nightRunAttempts = 0;
         }
 
-        if (this._nightRunAttempts >= 3)
+        if (this._nightRunAttempts >= MainViewModel.NightRunMaxAttempts)
         {
             return;
         }
@@ -402,7 +402,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         this._nightRunLastAttemptAt = now;
         if (this._nightRunAttempts > 1)
         {
-            this.Log($"Ночной прогон: попытка {this._nightRunAttempts} из {3} этой ночью.");
+            this.Log($"Ночной прогон: попытка {this._nightRunAttempts} из {MainViewModel.NightRunMaxAttempts} этой ночью.");
         }
 
         this.RunNightAsync(manual: false);
@@ -699,7 +699,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                     try
                     {
                         // Ждём конец операции, которая могла успеть запуститься перед закрытием.
-                        await this.WaitNotBusyAsync(TimeSpan.FromMinutes(2), CancellationToken.None).ConfigureAwait(false);
+                        await this.WaitNotBusyAsync(MainViewModel.BusyWaitLimit, CancellationToken.None).ConfigureAwait(false);
                         await this._uiDispatcher.InvokeAsync(() => this.DisconnectAsync()).Task.Unwrap().ConfigureAwait(false);
                         steps.Add(this._snap.IsConnected ? "отключиться от ККМ не удалось" : "ККМ отключена, порт свободен");
                     }
