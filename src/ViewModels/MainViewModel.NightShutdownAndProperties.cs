@@ -806,7 +806,7 @@ namespace EvvoDex.ViewModels
             }
         }
 
-        public string AppVersionText => "v1.3.142";
+        public string AppVersionText => "v" + AppVersion.Current;
         public string RudeskId { get => _rudeskId; set { if (_rudeskId == value) return; _rudeskId = value; OnPropertyChanged(); } }
 
         // сворачиваемый блок "Информация о ККМ"

@@ -422,7 +422,7 @@ namespace EvvoDex.ViewModels
                 }
                 else
                 {
-                    Log("Обновлений нет, установлена последняя версия (1.3.142).");
+                    Log($"Обновлений нет, установлена последняя версия ({AppVersion.Current}).");
                 }
                 BusyText = "Готово";
             }

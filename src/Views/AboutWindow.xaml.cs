@@ -29,7 +29,7 @@ namespace EvvoDex.Views
         {
             InitializeComponent();
             _vm = vm;
-            VersionText.Text = "v1.3.142";
+            VersionText.Text = "v" + AppVersion.Current;
 
             // Cразу проверяем наличие обновлений при открытии окна
             Loaded += async (_, _) => await CheckForUpdatesAsync();
@@ -112,7 +112,7 @@ namespace EvvoDex.Views
                 if (_foundUpdate != null)
                 {
                     var newVer = _foundUpdate.NewVersion.ToString(3);
-                    var currentVer = "1.3.142";
+                    var currentVer = AppVersion.Current;
 
                     UpdateInfoText.Text = "Доступна новая версия!";
                     UpdateVersionDetail.Text = $"v{currentVer}  →  v{newVer}";
@@ -165,7 +165,7 @@ namespace EvvoDex.Views
             }
 
             var newVer = _foundUpdate.NewVersion.ToString(3);
-            var currentVer = "1.3.142";
+            var currentVer = AppVersion.Current;
 
             var msg = $"Установить обновление v{newVer}?\n\n" +
                       $"Текущая версия: v{currentVer}\n" +
