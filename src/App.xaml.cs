@@ -13,7 +13,7 @@ namespace EvvoDex
 {
     public partial class App : Application
     {
-        private readonly FileLogger _logger = new FileLogger("EvvoDexLite");
+        private readonly FileLogger _logger = new FileLogger(AppIdentity.DataFolder);
 
         // ---- Однократный запуск ----
         private static System.Threading.Mutex? _singleInstanceMutex;
@@ -97,7 +97,7 @@ namespace EvvoDex
 
                 try
                 {
-                    var bootSettings = new AppSettingsStore("EvvoDexLite").Load();
+                    var bootSettings = new AppSettingsStore(AppIdentity.DataFolder).Load();
                     // If the settings could not be read, the autostart registration is left
                     // untouched. A failed read must not switch it on or off.
                     if (!bootSettings.IsReadFailure)

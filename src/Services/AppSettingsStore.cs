@@ -42,7 +42,7 @@ namespace EvvoDex.Services
         private readonly string _path;
 
         /// <param name="appFolderName">Подпапка, в которую кладётся <c>settings.json</c>.</param>
-        public AppSettingsStore(string appFolderName = "EvvoDexLite")
+        public AppSettingsStore(string appFolderName = AppIdentity.DataFolder)
         {
             var dir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),

@@ -49,7 +49,7 @@ public sealed class FileLogger
         catch { /* флаг не критичен */ }
     }
 
-    public FileLogger(string appFolderName = "EvvoDexLite")
+    public FileLogger(string appFolderName = AppIdentity.DataFolder)
     {
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         LogDirectory = Path.Combine(appData, appFolderName, "logs");

@@ -29,7 +29,7 @@ public sealed class NoticeBuilder
             // text is built from an empty list.
             var reasons = KktBlockReasons.ToText(blocking);
             var message = "ККМ заблокирована — чеки не пробиваются. Причина:\n" + reasons;
-            list.Add(new UiNotice(NoticeLevel.Error, message, "Подробнее", "dorvilor://kkm-block"));
+            list.Add(new UiNotice(NoticeLevel.Error, message, "Подробнее", KktBlockReasons.WindowLink));
         }
 
         // ── Предупреждения из блокирующих причин (c Severity=Warning) ──

@@ -128,7 +128,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
         try
         {
-            var settingsStore = new AppSettingsStore("EvvoDexLite");
+            var settingsStore = new AppSettingsStore(AppIdentity.DataFolder);
             var settings = settingsStore.Load();
 
             // A key file named by the environment is imported on every start, even when a key is
@@ -730,7 +730,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
         try
         {
-            var store = new AppSettingsStore("EvvoDexLite");
+            var store = new AppSettingsStore(AppIdentity.DataFolder);
             var settings = store.Load();
 
             // When the stored settings could not be read, nothing is saved, so an object from a

@@ -33,7 +33,7 @@ namespace EvvoDex.ViewModels
         private static readonly TimeSpan RebuildWaitLimit = TimeSpan.FromDays(3);
         private static readonly string[] IncompleteDayStates = { "rereading", "not-closed", "not-in-folder" };
         private static readonly TimeSpan PendingMaxAge = TimeSpan.FromDays(2);
-        private static readonly string[] PendingExtraExts = { ".rebuild.json", ".reason", ".attempts", ".wait", ".wait-archive", ".wait-worse", ".wait-busy" };
+        private static readonly string[] PendingExtraExts = { ".rebuild.json", ".reason", ".attempts", ".wait", WaitArchive, WaitWorse, WaitBusy };
         private static readonly TimeSpan KkmTokenTransition = TimeSpan.FromDays(30);
         private static readonly JsonSerializerOptions OutputJsonOptions = new JsonSerializerOptions
         {
