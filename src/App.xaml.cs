@@ -237,8 +237,8 @@ namespace EvvoDex
                         {
                             // BeginInvoke queues the call without waiting, so the listener is
                             // never blocked by a busy UI thread.
-                            Dispatcher.BeginInvoke((Action)(() =>
-                                (MainWindow as MainWindow)?.ShowFromExternalRequest()));
+                            Dispatcher.BeginInvoke(() =>
+                                (MainWindow as MainWindow)?.ShowFromExternalRequest());
                         }
                     }
                     catch { }

@@ -188,7 +188,7 @@ namespace EvvoDex.ViewModels
                 // still holds numbers.
                 if (!IsConnected || !_snap.ShiftRevenue.HasValue)
                     return double.NaN;
-                return (double)_snap.ShiftRevenue.Value;
+                return _snap.ShiftRevenue.Value;
             }
         }
 
@@ -199,7 +199,7 @@ namespace EvvoDex.ViewModels
             {
                 if (!IsConnected || !_snap.ShiftReceiptCount.HasValue)
                     return double.NaN;
-                return (double)_snap.ShiftReceiptCount.Value;
+                return _snap.ShiftReceiptCount.Value;
             }
         }
 
@@ -210,7 +210,7 @@ namespace EvvoDex.ViewModels
             {
                 if (!IsConnected || !_snap.ShiftCashSum.HasValue)
                     return double.NaN;
-                return (double)_snap.ShiftCashSum.Value;
+                return _snap.ShiftCashSum.Value;
             }
         }
 
