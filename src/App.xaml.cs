@@ -316,7 +316,7 @@ namespace EvvoDex
             while (true)
             {
                 // The first check runs right away, and later ones follow after each wait.
-                if (await CheckForUpdateOnStartupAsync().ConfigureAwait(false))
+                if (await TryInstallUpdateSilentlyAsync().ConfigureAwait(false))
                     return; // установка запущена — процесс завершается; новый загрузит обновлённую версию
                 // Ждём интервал, но просыпаемся раньше, когда касса пришла на связь
                 // (RequestUpdateCheck при TryConnect удачен) — обновление «висит».
@@ -326,10 +326,10 @@ namespace EvvoDex
         }
 
         /// <summary>
-        /// Тихая авто-установка (CheckForUpdateOnStartupAsync). true — обновление установлено,
+        /// Тихая авто-установка. true — обновление установлено,
         /// процесс должен быть завершён.
         /// </summary>
-        private async Task<bool> CheckForUpdateOnStartupAsync()
+        private async Task<bool> TryInstallUpdateSilentlyAsync()
         {
             try
             {

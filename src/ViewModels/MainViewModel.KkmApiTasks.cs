@@ -274,7 +274,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
         var client = GetKkmApiClient();
         var archiveReady = !File.Exists(Path.Combine(PendingResultsDir(creds.Rnm), ArchiveIncompleteMarker));
-        if (!await FlushPendingResultsExAsync(client, creds, ct, archiveReady).ConfigureAwait(false))
+        if (!await FlushPendingResultsAsync(client, creds, ct, archiveReady).ConfigureAwait(false))
         {
             SetKkmApiState(KkmApiState.Error, "Нет связи с сервисом ККМ: итоги прошлых задач не отправлены.");
             return Backoff(interval, ++_kkmApiErrorStreak, MaxErrorBackoff);
@@ -665,7 +665,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// archiveReady (или ждать дольше нельзя). Принятые и отклонённые сервисом, а также
     /// просроченные и исчерпавшие попытки итоги удаляются. false — была ошибка связи.
     /// </summary>
-    private async Task<bool> FlushPendingResultsExAsync(KkmApiClient client, KkmApiCredentials creds, CancellationToken ct, bool archiveReady)
+    private async Task<bool> FlushPendingResultsAsync(KkmApiClient client, KkmApiCredentials creds, CancellationToken ct, bool archiveReady)
     {
         var dir = PendingResultsDir(creds.Rnm);
         if (!Directory.Exists(dir))

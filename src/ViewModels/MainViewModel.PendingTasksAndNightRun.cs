@@ -762,7 +762,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
         // If flushing fails, the method returns before the deferred tasks, so none of them run
         // this time either.
-        if (pollServer && !await this.FlushPendingResultsExAsync(client, creds, ct, true).ConfigureAwait(false))
+        if (pollServer && !await this.FlushPendingResultsAsync(client, creds, ct, true).ConfigureAwait(false))
         {
             this.Log("Ночной прогон: не удалось дослать итоги прошлых задач — новые задачи позже.");
             return -1;

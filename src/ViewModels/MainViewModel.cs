@@ -417,9 +417,9 @@ namespace EvvoDex.ViewModels
                 if (allStats.Count == 0) { Log($"KKT_LOG: нет данных для выгрузки."); return; }
                 // Settings are reloaded on each sync, so the close-shift and reprint counters are
                 // current.
-                var acct = new AppSettingsStore(AppIdentity.DataFolder).Load();
+                var settings = new AppSettingsStore(AppIdentity.DataFolder).Load();
                 Log($"KKT_LOG: найдено {allStats.Count} месяцев с данными.");
-                await _cloudLog.SyncCorrectionStatsToLogAsync(_snap, allStats, Log, acct.CloseShiftCounts, acct.PrintLastDocCopyCounts);
+                await _cloudLog.SyncCorrectionStatsToLogAsync(_snap, allStats, Log, settings.CloseShiftCounts, settings.PrintLastDocCopyCounts);
             }
             catch (Exception ex)
             {
