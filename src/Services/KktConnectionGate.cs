@@ -1,26 +1,5 @@
 namespace EvvoDex.Services;
 
-public static partial class KktChecks
-{
-    public enum ZeroSumsDisableResult
-    {
-        Disabled,
-        AlreadyDisabled,
-        NotSupported,
-        Failed
-    }
-
-    public enum ToiletCodeWriteResult
-    {
-        Written,
-        Updated,
-        Removed,
-        NotFound,
-        NoFreeLines,
-        Failed
-    }
-}
-
 /// <summary>
 /// Опасные операции с Dashboard (перезапуск) не должны вызываться, когда ККМ подключена —
 /// иначе upsert/остановка может рвать активное подключение или сбивать флаги UI.
