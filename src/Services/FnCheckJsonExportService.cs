@@ -166,7 +166,7 @@ public static partial class FnCheckJsonExportService
         // day falls inside the period.
         var toEnd = dateTo?.Date.AddDays(1).AddSeconds(-1);   // конец дня, чтобы не отрезать чеки последнего дня
 
-        // Состояние выгрузки: счётчики, общие для ядра и помощников (.7.cs), живут только в нём.
+        // Состояние выгрузки: счётчики, общие для ядра и помощников (ReadDocuments.cs), живут только в нём.
         var state = new hl
         {
             svc = svc, log = log, ct = ct, f = f, lastDoc = lastDoc, from = from, toEnd = toEnd,
