@@ -129,19 +129,19 @@ public static partial class FnCheckJsonExportService
         // A lone "-" is treated as empty.
         return string.IsNullOrWhiteSpace(value) || value == "-" ? null : value;
     }
-    private static bool IsBeforeRange(int n, ref hl state)
+    private static bool IsBeforeRange(int n, ref ExportState state)
     {
         // Numbers below 1 count as before the range. A document whose date can't be read is
         // neither before, after, nor in range.
         return n < 1 || (TryReadDocDateTime(state.svc, n) is { } dt && dt < state.from!.Value);
     }
 
-    private static bool IsAfterRange(int n, ref hl state)
+    private static bool IsAfterRange(int n, ref ExportState state)
     {
         return n > state.lastDoc || (TryReadDocDateTime(state.svc, n) is { } dt && dt > state.toEnd!.Value);
     }
 
-    private static bool IsInRange(int n, ref hl state)
+    private static bool IsInRange(int n, ref ExportState state)
     {
         return TryReadDocDateTime(state.svc, n) is { } dt && dt >= state.from!.Value && dt <= state.toEnd!.Value;
     }
@@ -150,7 +150,7 @@ public static partial class FnCheckJsonExportService
     /// The list is cleared before the callback; the callback also gets the running unreadable
     /// count.
     /// </summary>
-    private static void FlushChecks(ref hl state)
+    private static void FlushChecks(ref ExportState state)
     {
         if (state.onChecksBatch == null || state.checks.Count == 0)
             return;
@@ -160,7 +160,7 @@ public static partial class FnCheckJsonExportService
         state.onChecksBatch(text, state.unreadable);
     }
 
-    private static bool DeviceResponds(ref hl state)
+    private static bool DeviceResponds(ref ExportState state)
     {
         try
         {
@@ -173,7 +173,7 @@ public static partial class FnCheckJsonExportService
         }
     }
 
-    private static void MarkScanned(int doc, ref hl state)
+    private static void MarkScanned(int doc, ref ExportState state)
     {
         if (!state.scannedDocs.Add(doc))
             return;
@@ -181,7 +181,7 @@ public static partial class FnCheckJsonExportService
     }
 
     /// <summary>Whether the document goes into the export: in range, in the period, and not reported yet.</summary>
-    private static bool TakeForReport(int doc, DateTime? ownDt, bool export, ref hl state)
+    private static bool TakeForReport(int doc, DateTime? ownDt, bool export, ref ExportState state)
     {
         if (!export)
             return false;
@@ -208,7 +208,7 @@ public static partial class FnCheckJsonExportService
     }
 
     private static void ReportUnreadable(int doc, DateTime? ownDt, bool export, string? type, string? fp,
-        decimal? sum, int? op, string reason, int? docNumberShown, bool fnNoData, ref hl state)
+        decimal? sum, int? op, string reason, int? docNumberShown, bool fnNoData, ref ExportState state)
     {
         if (!TakeForReport(doc, ownDt, export, ref state))
             return;
@@ -220,7 +220,7 @@ public static partial class FnCheckJsonExportService
         state.onUnreadable?.Invoke(doc, ownDt, line);
     }
 
-    private static List<(int Tag, byte[] Value)>? ReadTlvs(int doc, out string? err, out bool threw, ref hl state)
+    private static List<(int Tag, byte[] Value)>? ReadTlvs(int doc, out string? err, out bool threw, ref ExportState state)
     {
         err = null;
         threw = false;
@@ -242,7 +242,7 @@ public static partial class FnCheckJsonExportService
             return null;
         }
     }
-    private static Dictionary<int, List<byte[]>>? ReadDocTags(int doc, ref hl state)
+    private static Dictionary<int, List<byte[]>>? ReadDocTags(int doc, ref ExportState state)
     {
         state.ct.ThrowIfCancellationRequested();
         var blob = ReadTlvs(doc, out var err, out var threw, ref state);
@@ -364,7 +364,7 @@ public static partial class FnCheckJsonExportService
     private static void PutStub(int tag, byte[] v, ref Dictionary<int, List<byte[]>> stub)
         => stub[tag] = new List<byte[]> { v };
 
-    private static void QueueDoc(int doc, Dictionary<int, List<byte[]>> tags, bool export, ref hl state)
+    private static void QueueDoc(int doc, Dictionary<int, List<byte[]>> tags, bool export, ref ExportState state)
     {
         // Documents marked -4 are held back. When a document without that marker arrives, the held
         // ones are handled first, so order is kept.
@@ -377,7 +377,7 @@ public static partial class FnCheckJsonExportService
         }
     }
 
-    private static void FlushPendingDead(ref hl state)
+    private static void FlushPendingDead(ref ExportState state)
     {
         
         if (state.pendingDead.Count == 0)
@@ -391,7 +391,7 @@ public static partial class FnCheckJsonExportService
         }
     }
 
-    private static void HandleDoc(int doc, Dictionary<int, List<byte[]>> tags, bool export, ref hl state)
+    private static void HandleDoc(int doc, Dictionary<int, List<byte[]>> tags, bool export, ref ExportState state)
     {
         // Header values carry over from earlier documents when this one lacks the tag.
         state.lastFn = FirstString(tags, 1041) ?? state.lastFn;
@@ -402,7 +402,7 @@ public static partial class FnCheckJsonExportService
         state.curFnNoData = tags.ContainsKey(-6);
         try
         {
-            vs(doc, tags, export, docDt, ref state);
+            ProcessDoc(doc, tags, export, docDt, ref state);
         }
         finally
         {

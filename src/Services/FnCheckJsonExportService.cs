@@ -167,7 +167,7 @@ public static partial class FnCheckJsonExportService
         var toEnd = dateTo?.Date.AddDays(1).AddSeconds(-1);   // конец дня, чтобы не отрезать чеки последнего дня
 
         // Состояние выгрузки: счётчики, общие для ядра и помощников (ReadDocuments.cs), живут только в нём.
-        var state = new hl
+        var state = new ExportState
         {
             svc = svc, log = log, ct = ct, f = f, lastDoc = lastDoc, from = from, toEnd = toEnd,
             // Without a date filter the core spans everything; the later extension logic only moves
