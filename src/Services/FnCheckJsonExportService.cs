@@ -180,12 +180,12 @@ public static partial class FnCheckJsonExportService
             lastFn = Clean(fallbackFn), lastRnm = Clean(fallbackRnm), lastInn = Clean(fallbackInn),
             lastAddress = Clean(fallbackAddress),
         };
-        bool CheckBeforeShiftBoundary(int n) => IsBeforeRange(n, ref state);
-        bool CheckAfterShiftBoundary(int n) => IsAfterRange(n, ref state);
-        bool CheckShiftBoundaryDate(int n) => IsInRange(n, ref state);
-        void WithOneFd(int doc) => MarkScanned(doc, ref state);
+        bool BeforePeriod(int n) => IsBeforeRange(n, ref state);
+        bool AfterPeriod(int n) => IsAfterRange(n, ref state);
+        bool InPeriod(int n) => IsInRange(n, ref state);
+        void MarkDocScanned(int doc) => MarkScanned(doc, ref state);
         Dictionary<int, List<byte[]>>? ReadFnDocTlvs(int doc) => ReadDocTags(doc, ref state);
-        void ExportDoc(int doc, Dictionary<int, List<byte[]>> tlvs, bool fromBoundsSearch) => QueueDoc(doc, tlvs, export: fromBoundsSearch, ref state);
+        void Enqueue(int doc, Dictionary<int, List<byte[]>> tlvs, bool export) => QueueDoc(doc, tlvs, export, ref state);
         void FlushDeadUndecided() => FlushPendingDead(ref state);
         void FlushPending() { FlushPendingDead(ref state); FlushChecks(ref state); }
 
@@ -221,9 +221,9 @@ public static partial class FnCheckJsonExportService
             // Окно расширяется на ±30 ФД (±5, если границы подтвердились).
             if (from != null && toEnd != null && chunkStart >= 1 && chunkEnd <= lastDoc && chunkEnd >= chunkStart - 1)
             {
-                probablyEmpty = CheckBeforeShiftBoundary(chunkStart - 1)
-                              && CheckAfterShiftBoundary(chunkEnd + 1)
-                              && (chunkEnd < chunkStart || (CheckShiftBoundaryDate(chunkStart) && CheckShiftBoundaryDate(chunkEnd)));
+                probablyEmpty = BeforePeriod(chunkStart - 1)
+                              && AfterPeriod(chunkEnd + 1)
+                              && (chunkEnd < chunkStart || (InPeriod(chunkStart) && InPeriod(chunkEnd)));
             }
             state.coreLo = chunkStart; state.coreHi = chunkEnd;
             if (chunkStart <= chunkEnd)
@@ -253,8 +253,8 @@ public static partial class FnCheckJsonExportService
             }
         }
         // Выгрузка по номерам ФД (без дат): границы фиксированы.
-        bool lastGoodInt = docFrom.HasValue && !lastChecks.HasValue && from == null && toEnd == null;
-        if (lastGoodInt)
+        bool byDocNumbers = docFrom.HasValue && !lastChecks.HasValue && from == null && toEnd == null;
+        if (byDocNumbers)
         {
             chunkStart = Math.Max(1, docFrom!.Value);
             chunkEnd = Math.Min(lastDoc, docTo ?? docFrom!.Value);
@@ -287,7 +287,7 @@ public static partial class FnCheckJsonExportService
             // shift-boundary search continues from there.
             for (; cand >= 1 && found < last; cand--)
             {
-                WithOneFd(cand);
+                MarkDocScanned(cand);
                 var tlvs = ReadFnDocTlvs(cand);
                 if (tlvs == null) continue;
                 candidates.Add((cand, tlvs));
@@ -309,10 +309,10 @@ public static partial class FnCheckJsonExportService
             bool foundBoundary = !hasMissingShiftInfo;
             state.deadInRow = 0;
             // Non-receipt documents are kept as candidates as well, so the shift boundary document
-            // is also passed to ExportDoc.
+            // is also passed to Enqueue.
             for (int i = 0; hasMissingShiftInfo && cand >= 1 && i < 400; cand--, i++)
             {
-                WithOneFd(cand);
+                MarkDocScanned(cand);
                 var tlvs = ReadFnDocTlvs(cand);
                 if (tlvs == null) continue;
                 candidates.Add((cand, tlvs));
@@ -324,7 +324,7 @@ public static partial class FnCheckJsonExportService
             // По возрастанию номера ФД.
             candidates.Reverse();
             foreach (var (cDoc, cTlvs) in candidates)
-                ExportDoc(cDoc, cTlvs, fromBoundsSearch: cDoc >= firstFoundDoc);
+                Enqueue(cDoc, cTlvs, export: cDoc >= firstFoundDoc);
             FlushDeadUndecided();
             progress?.Invoke(found, last);
         }
@@ -334,9 +334,9 @@ public static partial class FnCheckJsonExportService
             // нужен прогрев — чтение назад до границы смены.
             var prefetched = new Dictionary<int, Dictionary<int, List<byte[]>>?>();
             // Warm-up never runs when the range starts at document 1 or in document-number mode.
-            bool det = chunkStart > 1 && !lastGoodInt;
+            bool warmUp = chunkStart > 1 && !byDocNumbers;
 
-            if (det)
+            if (warmUp)
             {
                 state.deadInRow = 0;
                 // Prefetched documents are reused by the main pass, so each one in the first 200
@@ -349,19 +349,19 @@ public static partial class FnCheckJsonExportService
                     // receipt decides whether warm-up is needed.
                     if (tlvs is not null && tlvs.ContainsKey(1054) && !tlvs.ContainsKey(-1) && !tlvs.ContainsKey(-3))
                     {
-                        // If the first full receipt lacks 1038 or 1042, det stays true and the
+                        // If the first full receipt lacks 1038 or 1042, warmUp stays true and the
                         // backward warm-up runs.
                         if (!tlvs.ContainsKey(1038) || !tlvs.ContainsKey(1042)) break;
-                        det = false;
+                        warmUp = false;
                         log("FN EXPORT: в чеках есть номер смены и чека (1038/1042) — прогрев смены пропущен.");
                         break;
                     }
                 }
             }
-            if (det)
+            if (warmUp)
             {
                 var windowDocs = new List<(int Doc, Dictionary<int, List<byte[]>> Tlvs)>();
-                bool detOk = false;
+                bool warmUpBoundaryFound = false;
                 int doc = chunkStart - 1;
 
                 // Не дальше 400 ФД; после 30 коротких ФД подряд прогрев прекращается.
@@ -369,7 +369,7 @@ public static partial class FnCheckJsonExportService
                 state.deadInRow = 0;
                 for (int i = 0; doc >= 1 && i < 400; doc--, i++)
                 {
-                    WithOneFd(doc);
+                    MarkDocScanned(doc);
                     var tlvs = ReadFnDocTlvs(doc);
                     if (tlvs is null) continue;
                     // Brief or unread documents count toward the limit of 30 in a row. Any full
@@ -385,15 +385,15 @@ public static partial class FnCheckJsonExportService
                     }
                     deadSkipRun = 0;
                     windowDocs.Add((doc, tlvs));
-                    if (IsShiftBoundaryDoc(tlvs)) { detOk = true; break; }
+                    if (IsShiftBoundaryDoc(tlvs)) { warmUpBoundaryFound = true; break; }
                 }
-                if (!detOk && doc >= 1)
+                if (!warmUpBoundaryFound && doc >= 1)
                     log($"FN EXPORT: граница смены до начала периода не найдена в пределах 400 ФД.");
 
                 // По возрастанию номера ФД
                 windowDocs.Reverse();
                 foreach (var (wDoc, wTlvs) in windowDocs)
-                    ExportDoc(wDoc, wTlvs, fromBoundsSearch: false);
+                    Enqueue(wDoc, wTlvs, export: false);
             }
 
             // Основной проход; если следующий ФД ещё в периоде — диапазон продлевается.
@@ -403,29 +403,29 @@ public static partial class FnCheckJsonExportService
             state.deadInRow = 0;
             // The loop variable holds a document number. chunkEnd can grow inside the loop, and
             // the condition is re-evaluated on each pass.
-            for (int day = chunkStart; day <= chunkEnd; day++)
+            for (int doc = chunkStart; doc <= chunkEnd; doc++)
             {
-                WithOneFd(day);
+                MarkDocScanned(doc);
                 done++;
-                if (done == 1 || day == chunkEnd || done % 10 == 0)
+                if (done == 1 || doc == chunkEnd || done % 10 == 0)
                     progress?.Invoke(done, total);
 
                 // Remove both fetches the prefetched entry and drops it, so a document is never
                 // taken from the cache twice.
-                var tlvs = prefetched.Remove(day, out var prefetch) ? prefetch : ReadFnDocTlvs(day);
+                var tlvs = prefetched.Remove(doc, out var prefetch) ? prefetch : ReadFnDocTlvs(doc);
                 if (tlvs != null)
-                    ExportDoc(day, tlvs, fromBoundsSearch: true);
+                    Enqueue(doc, tlvs, export: true);
 
                 // Only the last document of the range is probed, and only for a date filter
                 // outside document-number mode. Each hit adds one document, so the loop walks
                 // forward until a date passes toEnd or lastDoc is reached.
-                if (day == chunkEnd && !lastGoodInt && toEnd.HasValue && day < lastDoc)
+                if (doc == chunkEnd && !byDocNumbers && toEnd.HasValue && doc < lastDoc)
                 {
-                    var nextDate = TryReadDocDateTime(svc, day + 1);
+                    var nextDate = TryReadDocDateTime(svc, doc + 1);
                     if (nextDate.HasValue && nextDate.Value <= toEnd.Value)
                     {
                         if (!extendedToNext)
-                            log($"FN EXPORT: ФД №{day + 1} ({nextDate.Value:yyyy-MM-dd HH:mm}) ещё в периоде — читаю дальше границы.");
+                            log($"FN EXPORT: ФД №{doc + 1} ({nextDate.Value:yyyy-MM-dd HH:mm}) ещё в периоде — читаю дальше границы.");
                         extendedToNext = true;
                         chunkEnd++;
                         state.reportHi = chunkEnd;
@@ -457,12 +457,12 @@ public static partial class FnCheckJsonExportService
                 state.deadInRow = 0;
                 // The part after the range is scanned first, continuing the shift state left by
                 // the main pass.
-                for (int day = chunkEnd + 1; day <= checkHi; day++)
+                for (int doc = chunkEnd + 1; doc <= checkHi; doc++)
                 {
-                    WithOneFd(day);
+                    MarkDocScanned(doc);
                     if (++checkDone % 10 == 0) progress?.Invoke(checkDone, checkTotal);
-                    var tlvs = ReadFnDocTlvs(day);
-                    if (tlvs != null) ExportDoc(day, tlvs, fromBoundsSearch: true);
+                    var tlvs = ReadFnDocTlvs(doc);
+                    if (tlvs != null) Enqueue(doc, tlvs, export: true);
                 }
                 FlushDeadUndecided();
 
@@ -470,12 +470,12 @@ public static partial class FnCheckJsonExportService
                 state.lastShiftNumber = null; state.checksInShift = 0; state.shiftBoundarySeen = false;
                 state.shiftCountBroken = false; state.lastGoodDocDate = null;
                 state.deadInRow = 0;
-                for (int day = checkLo; day < chunkStart; day++)
+                for (int doc = checkLo; doc < chunkStart; doc++)
                 {
-                    WithOneFd(day);
+                    MarkDocScanned(doc);
                     if (++checkDone % 10 == 0) progress?.Invoke(checkDone, checkTotal);
-                    var tlvs = ReadFnDocTlvs(day);
-                    if (tlvs != null) ExportDoc(day, tlvs, fromBoundsSearch: true);
+                    var tlvs = ReadFnDocTlvs(doc);
+                    if (tlvs != null) Enqueue(doc, tlvs, export: true);
                 }
                 FlushDeadUndecided();
                 if (progress != null) progress(checkTotal, checkTotal);
