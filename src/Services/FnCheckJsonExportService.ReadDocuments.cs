@@ -319,11 +319,11 @@ public static partial class FnCheckJsonExportService
                     // Negative tags are synthetic markers: -3 marks a stub, -4 an empty brief
                     // answer, -6 no data, and -5 carries the operation.
                     var stub2 = new Dictionary<int, List<byte[]>>();
-                    PutStub(-3, new byte[] { 1 }, ref stub2);
+                    PutStub(UnreadMarkerTag, new byte[] { 1 }, ref stub2);
                     if (deadEmpty)
-                        PutStub(-4, new byte[] { 1 }, ref stub2);
+                        PutStub(DeadMarkerTag, new byte[] { 1 }, ref stub2);
                     if (fnNoData)
-                        PutStub(-6, new byte[] { 1 }, ref stub2);
+                        PutStub(FnNoDataTag, new byte[] { 1 }, ref stub2);
                     if (brDt != null)
                         PutStub(1012, WallClockBytes(brDt.Value), ref stub2);
                     if (brSum != null)
@@ -332,7 +332,7 @@ public static partial class FnCheckJsonExportService
                     if (brFp != null)
                         PutStub(1077, brFp, ref stub2);
                     if (brOp != null)
-                        PutStub(-5, BitConverter.GetBytes((uint)brOp.Value), ref stub2);
+                        PutStub(BriefOpTag, BitConverter.GetBytes((uint)brOp.Value), ref stub2);
                     return stub2;
                 }
                 {
@@ -344,7 +344,7 @@ public static partial class FnCheckJsonExportService
                     if (shortDoc != null)
                         state.shortJson[doc] = shortDoc.Value;
                     if (fnNoData)
-                        stub[-6] = new List<byte[]> { new byte[] { 1 } };
+                        stub[FnNoDataTag] = new List<byte[]> { new byte[] { 1 } };
                     return stub;
                 }
             }
@@ -368,7 +368,7 @@ public static partial class FnCheckJsonExportService
     {
         // Documents marked -4 are held back. When a document without that marker arrives, the held
         // ones are handled first, so order is kept.
-        if (tags.ContainsKey(-4))
+        if (tags.ContainsKey(DeadMarkerTag))
             state.pendingDead.Add((doc, tags, export));
         else
         {
@@ -399,7 +399,7 @@ public static partial class FnCheckJsonExportService
         state.lastInn = FirstString(tags, 1018) ?? state.lastInn;
         state.lastAddress = FirstString(tags, 1009) ?? state.lastAddress;
         var docDt = FirstUnixTime(tags, 1012);
-        state.curFnNoData = tags.ContainsKey(-6);
+        state.curFnNoData = tags.ContainsKey(FnNoDataTag);
         try
         {
             ProcessDoc(doc, tags, export, docDt, ref state);

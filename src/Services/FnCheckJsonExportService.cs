@@ -347,7 +347,7 @@ public static partial class FnCheckJsonExportService
                     prefetched[doc] = tlvs;
                     // Keys -1 and -3 are BriefMarkerTag and UnreadMarkerTag. Only a fully read
                     // receipt decides whether warm-up is needed.
-                    if (tlvs is not null && tlvs.ContainsKey(1054) && !tlvs.ContainsKey(-1) && !tlvs.ContainsKey(-3))
+                    if (tlvs is not null && tlvs.ContainsKey(1054) && !tlvs.ContainsKey(BriefMarkerTag) && !tlvs.ContainsKey(UnreadMarkerTag))
                     {
                         // If the first full receipt lacks 1038 or 1042, warmUp stays true and the
                         // backward warm-up runs.
@@ -374,7 +374,7 @@ public static partial class FnCheckJsonExportService
                     if (tlvs is null) continue;
                     // Brief or unread documents count toward the limit of 30 in a row. Any full
                     // document resets the run, while null reads neither count nor reset it.
-                    if (tlvs.ContainsKey(-1) || tlvs.ContainsKey(-3))
+                    if (tlvs.ContainsKey(BriefMarkerTag) || tlvs.ContainsKey(UnreadMarkerTag))
                     {
                         if (++deadSkipRun >= 30)
                         {
