@@ -61,13 +61,13 @@ namespace EvvoDex.Services
 
         // Reads the receipt's date/time, sum, fiscal sign and type from the FN
         // by document number via LIBFPTR_FNDT_DOCUMENT_BY_NUMBER.
-        private static (DateTime? DateTime, decimal? Sum, string Fp, int? Dt) TryReadDocBrief(AtolFptr10Service svc, int docNumber)
+        private static (DateTime? DateTime, decimal? Sum, string Fp, int? Operation) TryReadDocBrief(AtolFptr10Service svc, int docNumber)
         {
-            DateTime? dt = null; decimal? sum = null; string fp = ""; int? dtKind = null;
+            DateTime? dt = null; decimal? sum = null; string fp = ""; int? operation = null;
             try
             {
                 dynamic f = svc.Fptr;
-                int qt = svc.TryGetConstInt("LIBFPTR_PARAM_FN_DATA_TYPE") ?? 65622;
+                int fnDataTypeParam = svc.TryGetConstInt("LIBFPTR_PARAM_FN_DATA_TYPE") ?? 65622;
                 var ftDoc = svc.TryGetConstInt("LIBFPTR_FNDT_DOCUMENT_BY_NUMBER");
                 // This early return and the one after fnQueryData bypass the date fallback at the
                 // end; a thrown exception does not.
@@ -79,7 +79,7 @@ namespace EvvoDex.Services
                 int? pSum = svc.TryGetConstInt("LIBFPTR_PARAM_RECEIPT_SUM");
                 int? pFp  = svc.TryGetConstInt("LIBFPTR_PARAM_FISCAL_SIGN");
                 int? pRt  = svc.TryGetConstInt("LIBFPTR_PARAM_RECEIPT_TYPE");
-                f.setParam(qt, ftDoc.Value);
+                f.setParam(fnDataTypeParam, ftDoc.Value);
                 f.setParam(pNum, docNumber);
                 if (f.fnQueryData() != 0) return (null, null, "", null);
                 // Dates in year 2000 or earlier are treated as unset, leaving dt null so the
@@ -96,18 +96,18 @@ namespace EvvoDex.Services
                 // Receipt type: 1 приход, 2 возврат прихода, 3 расход, 4 возврат расхода → kind (1..4)
                 if (pRt != null) { try { int t = (int)f.getParamInt(pRt.Value);
                     // An unresolved constant is null and never equals t, so unknown receipt types
-                    // leave dtKind null.
-                    if (t == svc.TryGetConstInt("LIBFPTR_RT_SELL")) dtKind = 1;
-                    else if (t == svc.TryGetConstInt("LIBFPTR_RT_SELL_RETURN")) dtKind = 2;
-                    else if (t == svc.TryGetConstInt("LIBFPTR_RT_BUY")) dtKind = 3;
-                    else if (t == svc.TryGetConstInt("LIBFPTR_RT_BUY_RETURN")) dtKind = 4;
+                    // leave operation null.
+                    if (t == svc.TryGetConstInt("LIBFPTR_RT_SELL")) operation = 1;
+                    else if (t == svc.TryGetConstInt("LIBFPTR_RT_SELL_RETURN")) operation = 2;
+                    else if (t == svc.TryGetConstInt("LIBFPTR_RT_BUY")) operation = 3;
+                    else if (t == svc.TryGetConstInt("LIBFPTR_RT_BUY_RETURN")) operation = 4;
                 } catch { } }
             }
             catch { }
             // Datetime fallback.
             if (dt == null) { try { dt = TryReadDocDateTime(svc, docNumber); } catch { } }
             // fp is an empty string, never null, when the sign is absent.
-            return (dt, sum, fp, dtKind);
+            return (dt, sum, fp, operation);
         }
     }
 }

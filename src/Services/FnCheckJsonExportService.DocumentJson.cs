@@ -21,14 +21,14 @@ public static partial class FnCheckJsonExportService
 
             // The literal is used only when the constant lookup returns null. The two lookups
             // below have no fallback, and without both the method returns null.
-            int fiscalMode = svc.TryGetConstInt("LIBFPTR_PARAM_FN_DATA_TYPE") ?? 65622;
+            int fnDataTypeParam = svc.TryGetConstInt("LIBFPTR_PARAM_FN_DATA_TYPE") ?? 65622;
             var fndt = svc.TryGetConstInt("LIBFPTR_FNDT_DOCUMENT_BY_NUMBER");
             int docNoParam = svc.GetConstInt("LIBFPTR_PARAM_DOCUMENT_NUMBER");
 
             var docTypeParam = svc.TryGetConstInt("LIBFPTR_PARAM_FN_DOCUMENT_TYPE");
             if (fndt is int fndtV && docTypeParam is int docTypeParamV)
             {
-                d.setParam(fiscalMode, fndtV);
+                d.setParam(fnDataTypeParam, fndtV);
                 d.setParam(docNoParam, docNumber);
                 if (d.fnQueryData() != 0)
                 {
@@ -164,20 +164,20 @@ public static partial class FnCheckJsonExportService
             if (check.CorrectionType == null && TryGetJsonLong(body, out var ctype, "1173"))
                 check.CorrectionType = ctype == 1 ? "по предписанию" : "самостоятельно";
             // Основание коррекции (1174): описание 1177, дата 1178, номер 1179.
-            if (body.TryGetProperty("1174", out var d4))
+            if (body.TryGetProperty("1174", out var correctionBase))
             {
                 // Only the first object in an array is used. If there is none, FirstOrDefault
                 // yields an Undefined element and the block below is skipped.
-                if (d4.ValueKind == JsonValueKind.Array)
-                    d4 = d4.EnumerateArray()
+                if (correctionBase.ValueKind == JsonValueKind.Array)
+                    correctionBase = correctionBase.EnumerateArray()
                          .FirstOrDefault(e => e.ValueKind == JsonValueKind.Object);
-                if (d4.ValueKind == JsonValueKind.Object)
+                if (correctionBase.ValueKind == JsonValueKind.Object)
                 {
-                    check.CorrectionDescription ??= GetJsonString(d4, "1177");
-                    check.CorrectionBaseNumber ??= GetJsonString(d4, "1179");
+                    check.CorrectionDescription ??= GetJsonString(correctionBase, "1177");
+                    check.CorrectionBaseNumber ??= GetJsonString(correctionBase, "1179");
                     if (check.CorrectionBaseDate == null)
                     {
-                        string? ds = GetJsonString(d4, "1178");
+                        string? ds = GetJsonString(correctionBase, "1178");
                         // dto.DateTime keeps the clock time as written, without converting to
                         // local time.
                         if (ds != null && DateTimeOffset.TryParse(ds, CultureInfo.InvariantCulture,

@@ -286,9 +286,9 @@ public static partial class FnCheckJsonExportService
                     stub = TagsFromBriefQuery(state.svc, doc, state.docTypes);
                 if (stub == null)
                 {
-                    var (brDt, brSum, brType, brOp) = TryReadDocBrief(state.svc, doc);
+                    var (brDt, brSum, brFpText, brOp) = TryReadDocBrief(state.svc, doc);
                     var deadEmpty = brDt == null && brSum == null
-                                    && brType.Length == 0 && brOp == null;
+                                    && brFpText.Length == 0 && brOp == null;
                     if (deadEmpty)
                     {
                         state.deadInRow++;
@@ -328,7 +328,7 @@ public static partial class FnCheckJsonExportService
                         PutStub(1012, WallClockBytes(brDt.Value), ref stub2);
                     if (brSum != null)
                         PutStub(1020, BitConverter.GetBytes((ulong)Math.Round(brSum.Value * 100m)), ref stub2);
-                    var brFp = ParseFpText(brType);
+                    var brFp = ParseFpText(brFpText);
                     if (brFp != null)
                         PutStub(1077, brFp, ref stub2);
                     if (brOp != null)
