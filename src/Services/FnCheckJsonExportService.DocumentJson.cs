@@ -117,7 +117,7 @@ public static partial class FnCheckJsonExportService
     /// <summary>Дополняет чек данными из JSON документа ФН: тип документа, смена, № чека в смене,
     /// кассир, тип и основание коррекции, позиции (из <c>items</c> или из тега 1059).
     /// Уже заполненные поля не перезаписываются; ошибки разбора игнорируются.</summary>
-    private static void EnrichCheckFromJson(FnCheckJsonExportService.FnCheck check, JsonElement root)
+    private static void EnrichCheckFromJson(FnCheck check, JsonElement root)
     {
         // Any exception ends enrichment silently. Fields already set before the failure are kept,
         // so the check may be partly filled.
@@ -201,7 +201,7 @@ public static partial class FnCheckJsonExportService
                     {
                         continue;
                     }
-                    var itn = new FnCheckJsonExportService.FnCheckItem
+                    var itn = new FnCheckItem
                     {
                         Name = GetJsonString(it, "name") ?? "",
                         Count = GetJsonDecimal(it, "quantity") ?? 0m,
@@ -222,7 +222,7 @@ public static partial class FnCheckJsonExportService
                 foreach (var it in tlvItemsEl.EnumerateArray())
                 {
                     if (it.ValueKind != JsonValueKind.Object) { continue; }
-                    var itn = new FnCheckJsonExportService.FnCheckItem
+                    var itn = new FnCheckItem
                     {
                         Name = GetJsonString(it, "1030") ?? "",
                         Count = GetJsonDecimal(it, "1023") ?? 0m,
@@ -334,7 +334,7 @@ public static partial class FnCheckJsonExportService
         }
         // Several tags share one code, for example vat20 and vat18 both give 1. A missing or
         // unknown tax gives 0.
-        var decimalI = code switch
+        return code switch
         {
             "vat22" => 11,
             "vat122" => 12,
@@ -352,6 +352,5 @@ public static partial class FnCheckJsonExportService
             "vat107" => 10,
             _ => 0
         };
-        return decimalI;
     }
 }

@@ -224,11 +224,10 @@ public static partial class FnCheckJsonExportService
     {
         err = null;
         threw = false;
-        dynamic fn = state.f;
         int? docType = null;
         try
         {
-            var blob = ReadDocumentTlvs(fn, doc, state.pRecordsType, state.rtFnDocTlvs, state.pDocNumber,
+            var blob = ReadDocumentTlvs(state.f, doc, state.pRecordsType, state.rtFnDocTlvs, state.pDocNumber,
                 state.pRecordsId, state.pTagValue, state.pTagNumber, state.pFnDocType, out docType, out err);
             if (docType.HasValue)
                 state.docTypes[doc] = docType.Value;

@@ -244,8 +244,7 @@ public static partial class FnCheckJsonExportService
                 if ((firstDate.HasValue && lastDocDate.HasValue && ((toEnd.HasValue && toEnd.Value < firstDate.Value) || (from.HasValue && from.Value > lastDocDate.Value))) || probablyEmpty)
                 {
                     log("FN EXPORT: за указанный период документов в ФН нет.");
-                    var emptyOpts = BuildJsonOptions();
-                    return new ExportResult { Json = JsonSerializer.Serialize(new ChecksRoot { Ofd = ofdName }, emptyOpts), ChecksCount = 0, DocumentsScanned = 0, FnFirstDocumentDate = firstDate };
+                    return new ExportResult { Json = JsonSerializer.Serialize(new ChecksRoot { Ofd = ofdName }, BuildJsonOptions()), ChecksCount = 0, DocumentsScanned = 0, FnFirstDocumentDate = firstDate };
                 }
                 log("FN EXPORT: границы периода не определились достоверно — полный перебор ФН с фильтром по дате.");
                 chunkStart = 1; chunkEnd = lastDoc;

@@ -61,13 +61,13 @@ namespace EvvoDex.Services
             public int? ExchangeStatusBits { get; set; }
 
             /// <summary>Есть связь с ОФД.</summary>
-            public bool? TransportConnected => ExchangeStatusBits.HasValue ? (ExchangeStatusBits.Value & 1) != 0 : (bool?)null;
+            public bool? TransportConnected => ExchangeStatusBits.HasValue ? (ExchangeStatusBits.Value & 1) != 0 : null;
             /// <summary>Есть данные для отправки.</summary>
-            public bool? HasDataToSend => ExchangeStatusBits.HasValue ? (ExchangeStatusBits.Value & 2) != 0 : (bool?)null;
+            public bool? HasDataToSend => ExchangeStatusBits.HasValue ? (ExchangeStatusBits.Value & 2) != 0 : null;
             /// <summary>Ожидается квитанция от ОФД.</summary>
-            public bool? WaitingAck => ExchangeStatusBits.HasValue ? (ExchangeStatusBits.Value & 4) != 0 : (bool?)null;
+            public bool? WaitingAck => ExchangeStatusBits.HasValue ? (ExchangeStatusBits.Value & 4) != 0 : null;
             /// <summary>Есть нерассмотренная команда от ОФД (важная!).</summary>
-            public bool? HasCommandFromOfd => ExchangeStatusBits.HasValue ? (ExchangeStatusBits.Value & 8) != 0 : (bool?)null;
+            public bool? HasCommandFromOfd => ExchangeStatusBits.HasValue ? (ExchangeStatusBits.Value & 8) != 0 : null;
 
             public int? UnsentDocumentsCount { get; set; }
             public int? FirstUnsentDocumentNumber { get; set; }

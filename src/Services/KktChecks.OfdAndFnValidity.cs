@@ -69,17 +69,15 @@ namespace EvvoDex.Services
                     var dt = svc.TryGetConstInt(dtName);
                     if (dt == null) continue;
 
-                    dynamic fptrDyntmp = fptr;
                     // The data type must be set before every queryData, because it selects which
                     // block the following param reads return.
-                    fptrDyntmp.setParam(dtParam, dt.Value);
+                    fptr.setParam(dtParam, dt.Value);
 
-                    dynamic fptrDyn2 = fptr;
                     // A nonzero return is failure. The error is logged and the next data type is
                     // tried.
-                    if (fptrDyn2.queryData() != 0)
+                    if (fptr.queryData() != 0)
                     {
-                        log($"{dtName} queryData: {fptrDyn2.errorCode()} {fptrDyn2.errorDescription()}");
+                        log($"{dtName} queryData: {fptr.errorCode()} {fptr.errorDescription()}");
                         continue;
                     }
 
@@ -194,12 +192,11 @@ namespace EvvoDex.Services
                     return null;
                 }
 
-                dynamic fptrDyn = fptr;
-                fptrDyn.setParam(fnDt.Value, fndtOfd.Value);
+                fptr.setParam(fnDt.Value, fndtOfd.Value);
                 // A nonzero return is failure, and no fields are read from a failed query.
-                if (fptrDyn.fnQueryData() != 0)
+                if (fptr.fnQueryData() != 0)
                 {
-                    log($"OFD(fndt) fnQueryData: {fptrDyn.errorCode()} {fptrDyn.errorDescription()}");
+                    log($"OFD(fndt) fnQueryData: {fptr.errorCode()} {fptr.errorDescription()}");
                     return null;
                 }
 
@@ -243,13 +240,12 @@ namespace EvvoDex.Services
                     return null;
                 }
 
-                dynamic fptrDyn = fptr;
-                fptrDyn.setParam(fnDt.Value, fndtValidity.Value);
+                fptr.setParam(fnDt.Value, fndtValidity.Value);
                 // A nonzero return is failure, and the validity fields are read only after a
                 // successful query.
-                if (fptrDyn.fnQueryData() != 0)
+                if (fptr.fnQueryData() != 0)
                 {
-                    log($"FN(validity) fnQueryData: {fptrDyn.errorCode()} {fptrDyn.errorDescription()}");
+                    log($"FN(validity) fnQueryData: {fptr.errorCode()} {fptr.errorDescription()}");
                     return null;
                 }
 
@@ -286,13 +282,12 @@ namespace EvvoDex.Services
                     return null;
                 }
 
-                dynamic fptrDyn = fptr;
-                fptrDyn.setParam(fnDt.Value, fndtErrors.Value);
+                fptr.setParam(fnDt.Value, fndtErrors.Value);
                 // A nonzero return is failure, and the error fields are read only after a
                 // successful query.
-                if (fptrDyn.fnQueryData() != 0)
+                if (fptr.fnQueryData() != 0)
                 {
-                    log($"OFD(errors) fnQueryData: {fptrDyn.errorCode()} {fptrDyn.errorDescription()}");
+                    log($"OFD(errors) fnQueryData: {fptr.errorCode()} {fptr.errorDescription()}");
                     return null;
                 }
 

@@ -44,14 +44,14 @@ namespace EvvoDex.Services
         /// <summary>
         /// Чтение итогов смены (выручка, число чеков, наличные). Возвращает null, если ни одна метрика не прочитана.
         /// </summary>
-        public static KktChecks.ShiftTotals TryReadShiftTotals(AtolFptr10Service svc, Action<string> log)
+        public static ShiftTotals TryReadShiftTotals(AtolFptr10Service svc, Action<string> log)
         {
             // Чтение всех метрик под общей блокировкой драйвера.
             try { return svc.WithDeviceLock(() =>
             {
                 // All three reads run inside one delegate, so the setParam/queryData pair of each
                 // metric stays together under the device lock.
-                var t = new KktChecks.ShiftTotals
+                var t = new ShiftTotals
                 {
                     Revenue = TryReadRevenue(svc, log),
                     ReceiptCount = TryReadReceiptCount(svc, log),
@@ -129,7 +129,7 @@ namespace EvvoDex.Services
                          ?? TryGetParamInt(svc, "LIBFPTR_PARAM_COUNT");
                 // A null count compares false here, so both null and negative counts come back as
                 // null.
-                return (v >= 0) ? v : (int?)null;
+                return (v >= 0) ? v : null;
             }
             catch (Exception ex) { LogOnce(ref _loggedReceiptCountUnsupported, log, "Метрика «чеков за смену» EX: " + ex.Message); return null; }
         }

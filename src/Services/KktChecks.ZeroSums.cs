@@ -60,7 +60,7 @@ public static partial class KktChecks
     /// Отключает печать нулевых сумм на устройстве (под блокировкой устройства и с приостановленным опросом)
     /// и проверяет результат чтением настройки.
     /// </summary>
-    public static KktChecks.ZeroSumsDisableResult TryDisableZeroSumsPrinting(AtolFptr10Service svc, Action<string> log)
+    public static ZeroSumsDisableResult TryDisableZeroSumsPrinting(AtolFptr10Service svc, Action<string> log)
     {
         try
         {

@@ -12,7 +12,7 @@ public static partial class KktChecks
     // Отключение печати нулевых сумм: writeDeviceSetting, при неудаче — legacy setParam.
     private static void TryDisableZeroSumsPrintingCore(AtolFptr10Service svc, Action<string> log)
     {
-        dynamic obj = svc.Fptr!;
+        dynamic obj = svc.Fptr;
         // The CONFIGURATION constant name is tried only when the PROGRAMMING one is not found.
         var modeProgr   = svc.TryGetConstInt("LIBFPTR_MODE_PROGRAMMING")
                           ?? svc.TryGetConstInt("LIBFPTR_MODE_CONFIGURATION");

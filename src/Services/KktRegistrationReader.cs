@@ -88,7 +88,6 @@ internal sealed class KktRegistrationReader
 
         r.FfdKktText = "ККТ: " + kktFfd + " | ФН: " + fnFfd;
         r.FfdFnText = "-";
-        r.FfdFnText = "-";
 
         long? exc1207 = ReadFnTagAsLong(1207);
         // Any nonzero value counts as enabled.
