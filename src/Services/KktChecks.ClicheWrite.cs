@@ -23,27 +23,27 @@ namespace EvvoDex.Services
             dynamic d = svc.Fptr;
             // Falls back to the configuration-mode constant when the driver does not define a
             // programming-mode one.
-            int? PROGRAMMING = svc.TryGetConstInt("LIBFPTR_MODE_PROGRAMMING") ?? svc.TryGetConstInt("LIBFPTR_MODE_CONFIGURATION");
-            int? REGISTRATION = svc.TryGetConstInt("LIBFPTR_MODE_REGISTRATION");
-            int? P_MODE = svc.TryGetConstInt("LIBFPTR_PARAM_MODE");
+            int? programmingMode = svc.TryGetConstInt("LIBFPTR_MODE_PROGRAMMING") ?? svc.TryGetConstInt("LIBFPTR_MODE_CONFIGURATION");
+            int? registrationMode = svc.TryGetConstInt("LIBFPTR_MODE_REGISTRATION");
+            int? modeParam = svc.TryGetConstInt("LIBFPTR_PARAM_MODE");
             bool enteredProgramming = false;
             try
             {
-                if (P_MODE.HasValue && PROGRAMMING.HasValue)
+                if (modeParam.HasValue && programmingMode.HasValue)
                 {
 
-                    d.setParam(P_MODE.Value, PROGRAMMING.Value);
-                    int? t = InvokeFptrMethod(d, "setMode", log);
+                    d.setParam(modeParam.Value, programmingMode.Value);
+                    int? rc = InvokeFptrMethod(d, "setMode", log);
 
-                    // t is nullable, so a null result from InvokeFptrMethod counts as a failure,
+                    // rc is nullable, so a null result from InvokeFptrMethod counts as a failure,
                     // the same as any non-zero code.
-                    if (t == 0)
+                    if (rc == 0)
                     {
                         enteredProgramming = true; log("Клише: режим программирования включён.");
                     }
                     else
                     {
-                        log($"Клише setMode(PROGRAMMING): rc={t} {d.errorCode()} {d.errorDescription()}");
+                        log($"Клише setMode(PROGRAMMING): rc={rc} {d.errorCode()} {d.errorDescription()}");
                     }
 
                 }
@@ -64,12 +64,12 @@ namespace EvvoDex.Services
                     // replace the action's result or its exception.
                     try
                     {
-                        if (P_MODE.HasValue && REGISTRATION.HasValue)
+                        if (modeParam.HasValue && registrationMode.HasValue)
                         {
-                            d.setParam(P_MODE.Value, REGISTRATION.Value);
-                            int? t = InvokeFptrMethod(d, "setMode", log);
-                            if (t == 0) log("Клише: режим регистрации восстановлен.");
-                            else log($"Клише setMode(REGISTRATION): rc={t}");
+                            d.setParam(modeParam.Value, registrationMode.Value);
+                            int? rc = InvokeFptrMethod(d, "setMode", log);
+                            if (rc == 0) log("Клише: режим регистрации восстановлен.");
+                            else log($"Клише setMode(REGISTRATION): rc={rc}");
                         }
                     }
                     catch (Exception ex) { log("Клише setMode(REGISTRATION) EX: " + ex.Message); }

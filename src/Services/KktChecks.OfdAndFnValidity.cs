@@ -13,16 +13,16 @@ namespace EvvoDex.Services
         public static (bool? hasUnsent, bool? isOnline) TryReadOfdState(AtolFptr10Service svc, Action<string> log)
         {
             // Сначала пробуем полноценный chunked-разбор (LIBFPTR_FNDT_OFD_EXCHANGE_STATUS)
-            var ex = TryReadOfdExchangeStatus(svc, log);
+            var exchange = TryReadOfdExchangeStatus(svc, log);
             // This is null when the constants are missing, the query failed or it threw.
-            if (ex != null)
+            if (exchange != null)
             {
                 bool? hasUnsent = null;
                 // An explicit unsent count takes precedence over the HasDataToSend flag.
-                if (ex.UnsentDocumentsCount.HasValue) hasUnsent = ex.UnsentDocumentsCount.Value > 0;
-                else if (ex.HasDataToSend.HasValue) hasUnsent = ex.HasDataToSend.Value;
+                if (exchange.UnsentDocumentsCount.HasValue) hasUnsent = exchange.UnsentDocumentsCount.Value > 0;
+                else if (exchange.HasDataToSend.HasValue) hasUnsent = exchange.HasDataToSend.Value;
 
-                bool? online = ex.TransportConnected;
+                bool? online = exchange.TransportConnected;
                 // The result is used only if at least one field is known. Otherwise the queryData
                 // path below starts again from nulls.
                 if (hasUnsent.HasValue || online.HasValue) return (hasUnsent, online);
@@ -161,10 +161,10 @@ namespace EvvoDex.Services
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 // Values already found before the exception are kept and returned.
-                log("OFD status EX: " + ex2.Message);
+                log("OFD status EX: " + ex.Message);
             }
 
             // Either element may be null on its own, meaning the state could not be determined.

@@ -168,13 +168,13 @@ namespace EvvoDex.Services
             log("Смена закрыта. Открываю смену...");
 
             // TAG 1021 — кассир; TAG 1203 — ИНН кассира (опционально)
-            var innKassira = TryReadInn(svc, log);
+            var cashierInn = TryReadInn(svc, log);
 
             // Кассир: "системный администратор"
             fptr.setParam(1021, "системный администратор");
             // Tag 1203 is sent only when an INN was read.
-            if (!string.IsNullOrWhiteSpace(innKassira))
-                fptr.setParam(1203, innKassira);
+            if (!string.IsNullOrWhiteSpace(cashierInn))
+                fptr.setParam(1203, cashierInn);
 
             // The cashier tags set just above are sent with operatorLogin, which must succeed
             // before openShift is called.

@@ -69,7 +69,7 @@ public static partial class KktChecks
                 // The using scope ends inside the lambda, so polling resumes before the device
                 // lock is released.
                 using var suspendPoll = svc.SuspendPolling();
-                return TryDisableZeroSumsPrintingCoreV2(svc, log);
+                return DisableZeroSumsWithReadBack(svc, log);
             });
         }
         catch (Exception ex)
@@ -145,7 +145,7 @@ public static partial class KktChecks
         }
     }
 
-    private static ZeroSumsDisableResult TryDisableZeroSumsPrintingCoreV2(AtolFptr10Service svc, Action<string> log)
+    private static ZeroSumsDisableResult DisableZeroSumsWithReadBack(AtolFptr10Service svc, Action<string> log)
     {
         bool? before = TryReadZeroSumsSetting(svc, log);
         // Only a confirmed 0 skips the write. A failed read (null) still goes on to write and then

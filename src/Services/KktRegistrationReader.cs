@@ -70,18 +70,18 @@ internal sealed class KktRegistrationReader
         r.FnNumber = Normalize(ReadFnTagAsString(1041));
 
         // числовые
-        long? ffd209 = ReadFnTagAsLong(1209);
+        long? ffd1209 = ReadFnTagAsLong(1209);
         // An unknown code falls back to the raw number, e.g. 5 shows as "5".
-        if (ffd209.HasValue) r.FfdNumberText = FfdCodeToText(ffd209.Value) ?? ffd209.Value.ToString();
+        if (ffd1209.HasValue) r.FfdNumberText = FfdCodeToText(ffd1209.Value) ?? ffd1209.Value.ToString();
         else r.FfdNumberText = null; // НЕ ставим "-" если в ФН нет тега
 
-        long? ffd189 = ReadFnTagAsLong(1189);
-        long? ffd190 = ReadFnTagAsLong(1190);
+        long? ffd1189 = ReadFnTagAsLong(1189);
+        long? ffd1190 = ReadFnTagAsLong(1190);
 
         // Unlike 1209, a missing 1189 or 1190 becomes "-", so the combined text always has both
         // halves, e.g. "ККТ: 1.2 | ФН: -".
-        string kktFfd = ffd189.HasValue ? (FfdCodeToText(ffd189.Value) ?? ffd189.Value.ToString()) : "-";
-        string fnFfd = ffd190.HasValue ? (FfdCodeToText(ffd190.Value) ?? ffd190.Value.ToString()) : "-";
+        string kktFfd = ffd1189.HasValue ? (FfdCodeToText(ffd1189.Value) ?? ffd1189.Value.ToString()) : "-";
+        string fnFfd = ffd1190.HasValue ? (FfdCodeToText(ffd1190.Value) ?? ffd1190.Value.ToString()) : "-";
 
         long? tax1062 = ReadFnTagAsLong(1062);
         r.TaxSystemsText = tax1062.HasValue ? DecodeTaxSystems(tax1062.Value) : null;
