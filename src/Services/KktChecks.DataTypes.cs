@@ -49,8 +49,6 @@ namespace EvvoDex.Services
             }
         }
 
-        // ---- Класс результата ----
-
         public sealed class OfdExchangeStatusData
         {
             /// <summary>
