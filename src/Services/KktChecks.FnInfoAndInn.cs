@@ -107,10 +107,10 @@ public static partial class KktChecks
             int? ptEl = svc.TryGetConstInt("LIBFPTR_PT_ELECTRONICALLY");
 
             // Receipt type falls back from sell to sell return, then to 1.
-            int recv = svc.TryGetConstInt("LIBFPTR_RT_SELL") ?? svc.TryGetConstInt("LIBFPTR_RT_SELL_RETURN") ?? 1;
+            int receiptType = svc.TryGetConstInt("LIBFPTR_RT_SELL") ?? svc.TryGetConstInt("LIBFPTR_RT_SELL_RETURN") ?? 1;
 
             fptr.setParam(pDataType, dtReg);
-            fptr.setParam(pReceiptType, recv);
+            fptr.setParam(pReceiptType, receiptType);
             // Set only when the driver knows the payment-type param. The value falls back to 1
             // when the electronic constant is missing.
             if (pPaymentType.HasValue)

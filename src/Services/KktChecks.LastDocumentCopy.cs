@@ -18,10 +18,10 @@ namespace EvvoDex.Services
             try
             {
                 var reportTypeParam = svc.TryGetConstInt("LIBFPTR_PARAM_REPORT_TYPE");
-                var ltLastDocConst = svc.TryGetConstInt("LIBFPTR_RT_LAST_DOCUMENT");
-                if (reportTypeParam != null && ltLastDocConst != null)
+                var rtLastDocument = svc.TryGetConstInt("LIBFPTR_RT_LAST_DOCUMENT");
+                if (reportTypeParam != null && rtLastDocument != null)
                 {
-                    f.setParam(reportTypeParam.Value, ltLastDocConst.Value);
+                    f.setParam(reportTypeParam.Value, rtLastDocument.Value);
                     int reportRc = f.report();
                     if (reportRc == 0)
                     {

@@ -19,7 +19,7 @@ public static partial class KktChecks
     {
         try
         {
-            dynamic fprn = svc.Fptr;
+            dynamic fptr = svc.Fptr;
             int paramDataType = svc.GetConstInt("LIBFPTR_PARAM_FN_DATA_TYPE");
 
             // Для fnQueryData задаём тип данных ФН и номер тега, значение читаем из PARAM_TAG_VALUE
@@ -35,31 +35,31 @@ public static partial class KktChecks
             if (dtTagValue == null)
                 return null;
 
-            fprn.setParam(paramDataType, dtTagValue.Value);
-            fprn.setParam(tagNumberParam, tag);
+            fptr.setParam(paramDataType, dtTagValue.Value);
+            fptr.setParam(tagNumberParam, tag);
 
             int errCode;
             // If fnQueryData throws, for example because the library has no such method, queryData
             // is called with the same parameters instead.
             try
             {
-                errCode = fprn.fnQueryData();
+                errCode = fptr.fnQueryData();
             }
             catch
             {
-                errCode = fprn.queryData();
+                errCode = fptr.queryData();
             }
 
             if (errCode != 0)
             {
-                log($"FN tag {tag}: query error={errCode} | {fprn.errorDescription()}");
+                log($"FN tag {tag}: query error={errCode} | {fptr.errorDescription()}");
                 return null;
             }
 
             // 1) Пробуем String
             try
             {
-                string s = (string)fprn.getParamString(tagValueParam);
+                string s = (string)fptr.getParamString(tagValueParam);
                 if (!string.IsNullOrWhiteSpace(s))
                     return s.Trim();
             }
@@ -68,7 +68,7 @@ public static partial class KktChecks
             // 2) Пробуем Int
             try
             {
-                var v = fprn.getParamInt(tagValueParam);
+                var v = fptr.getParamInt(tagValueParam);
                 if (v > 0)
                     return v.ToString();
             }
@@ -77,7 +77,7 @@ public static partial class KktChecks
             // 3) Пробуем Int64 (long)
             try
             {
-                var v = fprn.getParamLong(tagValueParam);
+                var v = fptr.getParamLong(tagValueParam);
                 if (v > 0)
                     return v.ToString();
             }
@@ -96,14 +96,14 @@ public static partial class KktChecks
         // regex: например, "^\d{16}$"
         var re = new Regex(regex);
 
-        dynamic fprn = svc.Fptr;
+        dynamic fptr = svc.Fptr;
         var sw = System.Diagnostics.Stopwatch.StartNew();
         // The range 0..maxId is inclusive; the scan gives up (null) once timeoutMs has passed.
         // Parameters whose read throws are skipped.
         for (int pid = 0; pid <= maxId && sw.ElapsedMilliseconds < timeoutMs; pid++)
         {
             string? s;
-            try { s = (string)fprn.getParamString(pid); }
+            try { s = (string)fptr.getParamString(pid); }
             catch { continue; }
 
             if (string.IsNullOrWhiteSpace(s)) continue;
@@ -127,11 +127,11 @@ public static partial class KktChecks
     /// </summary>
     private static IEnumerable<(int paramId, int value)> ScanIntParams(AtolFptr10Service svc, int minPid, int maxPid, Func<int, bool> predicate)
     {
-        dynamic fprn = svc.Fptr;
+        dynamic fptr = svc.Fptr;
         for (int pid = minPid; pid <= maxPid; pid++)
         {
             int v;
-            try { v = (int)fprn.getParamInt(pid); }
+            try { v = (int)fptr.getParamInt(pid); }
             catch { continue; }
 
             if (predicate(v))

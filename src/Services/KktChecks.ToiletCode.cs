@@ -122,18 +122,18 @@ public static partial class KktChecks
         try
         {
             dynamic fptr = svc.Fptr;
-            var idIdEx = svc.TryGetConstInt("LIBFPTR_PARAM_SETTING_ID");
-            var idVal  = svc.TryGetConstInt("LIBFPTR_PARAM_SETTING_VALUE");
-            if (idIdEx is null || idVal is null) return null;
+            var idParam    = svc.TryGetConstInt("LIBFPTR_PARAM_SETTING_ID");
+            var valueParam = svc.TryGetConstInt("LIBFPTR_PARAM_SETTING_VALUE");
+            if (idParam is null || valueParam is null) return null;
 
-            fptr.setParam(idIdEx.Value, settingId);
+            fptr.setParam(idParam.Value, settingId);
 
             int? rc = InvokeFptrMethod(fptr, "readDeviceSetting", log);
             if (rc is null || rc.Value != 0) return null;
 
             // The setting was read, so a failed string fetch yields "" rather than null. The line
             // still counts as readable.
-            try { return (string)fptr.getParamString(idVal.Value) ?? ""; }
+            try { return (string)fptr.getParamString(valueParam.Value) ?? ""; }
             catch { return ""; }
         }
         catch { return null; }
@@ -142,16 +142,16 @@ public static partial class KktChecks
     private static bool TryWriteClicheLine(AtolFptr10Service svc, int settingId, string value, Action<string> log)
     {
         dynamic fptr = svc.Fptr;
-        var idIdEx = svc.TryGetConstInt("LIBFPTR_PARAM_SETTING_ID");
-        var idVal  = svc.TryGetConstInt("LIBFPTR_PARAM_SETTING_VALUE");
-        if (idIdEx is null || idVal is null)
+        var idParam    = svc.TryGetConstInt("LIBFPTR_PARAM_SETTING_ID");
+        var valueParam = svc.TryGetConstInt("LIBFPTR_PARAM_SETTING_VALUE");
+        if (idParam is null || valueParam is null)
         {
             log("Клише: LIBFPTR_PARAM_SETTING_ID/VALUE не найдены в COM.");
             return false;
         }
 
-        fptr.setParam(idIdEx.Value, settingId);
-        fptr.setParam(idVal.Value, value);
+        fptr.setParam(idParam.Value, settingId);
+        fptr.setParam(valueParam.Value, value);
 
         int? rc = InvokeFptrMethod(fptr, "writeDeviceSetting", log);
         if (rc is not null && rc.Value == 0) return true;
