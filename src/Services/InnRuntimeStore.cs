@@ -10,7 +10,7 @@ internal static class InnRuntimeStore
     private static readonly object _sync = new();
     private static readonly string _dir = Path.Combine(
         System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
-        "EvvoDexLite");
+        AppIdentity.DataFolder);
 
     private static readonly string _file = Path.Combine(_dir, "runtime.json");
     private static bool _loaded;

@@ -13,7 +13,7 @@ namespace EvvoDex.Services
         private const string FixedOperatorName = "системный администратор";
 
         private readonly AtolFptr10Service _svc = new AtolFptr10Service();
-        private readonly AppSettingsStore _settings = new AppSettingsStore("EvvoDexLite");
+        private readonly AppSettingsStore _settings = new AppSettingsStore(AppIdentity.DataFolder);
 
         private KktSnapshot? _lastStatus;
         private KktSnapshot? _lastFatal;
