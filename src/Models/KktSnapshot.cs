@@ -13,8 +13,8 @@ public sealed class KktSnapshot
     /// <summary>
     /// Null means the blocked state is unknown, which is kept apart from false.
     /// </summary>
-    public System.Nullable<bool> IsBlocked { get; set; }
-    public System.Nullable<DateTime> ReadAt { get; set; }
+    public bool? IsBlocked { get; set; }
+    public DateTime? ReadAt { get; set; }
     public bool StatusReadOk { get; set; }
     public bool FatalReadOk { get; set; }
 
@@ -35,27 +35,27 @@ public sealed class KktSnapshot
 
     public string OfdInn { get; set; } = "-";
     public string OfdName { get; set; } = "-";
-    public System.Nullable<bool> OfdHasConnection { get; set; }
-    public System.Nullable<bool> OfdHasUnsent     { get; set; }
-    public System.Nullable<int> OfdExchangeStatusBits { get; set; }
-    public System.Nullable<int> OfdUnsentDocumentsCount { get; set; }
-    public System.Nullable<int> OfdFirstUnsentDocumentNumber { get; set; }
-    public System.Nullable<DateTime> OfdFirstUnsentDateTime { get; set; }
-    public System.Nullable<DateTime> OfdLastSuccessfulOkp { get; set; }
-    public System.Nullable<bool> OfdMessageRead { get; set; }
-    public System.Nullable<DateTime> OfdLastSuccessfulConnection { get; set; }
-    public System.Nullable<int> OfdNetworkErrorCode { get; set; }
+    public bool? OfdHasConnection { get; set; }
+    public bool? OfdHasUnsent     { get; set; }
+    public int? OfdExchangeStatusBits { get; set; }
+    public int? OfdUnsentDocumentsCount { get; set; }
+    public int? OfdFirstUnsentDocumentNumber { get; set; }
+    public DateTime? OfdFirstUnsentDateTime { get; set; }
+    public DateTime? OfdLastSuccessfulOkp { get; set; }
+    public bool? OfdMessageRead { get; set; }
+    public DateTime? OfdLastSuccessfulConnection { get; set; }
+    public int? OfdNetworkErrorCode { get; set; }
     public string? OfdNetworkErrorText { get; set; }
-    public System.Nullable<int> OfdErrorCode { get; set; }
+    public int? OfdErrorCode { get; set; }
     public string? OfdErrorText { get; set; }
-    public System.Nullable<int> FnErrorCode { get; set; }
+    public int? FnErrorCode { get; set; }
     public string? FnErrorText { get; set; }
-    public System.Nullable<int> OfdErrorDocumentNumber { get; set; }
-    public System.Nullable<int> OfdErrorCommandCode { get; set; }
-    public System.Nullable<bool> OfdDataForSendIsEmpty { get; set; }
-    public System.Nullable<bool> FnMemoryOverflow { get; set; }
-    public System.Nullable<bool> FnOfdTimeout { get; set; }
-    public System.Nullable<bool> FnCriticalError { get; set; }
+    public int? OfdErrorDocumentNumber { get; set; }
+    public int? OfdErrorCommandCode { get; set; }
+    public bool? OfdDataForSendIsEmpty { get; set; }
+    public bool? FnMemoryOverflow { get; set; }
+    public bool? FnOfdTimeout { get; set; }
+    public bool? FnCriticalError { get; set; }
 
     public string FfdNumber { get; set; } = "-";
     public string FfdKkt { get; set; } = "-";
@@ -139,45 +139,45 @@ public sealed class KktSnapshot
 
     public string ShiftText { get; set; } = "-";
     public string Shift24hText { get; set; } = "-";
-    public System.Nullable<int> ShiftNumber { get; set; }
+    public int? ShiftNumber { get; set; }
     public bool IsShiftExpired24h { get; set; }
-    public System.Nullable<DateTime> ShiftOpenedAt { get; set; }
+    public DateTime? ShiftOpenedAt { get; set; }
     public bool CanOpenShift { get; set; }
 
-    public System.Nullable<double> ShiftRevenue { get; set; }
-    public System.Nullable<int> ShiftReceiptCount { get; set; }
-    public System.Nullable<double> ShiftCashSum { get; set; }
+    public double? ShiftRevenue { get; set; }
+    public int? ShiftReceiptCount { get; set; }
+    public double? ShiftCashSum { get; set; }
 
-    public System.Nullable<int> FnDaysLeft { get; set; }
-    public System.Nullable<DateTime> FnValidTo { get; set; }
+    public int? FnDaysLeft { get; set; }
+    public DateTime? FnValidTo { get; set; }
 
-    public System.Nullable<int> FnRegistrationsCount { get; set; }
-    public System.Nullable<int> FnRegistrationsRemain { get; set; }
+    public int? FnRegistrationsCount { get; set; }
+    public int? FnRegistrationsRemain { get; set; }
 
     public FnLifeState FnState { get; set; } = FnLifeState.Unknown;
 
-    public System.Nullable<int> FnFlags { get; set; }
+    public int? FnFlags { get; set; }
 
-    public System.Nullable<bool> FnNeedReplacement { get; set; }
-    public System.Nullable<bool> FnResourceExhausted { get; set; }
+    public bool? FnNeedReplacement { get; set; }
+    public bool? FnResourceExhausted { get; set; }
 
-    public System.Nullable<bool> KktFiscal { get; set; }
-    public System.Nullable<bool> FnFiscal { get; set; }
-    public System.Nullable<bool> FnPresent { get; set; }
-    public System.Nullable<bool> FnInvalid { get; set; }
+    public bool? KktFiscal { get; set; }
+    public bool? FnFiscal { get; set; }
+    public bool? FnPresent { get; set; }
+    public bool? FnInvalid { get; set; }
 
-    public System.Nullable<bool> PaperPresent { get; set; }
-    public System.Nullable<bool> PaperNearEnd { get; set; }
-    public System.Nullable<bool> CoverOpened { get; set; }
+    public bool? PaperPresent { get; set; }
+    public bool? PaperNearEnd { get; set; }
+    public bool? CoverOpened { get; set; }
 
-    public System.Nullable<bool> PrinterConnectionLost { get; set; }
-    public System.Nullable<bool> PrinterError { get; set; }
-    public System.Nullable<bool> CutError { get; set; }
-    public System.Nullable<bool> PrinterOverheat { get; set; }
+    public bool? PrinterConnectionLost { get; set; }
+    public bool? PrinterError { get; set; }
+    public bool? CutError { get; set; }
+    public bool? PrinterOverheat { get; set; }
 
-    public System.Nullable<DateTime> KktDateTime { get; set; }
+    public DateTime? KktDateTime { get; set; }
 
-    public System.Nullable<DateTime> KktDateTimeReadAt { get; set; }
+    public DateTime? KktDateTimeReadAt { get; set; }
 
     /// <summary>
     /// Starts as an empty list, so a fresh snapshot can be enumerated without a null check.
@@ -189,35 +189,35 @@ public sealed class KktSnapshot
     /// </summary>
     public string OperatorInfoText { get; set; } = "Оператор: системный администратор";
 
-    public System.Nullable<bool> HasOpenDocument { get; set; }
-    public System.Nullable<bool> RtcFault { get; set; }
+    public bool? HasOpenDocument { get; set; }
+    public bool? RtcFault { get; set; }
 
     // Питание: источник (от сети / от батареи), заряд аккумулятора, напряжения
-    public System.Nullable<int>    BatteryCharge      { get; set; }    // 0..100, null если недоступно
-    public System.Nullable<double> BatteryVoltage     { get; set; }    // В, null если недоступно
-    public System.Nullable<bool>   UseBattery         { get; set; }    // true = питание от аккумулятора
-    public System.Nullable<bool>   BatteryCharging    { get; set; }
-    public System.Nullable<bool>   CanPrintOnBattery  { get; set; }
-    public System.Nullable<double> RtcBatteryVoltage  { get; set; }
-    public System.Nullable<double> PowerSupplyVoltage { get; set; }
+    public int?    BatteryCharge      { get; set; }    // 0..100, null если недоступно
+    public double? BatteryVoltage     { get; set; }    // В, null если недоступно
+    public bool?   UseBattery         { get; set; }    // true = питание от аккумулятора
+    public bool?   BatteryCharging    { get; set; }
+    public bool?   CanPrintOnBattery  { get; set; }
+    public double? RtcBatteryVoltage  { get; set; }
+    public double? PowerSupplyVoltage { get; set; }
 
-    public System.Nullable<bool>   SoftBound            { get; set; }
-    public System.Nullable<bool>   SoftLocked           { get; set; }
-    public System.Nullable<int>    SoftLockDaysToCheck  { get; set; }
+    public bool?   SoftBound            { get; set; }
+    public bool?   SoftLocked           { get; set; }
+    public int?    SoftLockDaysToCheck  { get; set; }
     public string?                 SoftLockName         { get; set; }
-    public System.Nullable<int>    FnDocumentsResource  { get; set; }
-    public System.Nullable<int>    FnFreeMemoryKb       { get; set; }
+    public int?    FnDocumentsResource  { get; set; }
+    public int?    FnFreeMemoryKb       { get; set; }
 
     // Маркировка — признаки блокировок / уведомлений
-    public System.Nullable<bool>   MarkingBlocked             { get; set; }
-    public System.Nullable<int>    MarkingNoticeMemoryPercent { get; set; }
-    public System.Nullable<int>    MarkingNoticeCount         { get; set; }
+    public bool?   MarkingBlocked             { get; set; }
+    public int?    MarkingNoticeMemoryPercent { get; set; }
+    public int?    MarkingNoticeCount         { get; set; }
 
-    public System.Nullable<int>      IsmUnsentCount           { get; set; }
-    public System.Nullable<DateTime> IsmFirstUnsentDateTime   { get; set; }
-    public System.Nullable<int>      IsmNetworkErrorCode      { get; set; }
+    public int?      IsmUnsentCount           { get; set; }
+    public DateTime? IsmFirstUnsentDateTime   { get; set; }
+    public int?      IsmNetworkErrorCode      { get; set; }
     public string?                   IsmNetworkErrorText      { get; set; }
-    public System.Nullable<int>      IsmErrorCode             { get; set; }
+    public int?      IsmErrorCode             { get; set; }
     public string?                   IsmErrorText             { get; set; }
 
     /// <summary>
